@@ -5,7 +5,6 @@ using Microsoft.Maui.Controls.Xaml;
 namespace Quararel.Maui.Resources
     {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("Resources/Styles/DefaultStyles.xaml")]
     public partial class DefaultStyles : ResourceDictionary
         {
         /// <summary>

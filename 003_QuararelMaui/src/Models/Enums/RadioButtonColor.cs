@@ -1,0 +1,7 @@
+namespace Quararel.Maui.Models.Enums;
+
+public enum RadioButtonColor
+{
+	Default,
+	Black
+}
