@@ -27,7 +27,13 @@ public class ColoredCheckbox : ContentView
 		Content = grid;
 	}
 
-	public object Value { get; set; }
+	public static readonly BindableProperty ValueProperty = BindableProperty.Create(nameof(Value), typeof(object), typeof(ColoredCheckbox), null);
+
+	public object Value
+	{
+		get => GetValue(ValueProperty);
+		set => SetValue(ValueProperty, value);
+	}
 
 	public static readonly BindableProperty IsCheckedProperty = BindableProperty.Create(nameof(IsChecked), typeof(bool), typeof(ColoredCheckbox), false, BindingMode.TwoWay,
 		propertyChanged: (b, o, n) =>

@@ -19,7 +19,13 @@ public class ColoredRadioButton : ContentView
 		Content = _Radio;
 	}
 
-	public object Value { get; set; }
+	public static readonly BindableProperty ValueProperty = BindableProperty.Create(nameof(Value), typeof(object), typeof(ColoredRadioButton), null);
+
+	public object Value
+	{
+		get => GetValue(ValueProperty);
+		set => SetValue(ValueProperty, value);
+	}
 
 	public static readonly BindableProperty IsCheckedProperty = BindableProperty.Create(nameof(IsChecked), typeof(bool), typeof(ColoredRadioButton), false, BindingMode.TwoWay,
 		propertyChanged: (b, o, n) =>
