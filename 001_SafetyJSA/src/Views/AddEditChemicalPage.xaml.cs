@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls.Xaml;
 using SafetyJSA.LocalizationResources;
 using SafetyJSA.ViewModels.Chemical;
-using Quararel.Maui.Helpers;
 
 
 namespace SafetyJSA.Views;

@@ -1,0 +1,6 @@
+namespace Quararel.Maui.Models;
+
+public interface IAdvertisementProvider
+{
+    Task<List<AdvertisementItem>> GetAll();
+}
