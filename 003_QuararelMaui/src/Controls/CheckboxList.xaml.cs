@@ -30,16 +30,15 @@ public partial class CheckboxList : PrimaryControlBase
     }
 
     /// <summary>
-    /// This default list is a single instance created once, so every CheckboxList that never sets
-    /// SelectedItems adds to and removes from the same list.
+    /// Each CheckboxList that never sets SelectedItems gets a list of its own.
     /// </summary>
     public static readonly BindableProperty SelectedItemsProperty =
         BindableProperty.Create(
             nameof(SelectedItems),
             typeof(IList<object>),
             typeof(CheckboxList),
-            defaultValue: new List<object>(),
-            defaultBindingMode: BindingMode.OneWay);
+            defaultBindingMode: BindingMode.OneWay,
+            defaultValueCreator: _ => new List<object>());
 
     public IList<object> SelectedItems
     {

@@ -15,15 +15,14 @@ public partial class SafetyChecklistCheckboxList : PrimaryControlBase
 {
 	public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create("ItemsSource", typeof(IEnumerable), typeof(SafetyChecklistCheckboxList), new List<CheckboxListItem>(), BindingMode.TwoWay);
 	/// <summary>
-	/// The default list instance is shared by every control that never sets SelectedItems, so
-	/// selections leak between them.
+	/// Each control that never sets SelectedItems gets a list of its own.
 	/// </summary>
-	public static readonly BindableProperty SelectedItemsProperty = BindableProperty.Create("SelectedItems", typeof(IList<object>), typeof(SafetyChecklistCheckboxList), new List<object>(), BindingMode.OneWay);
+	public static readonly BindableProperty SelectedItemsProperty = BindableProperty.Create("SelectedItems", typeof(IList<object>), typeof(SafetyChecklistCheckboxList), null, BindingMode.OneWay, defaultValueCreator: _ => new List<object>());
 	/// <summary>
 	/// Filled by BindingContextChanged, which can fire more than once per checkbox, so the same
 	/// checkbox may appear several times; nothing ever removes entries.
 	/// </summary>
-	public static readonly BindableProperty CheckboxListProperty = BindableProperty.Create("CheckboxList", typeof(IList<ColoredCheckbox>), typeof(SafetyChecklistCheckboxList), new List<ColoredCheckbox>(), BindingMode.OneWay);
+	public static readonly BindableProperty CheckboxListProperty = BindableProperty.Create("CheckboxList", typeof(IList<ColoredCheckbox>), typeof(SafetyChecklistCheckboxList), null, BindingMode.OneWay, defaultValueCreator: _ => new List<ColoredCheckbox>());
 	public static readonly BindableProperty LabelFontSizeProperty = BindableProperty.Create("LabelFontSize", typeof(double), typeof(SafetyChecklistCheckboxList), Device.GetNamedSize(NamedSize.Large, typeof(Label)), BindingMode.OneWay);
 	public static readonly BindableProperty LabelTextColorProperty = BindableProperty.Create("LabelTextColor", typeof(Microsoft.Maui.Graphics.Color), typeof(SafetyChecklistCheckboxList), Colors.Black, BindingMode.OneWay);
 	/// <summary>

@@ -15,7 +15,8 @@ public class CheckboxListTests
 	{
 		var property = list is CheckboxList ? CheckboxList.ItemsSourceProperty : SafetyChecklistCheckboxList.ItemsSourceProperty;
 		list.SetBinding(property, "Items");
-		list.SetValue(list is CheckboxList ? CheckboxList.SelectedItemsProperty : SafetyChecklistCheckboxList.SelectedItemsProperty, selected);
+		if (selected is not null)
+			list.SetValue(list is CheckboxList ? CheckboxList.SelectedItemsProperty : SafetyChecklistCheckboxList.SelectedItemsProperty, selected);
 		return MauiUi.OnPage(list, new { Items = items });
 	}
 
@@ -57,5 +58,17 @@ public class CheckboxListTests
 		boxes[0].IsChecked = false;
 		Assert.DoesNotContain(boxes, b => b.IsReadOnly);
 		Assert.Equal(new object[] { items[2] }, selected);
+	});
+
+	[Fact]
+	public void Two_checklists_keep_their_own_ticks_and_locks() => MauiUi.Run(() =>
+	{
+		var first = MauiUi.Find<ColoredCheckbox>(Bound(new SafetyChecklistCheckboxList(), Items(3), null));
+		var second = MauiUi.Find<ColoredCheckbox>(Bound(new SafetyChecklistCheckboxList(), Items(3), null));
+
+		first[0].IsChecked = first[1].IsChecked = true;
+		second[0].IsChecked = true;
+		Assert.True(first[2].IsReadOnly);
+		Assert.DoesNotContain(second, b => b.IsReadOnly);
 	});
 }
