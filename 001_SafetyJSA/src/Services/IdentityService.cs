@@ -73,7 +73,7 @@ namespace SafetyJSA.Services
         {
             try
             {
-                return await _RestService.PostWebServiceAsync("https://login.microsoftonline.com/common/oauth2/token", parameters);
+                return await _RestService.PostWebServiceAsync($"{RestService.LoginHost}/common/oauth2/token", parameters);
             }
             catch
             {

@@ -22,63 +22,67 @@ public class RestService : IRestService, IDataProvider
 
     #region URLS
 
-    internal static string SafetyDocsUrl => "https://api.jsaportal.example/SafetyDocs.asmx/GetActiveSafetyDocs";
-    internal static string GetMenuUrl => "https://api.jsaportal.example/jsa.asmx/GetMenu";
-   internal static string ProcessLoginTokenUrl => "https://api.jsaportal.example/jsa.asmx/processloginToken";
-    internal static string UserLoginUrl => "https://api.jsaportal.example/jsa.asmx/UserLogin";
-    internal static string DeleteAccountUrl => "https://api.jsaportal.example/jsa.asmx/DeleteAccount";
-    internal static string ResetPasswordUrl => "https://api.jsaportal.example/jsa.asmx/ResetPassword";
-    internal static string VerifyUUIDUrl => "https://api.jsaportal.example/jsa.asmx/VerifyUUID";
-    internal static string LoginHelpUrl => "https://api.jsaportal.example/jsa.asmx/LoginHelp";
-    public static string GetAdsUrl => "https://api.jsaportal.example/jsa.asmx/GetAds";
-    internal static string CreateAccountUrl => "https://api.jsaportal.example/jsa.asmx/CreateAccount";
-    internal static string CreateJSAAccountUrl => "https://api.jsaportal.example/jsa.asmx/CreateJSAAccount";
-    internal static string GetJSATopicsUrl => "https://api.jsaportal.example/jsa.asmx/GetJSATopics";
-    internal static string GetJSATasksUrl => "https://api.jsaportal.example/jsa.asmx/GetJSATasks";
-    internal static string GetJSAPPEUrl => "https://api.jsaportal.example/jsa.asmx/GetJSAPPE";
-    internal static string GetJSATrainingUrl => "https://api.jsaportal.example/jsa.asmx/GetJSATraining";
-    internal static string GetJSAChemicalUrl => "https://api.jsaportal.example/jsa.asmx/GetJSAChemical";
-    internal static string GetJSAPhotosUrl => "https://api.jsaportal.example/jsa.asmx/GetJSAPhotos";
-    internal static string CreateJSATopicUrl => "https://api.jsaportal.example/jsa.asmx/CreateJSATopic";
-    internal static string CreateJSATopicFromBankUrl => "https://api.jsaportal.example/jsa.asmx/CreateJSATopicFromBank";
-    internal static string PreviewJSAReportUrl => "https://api.jsaportal.example/jsa.asmx/PreviewJSAReport";
-    internal static string EmailJSAReportNewUrl => "https://api.jsaportal.example/jsa.asmx/EmailJSAReportNew";
-    internal static string GetJSAUsersGroupsUrl => "https://api.jsaportal.example/jsa.asmx/GetJSAUsersGroups";
-    internal static string GetJSAUsersForGroupsUrl => "https://api.jsaportal.example/jsa.asmx/GetJSAUsersForGroups";
-    internal static string GetJSAUsersForGroupsBySearchUrl => "https://api.jsaportal.example/jsa.asmx/GetJSAUsersForGroupsBySearch";
-    internal static string UpdateJSATopicUsersUrl => "https://api.jsaportal.example/jsa.asmx/UpdateJSATopicUsers";
-    internal static string DeletePhotoUrl => "https://api.jsaportal.example/jsa.asmx/DeletePhoto";
-    internal static string SignatureAndPhotoFileUploadUrl => "https://api.jsaportal.example/jsa.asmx/SignatureAndPhotoFileUpload";
-    internal static string GetJSATopicUsersUrl => "https://api.jsaportal.example/jsa.asmx/GetJSATopicUsers";
-    internal static string DeleteJSATopicUsersSignatureUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSATopicUsersSignature";
-    internal static string UpdateJSAPPEUrl => "https://api.jsaportal.example/jsa.asmx/UpdateJSAPPE";
-    internal static string DeleteJSAPPEUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSAPPE";
-    internal static string UpdateJSATrainingUrl => "https://api.jsaportal.example/jsa.asmx/UpdateJSATraining";
-    internal static string DeleteJSATrainingUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSATraining";
-    internal static string GetJSAChemicalsUrl => "https://api.jsaportal.example/jsa.asmx/GetJSAChemicals";
-    internal static string UpdateJSAChemicalUrl => "https://api.jsaportal.example/jsa.asmx/UpdateJSAChemical";
-    internal static string DeleteJSAChemicalUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSAChemical";
-    internal static string DeleteJSAPhotoUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSAPhoto";
-    internal static string FileUploadUrl => "https://api.jsaportal.example/jsa.asmx/FileUpload";
-    internal static string UpdateJSATaskUrl => "https://api.jsaportal.example/jsa.asmx/UpdateJSATask";
-    internal static string DeleteJSATaskUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSATask";
-    internal static string UpdateJSATaskNumberUrl => "https://api.jsaportal.example/jsa.asmx/UpdateJSATaskNumber";
-    internal static string GetJSATaskHazardsUrl => "https://api.jsaportal.example/jsa.asmx/GetJSATaskHazards";
-    internal static string UpdateJSATaskHazardUrl => "https://api.jsaportal.example/jsa.asmx/UpdateJSATaskHazard";
-    internal static string AddJSATaskHazardUrl => "https://api.jsaportal.example/jsa.asmx/AddJSAHazard";
-    internal static string DeleteJSATaskHazardUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSATaskHazard";
-    internal static string GetJSATaskHazardControlsUrl => "https://api.jsaportal.example/jsa.asmx/GetJSATaskHazardControls";
-    internal static string UpdateJSATaskHazardControlUrl => "https://api.jsaportal.example/jsa.asmx/UpdateJSATaskHazardControl";
-    internal static string AddJSATaskHazardControlUrl => "https://api.jsaportal.example/jsa.asmx/AddJSAControl";
-    internal static string DeleteJSATaskHazardControlUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSATaskHazardControl";
-    internal static string GetJSABankGroupsUrl => "https://api.jsaportal.example/jsa.asmx/GetJSABankGroups";
-    internal static string GetJSABankTopicsByGroupUrl => "https://api.jsaportal.example/jsa.asmx/GetJSABankTopicsByGroup";
-    internal static string DeleteJSATopicUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSATopic";
-    internal static string CloneJSATopicUrl => "https://api.jsaportal.example/jsa.asmx/CloneJSATopic";
-    internal static string GetJSAUsersUrl => "https://api.jsaportal.example/jsa.asmx/GetJSAUsers";
-    internal static string UpdateJSAUserUrl => "https://api.jsaportal.example/jsa.asmx/UpdateJSAUser";
-    internal static string DeleteJSAUserUrl => "https://api.jsaportal.example/jsa.asmx/DeleteJSAUser";
-    internal static string RequestApprovalUrl => "https://api.jsaportal.example/jsa.asmx/RequestApproval";
+    // The API host; JSA_API_HOST points the app at another server (such as the stand-in in stubs/JsaServer).
+    internal static string ApiHost => Environment.GetEnvironmentVariable("JSA_API_HOST") ?? "https://api.jsaportal.example";
+    // The Microsoft sign-in host; JSA_LOGIN_HOST points the sign-in elsewhere.
+    internal static string LoginHost => Environment.GetEnvironmentVariable("JSA_LOGIN_HOST") ?? "https://login.microsoftonline.com";
+    internal static string SafetyDocsUrl => $"{ApiHost}/SafetyDocs.asmx/GetActiveSafetyDocs";
+    internal static string GetMenuUrl => $"{ApiHost}/jsa.asmx/GetMenu";
+   internal static string ProcessLoginTokenUrl => $"{ApiHost}/jsa.asmx/processloginToken";
+    internal static string UserLoginUrl => $"{ApiHost}/jsa.asmx/UserLogin";
+    internal static string DeleteAccountUrl => $"{ApiHost}/jsa.asmx/DeleteAccount";
+    internal static string ResetPasswordUrl => $"{ApiHost}/jsa.asmx/ResetPassword";
+    internal static string VerifyUUIDUrl => $"{ApiHost}/jsa.asmx/VerifyUUID";
+    internal static string LoginHelpUrl => $"{ApiHost}/jsa.asmx/LoginHelp";
+    public static string GetAdsUrl => $"{ApiHost}/jsa.asmx/GetAds";
+    internal static string CreateAccountUrl => $"{ApiHost}/jsa.asmx/CreateAccount";
+    internal static string CreateJSAAccountUrl => $"{ApiHost}/jsa.asmx/CreateJSAAccount";
+    internal static string GetJSATopicsUrl => $"{ApiHost}/jsa.asmx/GetJSATopics";
+    internal static string GetJSATasksUrl => $"{ApiHost}/jsa.asmx/GetJSATasks";
+    internal static string GetJSAPPEUrl => $"{ApiHost}/jsa.asmx/GetJSAPPE";
+    internal static string GetJSATrainingUrl => $"{ApiHost}/jsa.asmx/GetJSATraining";
+    internal static string GetJSAChemicalUrl => $"{ApiHost}/jsa.asmx/GetJSAChemical";
+    internal static string GetJSAPhotosUrl => $"{ApiHost}/jsa.asmx/GetJSAPhotos";
+    internal static string CreateJSATopicUrl => $"{ApiHost}/jsa.asmx/CreateJSATopic";
+    internal static string CreateJSATopicFromBankUrl => $"{ApiHost}/jsa.asmx/CreateJSATopicFromBank";
+    internal static string PreviewJSAReportUrl => $"{ApiHost}/jsa.asmx/PreviewJSAReport";
+    internal static string EmailJSAReportNewUrl => $"{ApiHost}/jsa.asmx/EmailJSAReportNew";
+    internal static string GetJSAUsersGroupsUrl => $"{ApiHost}/jsa.asmx/GetJSAUsersGroups";
+    internal static string GetJSAUsersForGroupsUrl => $"{ApiHost}/jsa.asmx/GetJSAUsersForGroups";
+    internal static string GetJSAUsersForGroupsBySearchUrl => $"{ApiHost}/jsa.asmx/GetJSAUsersForGroupsBySearch";
+    internal static string UpdateJSATopicUsersUrl => $"{ApiHost}/jsa.asmx/UpdateJSATopicUsers";
+    internal static string DeletePhotoUrl => $"{ApiHost}/jsa.asmx/DeletePhoto";
+    internal static string SignatureAndPhotoFileUploadUrl => $"{ApiHost}/jsa.asmx/SignatureAndPhotoFileUpload";
+    internal static string GetJSATopicUsersUrl => $"{ApiHost}/jsa.asmx/GetJSATopicUsers";
+    internal static string DeleteJSATopicUsersSignatureUrl => $"{ApiHost}/jsa.asmx/DeleteJSATopicUsersSignature";
+    internal static string UpdateJSAPPEUrl => $"{ApiHost}/jsa.asmx/UpdateJSAPPE";
+    internal static string DeleteJSAPPEUrl => $"{ApiHost}/jsa.asmx/DeleteJSAPPE";
+    internal static string UpdateJSATrainingUrl => $"{ApiHost}/jsa.asmx/UpdateJSATraining";
+    internal static string DeleteJSATrainingUrl => $"{ApiHost}/jsa.asmx/DeleteJSATraining";
+    internal static string GetJSAChemicalsUrl => $"{ApiHost}/jsa.asmx/GetJSAChemicals";
+    internal static string UpdateJSAChemicalUrl => $"{ApiHost}/jsa.asmx/UpdateJSAChemical";
+    internal static string DeleteJSAChemicalUrl => $"{ApiHost}/jsa.asmx/DeleteJSAChemical";
+    internal static string DeleteJSAPhotoUrl => $"{ApiHost}/jsa.asmx/DeleteJSAPhoto";
+    internal static string FileUploadUrl => $"{ApiHost}/jsa.asmx/FileUpload";
+    internal static string UpdateJSATaskUrl => $"{ApiHost}/jsa.asmx/UpdateJSATask";
+    internal static string DeleteJSATaskUrl => $"{ApiHost}/jsa.asmx/DeleteJSATask";
+    internal static string UpdateJSATaskNumberUrl => $"{ApiHost}/jsa.asmx/UpdateJSATaskNumber";
+    internal static string GetJSATaskHazardsUrl => $"{ApiHost}/jsa.asmx/GetJSATaskHazards";
+    internal static string UpdateJSATaskHazardUrl => $"{ApiHost}/jsa.asmx/UpdateJSATaskHazard";
+    internal static string AddJSATaskHazardUrl => $"{ApiHost}/jsa.asmx/AddJSAHazard";
+    internal static string DeleteJSATaskHazardUrl => $"{ApiHost}/jsa.asmx/DeleteJSATaskHazard";
+    internal static string GetJSATaskHazardControlsUrl => $"{ApiHost}/jsa.asmx/GetJSATaskHazardControls";
+    internal static string UpdateJSATaskHazardControlUrl => $"{ApiHost}/jsa.asmx/UpdateJSATaskHazardControl";
+    internal static string AddJSATaskHazardControlUrl => $"{ApiHost}/jsa.asmx/AddJSAControl";
+    internal static string DeleteJSATaskHazardControlUrl => $"{ApiHost}/jsa.asmx/DeleteJSATaskHazardControl";
+    internal static string GetJSABankGroupsUrl => $"{ApiHost}/jsa.asmx/GetJSABankGroups";
+    internal static string GetJSABankTopicsByGroupUrl => $"{ApiHost}/jsa.asmx/GetJSABankTopicsByGroup";
+    internal static string DeleteJSATopicUrl => $"{ApiHost}/jsa.asmx/DeleteJSATopic";
+    internal static string CloneJSATopicUrl => $"{ApiHost}/jsa.asmx/CloneJSATopic";
+    internal static string GetJSAUsersUrl => $"{ApiHost}/jsa.asmx/GetJSAUsers";
+    internal static string UpdateJSAUserUrl => $"{ApiHost}/jsa.asmx/UpdateJSAUser";
+    internal static string DeleteJSAUserUrl => $"{ApiHost}/jsa.asmx/DeleteJSAUser";
+    internal static string RequestApprovalUrl => $"{ApiHost}/jsa.asmx/RequestApproval";
 
 
     #endregion
@@ -377,7 +381,7 @@ public class RestService : IRestService, IDataProvider
     {
         // The host ends in a double slash before the relative path is appended, which differs from
         // the single slash used in GetPhotoUrl's counterpart, GetPhotoBytes.
-        return $@"https://api.jsaportal.example//" + filePath;
+        return $@"{ApiHost}//" + filePath;
     }
 
     public Task<bool> Email(int topicId, string topicName, string email, string commaDelimitedCCEmails, string format)
@@ -915,7 +919,7 @@ public class RestService : IRestService, IDataProvider
         // pass through unchanged.
         if(!filePath.StartsWith("http"))
         {
-            filePath = @"https://api.jsaportal.example/" + filePath;
+            filePath = $@"{ApiHost}/" + filePath;
         }
         
         return GetBytes(filePath);

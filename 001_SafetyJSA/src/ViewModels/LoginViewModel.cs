@@ -530,7 +530,7 @@ namespace SafetyJSA.ViewModels
 		{
 			try
 			{
-				var authUrl = new Uri("https://login.microsoftonline.com/common/oauth2/authorize?client_id=YOUR_AZURE_CLIENT_ID&response_type=code&redirect_uri=safetyjsa://auth&scope=openid&state=12345&response_mode=query");
+				var authUrl = new Uri($"{RestService.LoginHost}/common/oauth2/authorize?client_id=YOUR_AZURE_CLIENT_ID&response_type=code&redirect_uri=safetyjsa://auth&scope=openid&state=12345&response_mode=query");
 				var successUrl = new Uri("safetyjsa://auth");
 				// The redirect URI here must match the one sent in the token request in
 				// ProcessSsoCode.
@@ -561,7 +561,7 @@ namespace SafetyJSA.ViewModels
 				{ "redirect_uri", "safetyjsa://auth" }
 			};
 
-			var microsoftResponse = await _RestService.PostWebServiceAsync("https://login.microsoftonline.com/common/oauth2/token", microsoftFormValues);
+			var microsoftResponse = await _RestService.PostWebServiceAsync($"{RestService.LoginHost}/common/oauth2/token", microsoftFormValues);
 			// An empty reply skips deserialization, and the null-conditional check below then
 			// reports it as an invalid login.
 			var microsoftAuthResponse = string.IsNullOrWhiteSpace(microsoftResponse)
