@@ -175,15 +175,15 @@ public partial class DropDownList : PrimaryControlBase
             PlaceholderText = HeaderDisplay == HeaderDisplay.None ? null : HeaderText;
     }
 
-    async void DownImageButton_Clicked(object sender, EventArgs e) => await ToggleList(!IsListVisible);
+    void DownImageButton_Clicked(object sender, EventArgs e) => ToggleList(!IsListVisible);
 
     /// <summary>Any selection closes the list.</summary>
-    async void ItemsView_SelectionChanged(object sender, SelectionChangedEventArgs e) => await ToggleList(false);
+    void ItemsView_SelectionChanged(object sender, SelectionChangedEventArgs e) => ToggleList(false);
 
-    async Task ToggleList(bool open)
+    void ToggleList(bool open)
     {
         // The arrow points up while the list is open.
-        await DownImageButton.RotateXToAsync(open ? 180 : 0, 10);
+        DownImageButton.RotationX = open ? 180 : 0;
 
         RecalculateListHeight();
         IsListVisible = open;

@@ -286,11 +286,6 @@ public partial class PhotoPicker : PrimaryControlBase
         });
     }
 
-    static async Task<byte[]> ReadAll(FileResult file)
-    {
-        using var stream = await file.OpenReadAsync();
-        using var memory = new MemoryStream();
-        await stream.CopyToAsync(memory);
-        return memory.ToArray();
-    }
+    /// <summary>MediaPicker hands over a file it has already copied to the device.</summary>
+    static Task<byte[]> ReadAll(FileResult file) => File.ReadAllBytesAsync(file.FullPath);
 }

@@ -30,6 +30,7 @@ public class ImageEditorPage : ContentPage, IDrawable
     readonly Image _Image;
     readonly GraphicsView _Marks;
     readonly List<List<PointF>> _Strokes = new();
+    /// <summary>The picture being edited, once loaded and after every edit queued so far.</summary>
     Task<SKBitmap> _Loading = Task.FromResult<SKBitmap>(null);
 
     public ImageEditorPage()
@@ -94,30 +95,34 @@ public class ImageEditorPage : ContentPage, IDrawable
         _Marks.Invalidate();
     }
 
-    public async Task Rotate()
+    async Task Rotate()
     {
-        var bitmap = await _Loading;
-        if (bitmap == null)
-            return;
-
-        _Loading = Task.FromResult(ImageTools.RotateClockwise(DrawMarks(bitmap)));
+        _Loading = Then(_Loading, bitmap => ImageTools.RotateClockwise(DrawMarks(bitmap)));
         Show(_Loading);
+        await _Loading;
     }
 
-    public async Task Save()
+    async Task Save()
     {
+        // The marks stay in the working bitmap, so Save does not start the edit over.
+        _Loading = Then(_Loading, DrawMarks);
         var bitmap = await _Loading;
         if (bitmap == null)
             return;
-
-        // The marks are kept in the working bitmap, so Save does not start the edit over.
-        bitmap = DrawMarks(bitmap);
-        _Loading = Task.FromResult(bitmap);
 
         var location = Path.Combine(FileSystem.CacheDirectory, $"{Guid.NewGuid()}.jpg");
         await File.WriteAllBytesAsync(location, ImageTools.ToJpeg(bitmap, JpegQuality));
 
         ImageEditorSave?.Invoke(this, new ImageEditorSaveEventArgs(location));
+    }
+
+    /// <summary>
+    /// Queues an edit after the load and the edits before it, so quick taps apply in order.
+    /// </summary>
+    static async Task<SKBitmap> Then(Task<SKBitmap> previous, Func<SKBitmap, SKBitmap> edit)
+    {
+        var bitmap = await previous;
+        return bitmap == null ? null : edit(bitmap);
     }
 
     void IDrawable.Draw(ICanvas canvas, RectF dirtyRect)
