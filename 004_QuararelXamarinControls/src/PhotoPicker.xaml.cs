@@ -5,6 +5,8 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Plugin.Media;
 using Xamarin.CommunityToolkit.ObjectModel;
@@ -12,16 +14,85 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
+using Quararel.Xamarin.Converters;
 using Quararel.Xamarin.Extensions;
+using Quararel.Xamarin.Models;
 using Quararel.Xamarin.Pages;
 using NativeMedia;
+using DeviceInfo = Xamarin.Essentials.DeviceInfo;
 
 namespace Quararel.Xamarin.Controls {
+    #region Comments
+
+    /// <summary>
+    /// A reusable PhotoPicker for solution wide usage.
+    /// 
+    /// + Supports single and multiple photo capture and selection
+    /// + Supports Styling - different default styles applied based on form factor (based on Device.Idiom)
+    /// </summary>
+    #endregion
   [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class PhotoPicker : PrimaryControlBase {
 
+		/// <summary>
+		/// Sets the busy flag when constructed and clears it on Dispose, so a using block also
+		/// clears it on an early return or an exception.
+		/// </summary>
+		private class IsBusyDisposable : IDisposable
+		{
+			private readonly Action<bool> _BusySetter;
+
+			public IsBusyDisposable(Action<bool> busySetter)
+			{
+				_BusySetter = busySetter;
+				_BusySetter(true);
+			}
+
+			public void Dispose()
+			{
+				_BusySetter(false);
+			}
+		}
+
+		/// <summary>
+		/// Wraps a Plugin.Media file so the old iOS path can feed the same IMediaFile processing as
+		/// the gallery picker. Disposing it disposes the wrapped file.
+		/// </summary>
+		private class OldIosPhoto : IMediaFile, IDisposable
+		{
+			private readonly Plugin.Media.Abstractions.MediaFile _OldMediaFile;
+
+			public OldIosPhoto(Plugin.Media.Abstractions.MediaFile oldMediaFile)
+			{
+				_OldMediaFile = oldMediaFile ?? throw new ArgumentNullException(nameof(oldMediaFile));
+			}
+
+			public string NameWithoutExtension => Path.GetFileNameWithoutExtension(_OldMediaFile.Path);
+
+			public string Extension => Path.GetExtension(_OldMediaFile.Path);
+
+			public string ContentType => "image/jpeg"; // This is needed because old version is much more limited in supporting all possible types.
+
+			public MediaFileType? Type => MediaFileType.Image;
+
+			public void Dispose()
+			{
+				_OldMediaFile?.Dispose();
+			}
+
+			public Task<Stream> OpenReadAsync()
+			{
+				// The wrapped file only gives a synchronous stream, so it is returned as an
+				// already completed task.
+				return Task.FromResult(_OldMediaFile.GetStream());
+			}
+		}
+
     #region Constructors
 
+        /// <summary>
+        /// Builds the whole visual tree in code; no XAML file is loaded for this control.
+        /// </summary>
     public PhotoPicker() {
       ImageSources = new ObservableCollection<ImageSource>();
       DeletePhotoCommand = new AsyncCommand<ImageSource>(DeletePhoto);
@@ -56,6 +127,35 @@ namespace Quararel.Xamarin.Controls {
     #endregion
 
     #region Bindable Properties
+
+		public static readonly BindableProperty ImageSourceProperty = BindableProperty.Create(nameof(ImageSource), typeof(ImageSource), typeof(PhotoPicker), null);
+		public static readonly BindableProperty ImageSourcesProperty = BindableProperty.Create(nameof(ImageSources), typeof(ObservableCollection<ImageSource>), typeof(PhotoPicker), null);
+		public static readonly BindableProperty LongEdgeSizeProperty = BindableProperty.Create(nameof(LongEdgeSize), typeof(int), typeof(PhotoPicker), 600);
+		public static readonly BindableProperty ShortEdgeSizeProperty = BindableProperty.Create(nameof(ShortEdgeSize), typeof(int), typeof(PhotoPicker), 540);
+		public static readonly BindableProperty ImageBytesProperty = BindableProperty.Create(nameof(ImageBytes), typeof(byte[]), typeof(PhotoPicker), null, BindingMode.OneWay, null, ImageBytesPropertyChanged);
+		public static readonly BindableProperty ImagesBytesProperty = BindableProperty.Create(nameof(ImagesBytes), typeof(Collection<byte[]>), typeof(PhotoPicker), null, BindingMode.OneWay, null, ImagesBytesPropertyChanged);
+		public static readonly BindableProperty UseMultiplePhotosProperty = BindableProperty.Create(nameof(UseMultiplePhotos), typeof(bool), typeof(PhotoPicker), false, BindingMode.TwoWay, null, UseMultiplePhotosPropertyChanged);
+		public static readonly BindableProperty DisplaySelectedPhotosProperty = BindableProperty.Create(nameof(DisplaySelectedPhotos), typeof(bool), typeof(PhotoPicker), true, BindingMode.TwoWay, null, DisplaySelectedPhotosPropertyChanged);
+		public static readonly BindableProperty MaxImageCountProperty = BindableProperty.Create(nameof(MaxImageCount), typeof(int), typeof(PhotoPicker), 6, BindingMode.TwoWay);
+		public static readonly BindableProperty OriginalPhotoAlbumNameProperty = BindableProperty.Create(nameof(OriginalPhotoAlbumName), typeof(string), typeof(PhotoPicker), null, BindingMode.TwoWay);
+		public static readonly BindableProperty IsBusyProperty = BindableProperty.Create(nameof(IsBusy), typeof(bool), typeof(PhotoPicker), false, BindingMode.TwoWay);
+		public static readonly BindableProperty ShowSingleImageProperty = BindableProperty.Create(nameof(ShowSingleImage), typeof(bool), typeof(PhotoPicker), null, BindingMode.TwoWay);
+		public static readonly BindableProperty ShowMultipleImagesProperty = BindableProperty.Create(nameof(ShowMultipleImages), typeof(bool), typeof(PhotoPicker), null, BindingMode.TwoWay);
+		public static readonly BindableProperty ButtonLayoutDirectionProperty = BindableProperty.Create(nameof(ButtonLayoutDirection), typeof(FlexDirection), typeof(PhotoPicker), FlexDirection.Column, BindingMode.TwoWay);
+		public static readonly BindableProperty JustifyButtonsProperty = BindableProperty.Create(nameof(JustifyButtons), typeof(FlexJustify), typeof(PhotoPicker), FlexJustify.End, BindingMode.TwoWay);
+		public static readonly BindableProperty ConfirmDeletePhotoFuncProperty = BindableProperty.Create(nameof(ConfirmDeletePhotoFunc), typeof(Func<Task<bool>>), typeof(PhotoPicker), null, BindingMode.TwoWay);
+		public static readonly BindableProperty IsCameraButtonShownProperty = BindableProperty.Create(nameof(IsCameraButtonShown), typeof(bool), typeof(PhotoPicker), true, BindingMode.TwoWay);
+		public static readonly BindableProperty IsGalleryButtonShownProperty = BindableProperty.Create(nameof(IsGalleryButtonShown), typeof(bool), typeof(PhotoPicker), true, BindingMode.TwoWay);
+		public static readonly BindableProperty ShowDescriptionInEditorProperty = BindableProperty.Create(nameof(ShowDescriptionInEditor), typeof(bool), typeof(PhotoPicker), false, BindingMode.TwoWay, null, ShowDescriptionInEditorPropertyChanged);
+		public static readonly BindableProperty DescriptionFromEditorProperty = BindableProperty.Create(nameof(DescriptionFromEditor), typeof(string), typeof(PhotoPicker), null, BindingMode.TwoWay);
+		/// <summary>
+		/// Defaults to int.MaxValue, so descriptions have no practical length limit unless this is
+		/// set.
+		/// </summary>
+		public static readonly BindableProperty DescriptionMaxLengthProperty = BindableProperty.Create(nameof(DescriptionMaxLength), typeof(int), typeof(PhotoPicker), int.MaxValue, BindingMode.TwoWay);
+		public static readonly BindableProperty SelectedPhotoIndexProperty = BindableProperty.Create(nameof(SelectedPhotoIndex), typeof(int), typeof(PhotoPicker), null, BindingMode.TwoWay);
+		public static readonly BindableProperty AutoCropSinglePhotoProperty = BindableProperty.Create(nameof(AutoCropSinglePhoto), typeof(bool), typeof(PhotoPicker), null, BindingMode.TwoWay);
+		public static readonly BindableProperty SaveCameraImagesToGalleryProperty = BindableProperty.Create(nameof(SaveCameraImagesToGallery), typeof(bool), typeof(PhotoPicker), true, BindingMode.TwoWay);
 
     /// <summary>
     /// Control binds with this property to display single photo
@@ -588,14 +688,14 @@ namespace Quararel.Xamarin.Controls {
       // or failure back to the awaiting caller, so its try/catch can report the error. The task
       // completes once the page is pushed, not when editing ends.
       Dispatcher.BeginInvokeOnMainThread(async () => {
-        // Storage write permission is requested each time before the editor opens. A refusal fails
-        // the returned task instead of opening the page.
-        if (await Permissions.RequestAsync<Permissions.StorageWrite>() != PermissionStatus.Granted) {
-          tcs.SetException(new Exception($"Write permission is required so we can save your edited images to your library."));
-          return;
-        }
-
         try {
+          // Storage write permission is requested each time before the editor opens. A refusal fails
+          // the returned task instead of opening the page.
+          if (await Permissions.RequestAsync<Permissions.StorageWrite>() != PermissionStatus.Granted) {
+            tcs.SetException(new Exception($"Write permission is required so we can save your edited images to your library."));
+            return;
+          }
+
           _EditorPage.ImageSource = image;
           await Navigation.PushAsync(_EditorPage);
           tcs.SetResult(null);
@@ -664,5 +764,413 @@ namespace Quararel.Xamarin.Controls {
       IsBusy = newValue;
     }
     #endregion
+
+        /// <summary>
+        /// Styles are looked up in the library dictionary first, then in application resources, so
+        /// an app can supply its own.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            Resources = new ResourceDictionary();
+            Resources.SetAndLoadSource(new Uri("/Resources/DefaultStyles.xaml;assembly=Quararel.Xamarin", UriKind.RelativeOrAbsolute), "Resources/DefaultStyles.xaml", typeof(PhotoPicker).GetTypeInfo().Assembly, null);
+
+            Style FindStyle(string key) =>
+                (Style)(Resources.TryGetValue(key, out var value) ? value : Application.Current?.Resources[key]);
+
+            ImageSource LoadImage(string resource) =>
+                (ImageSource)((IMarkupExtension)new ImageResourceExtension { Source = resource }).ProvideValue(null);
+
+            var resources = new ResourceDictionary
+            {
+                { "InvertBool", new InverseBoolConverter() },
+                {
+                    "MultiPhotoImageStyle", new Style(typeof(Image))
+                    {
+                        Setters =
+                        {
+                            new Setter { Property = VisualElement.HeightRequestProperty, Value = new OnIdiom<double> { Phone = 100, Tablet = 150 } },
+                            new Setter { Property = VisualElement.WidthRequestProperty, Value = new OnIdiom<double> { Phone = 100, Tablet = 150 } }
+                        }
+                    }
+                },
+                {
+                    "MultiPhotoGridStyle", new Style(typeof(Grid))
+                    {
+                        Setters =
+                        {
+                            new Setter { Property = VisualElement.HeightRequestProperty, Value = new OnIdiom<double> { Phone = 100, Tablet = 150 } },
+                            new Setter { Property = VisualElement.WidthRequestProperty, Value = new OnIdiom<double> { Phone = 100, Tablet = 150 } },
+                            new Setter { Property = global::Xamarin.Forms.Layout.PaddingProperty, Value = new OnIdiom<Thickness> { Phone = new Thickness(0, 10, 10, 0), Tablet = new Thickness(0, 10, 10, 0) } }
+                        }
+                    }
+                },
+                {
+                    "MultiPhotoDeleteButtonStyle", new Style(typeof(Button))
+                    {
+                        Setters =
+                        {
+                            new Setter { Property = VisualElement.HeightRequestProperty, Value = new OnIdiom<double> { Phone = 30, Tablet = 30 } },
+                            new Setter { Property = VisualElement.WidthRequestProperty, Value = new OnIdiom<double> { Phone = 30, Tablet = 30 } },
+                            new Setter { Property = Button.CornerRadiusProperty, Value = new OnIdiom<int> { Phone = 15, Tablet = 15 } },
+                            new Setter { Property = View.MarginProperty, Value = new OnIdiom<Thickness> { Phone = new Thickness(0, -10, -10, 0), Tablet = new Thickness(0, -10, -10, 0) } },
+                            new Setter { Property = Button.TextColorProperty, Value = Color.Red },
+                            new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.LightGray },
+                            new Setter { Property = Button.PaddingProperty, Value = new Thickness(0) },
+                            new Setter { Property = View.HorizontalOptionsProperty, Value = LayoutOptions.FillAndExpand },
+                            new Setter { Property = View.VerticalOptionsProperty, Value = LayoutOptions.FillAndExpand },
+                            new Setter { Property = Button.FontSizeProperty, Value = new OnIdiom<double> { Tablet = 20 } },
+                            new Setter { Property = Button.FontAttributesProperty, Value = FontAttributes.Bold },
+                            new Setter { Property = Button.BorderColorProperty, Value = Color.Gray },
+                            new Setter { Property = Button.BorderWidthProperty, Value = 1d }
+                        }
+                    }
+                }
+            };
+
+            // The thumbnail template (CreateMultiPhotoItemTemplate) looks the MultiPhoto styles up in the control's own
+            // dictionary.
+            Resources.MergedDictionaries.Add(resources);
+
+            var layoutGrid = new Grid
+            {
+                VerticalOptions = LayoutOptions.FillAndExpand,
+                ColumnSpacing = 3,
+                RowSpacing = 10,
+                Resources = resources,
+                ColumnDefinitions = { new ColumnDefinition() },
+                RowDefinitions =
+                {
+                    new RowDefinition { Height = GridLength.Auto },
+                    new RowDefinition { Height = GridLength.Star },
+                    new RowDefinition { Height = GridLength.Auto }
+                }
+            };
+
+            var headerLayout = new StackLayout();
+            Grid.SetRow(headerLayout, 0);
+
+            var buttonsLayout = new FlexLayout();
+            buttonsLayout.SetBinding(FlexLayout.DirectionProperty, new Binding("ButtonLayoutDirection", source: this));
+            buttonsLayout.SetBinding(FlexLayout.JustifyContentProperty, new Binding("JustifyButtons", source: this));
+
+            var headerLabel = new Label { Style = FindStyle("ControlHeaderLabelStyle"), Margin = new Thickness(5) };
+            headerLabel.SetBinding(Label.TextProperty, new Binding("HeaderText", stringFormat: "{0}:", source: this));
+            headerLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsHeaderVisible", source: this));
+            buttonsLayout.Children.Add(headerLabel);
+
+            var cameraFrame = new Frame { Style = FindStyle("PhotoPickerButtonFrameStyle"), Margin = new Thickness(5) };
+            cameraFrame.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsCameraButtonShown", source: this));
+            cameraFrame.HasShadow = false;
+            var cameraTap = new TapGestureRecognizer();
+            cameraTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("UseCameraCommand", source: this));
+            cameraFrame.GestureRecognizers.Add(cameraTap);
+            var cameraGrid = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition { Width = GridLength.Star },
+                    new ColumnDefinition { Width = GridLength.Auto }
+                }
+            };
+            cameraGrid.Children.Add(new Label { Text = "Camera", Style = FindStyle("PhotoPickerButtonLabelStyle") });
+            var cameraImage = new Image();
+            Grid.SetColumn(cameraImage, 1);
+            cameraImage.Source = LoadImage("Quararel.Xamarin.Images.Camera.png");
+            cameraImage.Style = FindStyle("PhotoPickerButtonImageStyle");
+            cameraGrid.Children.Add(cameraImage);
+            cameraFrame.Content = cameraGrid;
+            buttonsLayout.Children.Add(cameraFrame);
+
+            var galleryFrame = new Frame { Style = FindStyle("PhotoPickerButtonFrameStyle"), Margin = new Thickness(5), MinimumWidthRequest = 250 };
+            galleryFrame.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsGalleryButtonShown", source: this));
+            galleryFrame.HasShadow = false;
+            var galleryTap = new TapGestureRecognizer();
+            galleryTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("UseGalleryCommand", source: this));
+            galleryFrame.GestureRecognizers.Add(galleryTap);
+            var galleryGrid = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition { Width = GridLength.Star },
+                    new ColumnDefinition { Width = GridLength.Auto }
+                }
+            };
+            galleryGrid.Children.Add(new Label { Text = "Gallery", Style = FindStyle("PhotoPickerButtonLabelStyle") });
+            var galleryImage = new Image();
+            Grid.SetColumn(galleryImage, 1);
+            galleryImage.Source = LoadImage("Quararel.Xamarin.Images.Gallery.png");
+            galleryImage.Style = FindStyle("PhotoPickerButtonImageStyle");
+            galleryGrid.Children.Add(galleryImage);
+            galleryFrame.Content = galleryGrid;
+            buttonsLayout.Children.Add(galleryFrame);
+
+            headerLayout.Children.Add(buttonsLayout);
+            layoutGrid.Children.Add(headerLayout);
+
+            var singleImage = new Image();
+            Grid.SetRow(singleImage, 1);
+            singleImage.SetBinding(Image.SourceProperty, new Binding("ImageSource", source: this));
+            singleImage.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowSingleImage", source: this));
+            layoutGrid.Children.Add(singleImage);
+
+            var imagesLayout = new FlexLayout { Wrap = FlexWrap.Wrap, JustifyContent = FlexJustify.SpaceAround };
+            Grid.SetRow(imagesLayout, 1);
+            imagesLayout.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("ImageSources", source: this));
+            imagesLayout.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowMultipleImages", source: this));
+            BindableLayout.SetItemTemplate(imagesLayout, new DataTemplate(LoadImageTemplate));
+            layoutGrid.Children.Add(imagesLayout);
+
+            var busyIndicator = new ActivityIndicator();
+            busyIndicator.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsBusy", source: this));
+            busyIndicator.SetBinding(ActivityIndicator.IsRunningProperty, new Binding("IsBusy", source: this));
+            Grid.SetRow(busyIndicator, 1);
+            busyIndicator.Color = Color.Green;
+            layoutGrid.Children.Add(busyIndicator);
+
+            var errorLabel = new Label();
+            Grid.SetRow(errorLabel, 2);
+            errorLabel.SetBinding(Label.TextProperty, new Binding("ErrorMessage", source: this));
+            errorLabel.TextColor = Color.Red;
+            errorLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasError", source: this));
+            layoutGrid.Children.Add(errorLabel);
+
+            Children.Add(layoutGrid);
+        }
+
+		private async Task PickFromGallery()
+		{
+			// The limit only blocks picking in multiple mode. In single mode a new pick is allowed
+			// whatever the count.
+			if (UseMultiplePhotos && ImageSources.Count >= MaxImageCount)
+			{
+				ErrorMessage = $"Maximum number of images ({MaxImageCount}) already selected.";
+				return;
+			}
+
+			using (ShowBusyWhileExecuting())
+			{
+				// Clears any earlier error before the new attempt so it doesn't linger.
+				ErrorMessage = string.Empty;
+				_CurrentlySelectedImage = null;
+
+				// Before iOS 14 the multi-select picker goes through the older media plugin
+				// instead. The return inside the using block still clears the busy state.
+				if (UseMultiplePhotos && DeviceInfo.Platform == DevicePlatform.iOS && DeviceInfo.Version < new Version(14, 0))
+				{
+					await PickMultipleFromGalleryOnOldIos();
+					return;
+				}
+
+				MediaPickRequest mediaPickRequest = new MediaPickRequest(MaxImageCount, MediaFileType.Image)
+				{
+					PresentationSourceBounds = System.Drawing.Rectangle.Empty,
+					Title = "Select one or more photos"
+				};
+				// Single mode replaces the request so the picker allows exactly one photo.
+				if (!UseMultiplePhotos)
+				{
+					mediaPickRequest = new MediaPickRequest(1, MediaFileType.Image)
+					{
+						PresentationSourceBounds = System.Drawing.Rectangle.Empty,
+						Title = "Select a photo"
+					};
+				}
+
+				try
+				{
+					MediaPickResult result = await MediaGallery.PickAsync(mediaPickRequest);
+					// Both null-conditionals yield null when the picker returns no result, so
+					// files can be null here.
+					IMediaFile[] files = result?.Files?.ToArray();
+					await ProcessFilesFromGallery(files);
+				}
+				catch (Exception ex)
+				{
+					// Picker and processing failures become a user message rather than escaping,
+					// and the using block still clears the busy state.
+					ErrorMessage = ex.Message;
+				}
+			}
+		}
+
+    /// <summary>
+    /// The gallery button's command: picks one photo, or several with UseMultiplePhotos.
+    /// </summary>
+    Task UseGallery() => PickFromGallery();
+
+    /// <summary>
+    /// Thumbnails of ImageSources, built from CreateMultiPhotoItemTemplate.
+    /// </summary>
+    object LoadImageTemplate() => CreateMultiPhotoItemTemplate().CreateContent();
+
+    /// <summary>
+    /// The view UpdateValues builds for ImageList: a ContentView holding a StackLayout.
+    /// </summary>
+    public DataTemplate MultiPhotoTemplate { get; set; }
+
+		ContentView _multiPhotoView;
+	
+		StackLayout _multiPhotoContainer;
+
+
+		/// <summary>
+		/// Registered with no default, so the command is null until it is bound.
+		/// </summary>
+		public static readonly BindableProperty OpenPhotoCommandProperty =
+		   BindableProperty.Create(propertyName: nameof(OpenPhotoCommand),
+								   returnType: typeof(Command),
+		 declaringType: typeof(PhotoPicker));
+
+		/// <summary>
+		/// The property is registered as Command, but the getter casts to Command&lt;dynamic&gt;.
+		/// Assigning a plain Command makes the getter throw an InvalidCastException.
+		/// </summary>
+		public Command<dynamic> OpenPhotoCommand
+		{
+			get => (Command<dynamic>)GetValue(OpenPhotoCommandProperty);
+			set => SetValue(OpenPhotoCommandProperty, value);
+		}
+
+		public static readonly BindableProperty AddTakePhotoCommandProperty =
+			BindableProperty.Create(propertyName: nameof(AddTakePhotoCommand),
+									returnType: typeof(Command),
+									declaringType: typeof(PhotoPicker));
+
+		public Command<dynamic> AddTakePhotoCommand
+		{
+			get => (Command<dynamic>)GetValue(AddTakePhotoCommandProperty);
+			set => SetValue(AddTakePhotoCommandProperty, value);
+		}
+
+		public static readonly BindableProperty AddSelectPhotoCommandProperty =
+			BindableProperty.Create(propertyName: nameof(AddSelectPhotoCommand),
+									returnType: typeof(Command),
+									declaringType: typeof(PhotoPicker));
+
+		public Command<dynamic> AddSelectPhotoCommand
+		{
+			get => (Command<dynamic>)GetValue(AddSelectPhotoCommandProperty);
+			set => SetValue(AddSelectPhotoCommandProperty, value);
+		}
+
+
+		public static readonly BindableProperty ImageListProperty =
+		   BindableProperty.Create(propertyName: nameof(ImageList),
+								   returnType: typeof(MULTI_IMAGE_HEADER[]),
+		 declaringType: typeof(PhotoPicker),
+		 propertyChanged: (bindableObject, oldValue, newValue) =>
+		 {
+
+		 });
+
+		 /// <summary>
+		 /// Gets or sets the image list.
+		 /// </summary>
+		 /// <value>The image list.</value>
+		public MULTI_IMAGE_HEADER[] ImageList
+		{
+			get => (MULTI_IMAGE_HEADER[])GetValue(ImageListProperty);
+			set => SetValue(ImageListProperty, value);
+		}
+
+		public static readonly BindableProperty EditPhotoCommandProperty =
+			BindableProperty.Create(propertyName: nameof(EditPhotoCommand),
+									returnType: typeof(Command),
+									declaringType: typeof(PhotoPicker));
+
+		public Command<dynamic> EditPhotoCommand
+		{
+			get => (dynamic)GetValue(EditPhotoCommandProperty);
+			set => SetValue(EditPhotoCommandProperty, value);
+		}
+
+
+		#region Base Overrides
+		protected override void  UpdateValues()
+		{
+			base.UpdateValues();
+			
+			// A new multi-photo view is created only when there is at least one header. A null or
+			// empty list keeps whatever view was built earlier.
+			if (ImageList != null)
+			{
+				if (ImageList.Length > 0)
+				{
+					// This throws if the template's root is not a ContentView or its content is
+					// not a StackLayout.
+					this._multiPhotoView = (ContentView)this.MultiPhotoTemplate.CreateContent();
+					this._multiPhotoContainer = (StackLayout)this._multiPhotoView.Content;
+				}	
+			}
+
+		}
+		#endregion
+
+		#region Templates
+		/// <summary>
+		/// Creates the template of a single photo: the thumbnail, which raises
+		/// <see cref="PhotoSelectedCommand"/> when tapped, and a delete button
+		/// that raises <see cref="DeletePhotoCommand"/>.
+		/// </summary>
+		DataTemplate CreateMultiPhotoItemTemplate()
+		{
+			return new DataTemplate(() =>
+			{
+				// Built fresh for each item. The item's binding context is one image header, so
+				// "." binds the header itself as the image source and as the command parameter.
+				var grid = new Grid
+				{
+					Style = FindStyle("MultiPhotoGridStyle")
+				};
+				// Columns split 8:2 and rows 2:8, so the delete button in column 1, row 0 takes
+				// the top-right fifth by fifth of the cell. The image spans both rows and columns
+				// underneath it.
+				grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8, GridUnitType.Star) });
+				grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+				grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(2, GridUnitType.Star) });
+				grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(8, GridUnitType.Star) });
+
+				var image = new Image();
+				Grid.SetColumnSpan(image, 2);
+				Grid.SetRowSpan(image, 2);
+				image.Style = FindStyle("MultiPhotoImageStyle");
+				image.SetBinding(Image.SourceProperty, new Binding("."));
+
+				var tapGesture = new TapGestureRecognizer();
+				// The source is set to this control because the item's binding context is the
+				// header. Without it the path would be looked up on the header and the tap would
+				// have no command.
+				tapGesture.SetBinding(TapGestureRecognizer.CommandProperty, new Binding(nameof(PhotoSelectedCommand), source: this));
+				tapGesture.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+				image.GestureRecognizers.Add(tapGesture);
+				grid.Children.Add(image);
+
+				var deleteButton = new Button();
+				Grid.SetColumn(deleteButton, 1);
+				// This binds to the control for the same reason as the tap command. The parameter
+				// is the header whose button was pressed.
+				deleteButton.SetBinding(Button.CommandProperty, new Binding(nameof(DeletePhotoCommand), source: this));
+				deleteButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+				deleteButton.Text = "X";
+				deleteButton.Style = FindStyle("MultiPhotoDeleteButtonStyle");
+				grid.Children.Add(deleteButton);
+
+				return grid;
+			});
+		}
+
+		Style FindStyle(string key)
+		{
+			// Local resources are checked before application resources, so a style defined on this
+			// control overrides a global style with the same key.
+			if (Resources != null && Resources.TryGetValue(key, out object value))
+				return (Style)value;
+			if (Application.Current?.Resources != null && Application.Current.Resources.TryGetValue(key, out value))
+				return (Style)value;
+			// When neither dictionary has the key, null is returned, and the element keeps its
+			// default style.
+			return null;
+		}
+		#endregion
   }
 }
