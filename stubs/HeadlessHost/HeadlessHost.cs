@@ -1,4 +1,5 @@
 // Stands in for what MauiApplication and MauiAppCompatActivity do on Android: start the app and show its window.
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
 
 namespace Headless;
@@ -30,6 +31,7 @@ public sealed class HeadlessHost
         DataDir = Path.GetFullPath(dataDir);
         DispatcherProvider.SetCurrent(Dispatcher);            // before the app's DI resolves IDispatcherProvider
         HeadlessEssentials.Install(this, createMauiApp.Method.DeclaringType!.Assembly); // before App() runs
+        DependencyService.RegisterSingleton<IFontNamedSizeService>(new HeadlessFontNamedSizes()); // as the Android backend does
 
         MauiApp = createMauiApp();                            // Build() itself runs the IMauiInitializeServices
                                                               // (MainThread -> our dispatcher)
@@ -57,8 +59,12 @@ public sealed class HeadlessHost
         {
             if (p is Shell s)
             {
-                s.PropertyChanged += (_, e) => { if (e.PropertyName is "CurrentItem" or "CurrentState") Realize(); };
-                s.Navigated += (_, e) => Print($"navigated {e.Current?.Location} ({e.Source})");
+                Print($"shell at {s.CurrentState?.Location}");
+                s.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == "CurrentState") Print($"shell at {s.CurrentState?.Location}");
+                    if (e.PropertyName is "CurrentItem" or "CurrentState") Realize();
+                };
             }
             Realize();
         }
