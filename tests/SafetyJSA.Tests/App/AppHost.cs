@@ -13,15 +13,16 @@ public class AppCollection;
 
 public static class AppHost
 {
-    /// Runs script on a new UI thread after the app has started; fails when it takes longer than timeout (default 30 s).
+    /// Runs script on a new UI thread after the app has started; fails when it takes longer than timeout (default 30 s),
+    /// with what the host printed.
     public static void Run(Func<HeadlessHost, Task> script, string dataDir = null, TimeSpan? timeout = null)
     {
         Exception error = null;
         var ui = new Thread(() =>
         {
+            var host = new HeadlessHost();
             try
             {
-                var host = new HeadlessHost();
                 DependencyService.RegisterSingleton<IHtmlToPdfService>(new ChromiumHtmlToPdfService());
                 dataDir ??= Directory.CreateTempSubdirectory("safetyjsa-app-").FullName;
                 host.Dispatcher.Run(async () =>
@@ -31,6 +32,7 @@ public static class AppHost
                     return 0;
                 }, timeout ?? TimeSpan.FromSeconds(30));
             }
+            catch (TimeoutException e) { error = new TimeoutException($"{e.Message}; the host printed:\n{string.Join("\n", host.Log)}"); }
             catch (Exception e) { error = e; }
         });
         ui.Start();
