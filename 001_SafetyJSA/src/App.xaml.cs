@@ -47,7 +47,7 @@ public partial class App : Application
 
 	void LoadStyles()
 	{
-		var styles = DevicesStyleGeneral.SharedInstance;
+		ResourceDictionary styles = DevicesStyleGeneral.SharedInstance;
 		if (IsASmallDevice())
 		{
 			styles = DevicesStyleSmall.SharedInstance;
@@ -73,7 +73,7 @@ public partial class App : Application
 
 		Locator.CurrentMutable.RegisterLazySingleton<Services.IFileManager>(() => new Services.FileManager());
 
-		Locator.CurrentMutable.RegisterLazySingleton<Quararel.Maui.Services.IHtmlToPdfService>(() => DependencyService.Get<Quararel.Maui.Services.IHtmlToPdfService>());
+		Locator.CurrentMutable.RegisterLazySingleton<Services.HtmlToPdf.IHtmlToPdfService>(() => DependencyService.Get<Services.HtmlToPdf.IHtmlToPdfService>());
 
 		Locator.CurrentMutable.RegisterLazySingleton<Quararel.Maui.Models.IAdvertisementProvider>(() =>
 		{

@@ -30,12 +30,19 @@ public interface IVariables
     bool AutoCropPhotos { get; set; }
     bool EditDescriptionAfterAutoCrop { get; set; }
     bool IsFreeAccount { get; set; }
-    bool IsPaidAccountAndIsOnline { get; set; }
+    /// <summary>
+    /// Read-only: worked out from the account and OnlineStatus.
+    /// </summary>
+    bool IsPaidAccountAndIsOnline { get; }
     /// <summary>
     /// Read-only, so it comes from the implementation rather than from anything a caller stores.
     /// </summary>
     bool IsValvoToEHS { get; }
     string SessionToken { get; set; }
+    /// <summary>
+    /// The installed version with a "V " prefix; the same value as the static Variables.AppVersion.
+    /// </summary>
+    string AppVersion { get; }
 
     bool IsTablet();
     bool IsSpanish();

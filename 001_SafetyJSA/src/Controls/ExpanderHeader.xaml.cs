@@ -5,8 +5,6 @@ using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 
-using SafetyJSA.Behaviors;
-
 using Splat;
 
 using Quararel.Maui.Models.Enums;

@@ -1,4 +1,5 @@
 using SafetyJSA.Models;
+using MenuItem = SafetyJSA.Models.MenuItem;
 
 namespace SafetyJSA.Services;
 

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using SafetyJSA.Models;
+using MenuItem = SafetyJSA.Models.MenuItem;
 using Quararel.Maui.Extensions;
 using System;
 using System.Collections.Generic;

@@ -370,7 +370,7 @@ namespace SafetyJSA.ViewModels
             if (new_topic.Project == null) new_topic.Project = "";
             if (new_topic.Location == null) new_topic.Location = "";
 
-            // Checked sections are added in SectionOptions order. JsaTasks is not among the
+            // Checked sections are added in SectionOptions order. Tasks is not among the
             // options, so appending it below cannot duplicate it.
             foreach (var checked_section in SectionOptions.Where(x => x.IsChecked))
             {
@@ -384,7 +384,7 @@ namespace SafetyJSA.ViewModels
             // Sections that are always included
             new_topic.Sections.Add(new TopicSection
             {
-                SectionId = (int)Sections.JsaTasks,
+                SectionId = (int)Sections.Tasks,
                 ForcePageBreak = "N"
             });
 

@@ -2,7 +2,6 @@ using Syncfusion.Maui.TabView;
 using SafetyJSA.Converters;
 using SafetyJSA.LocalizationResources;
 using SafetyJSA.Models;
-using SafetyJSA.Platforms.Android;
 using SafetyJSA.Services;
 using SafetyJSA.Services.HtmlToPdf;
 using SafetyJSA.ViewModels.Chemical;
@@ -69,8 +68,7 @@ namespace SafetyJSA.ViewModels
 
             _DialogService = dialogService ?? Splat.Locator.Current.GetService<IDialogService>();
             _RestService = restService ?? Splat.Locator.Current.GetService<IRestService>();
-            // Always a new HtmlToPdfService; the constructor argument is not used.
-            _HtmlToPdfService = new HtmlToPdfService();
+            _HtmlToPdfService = htmlToPdfService ?? Splat.Locator.Current.GetService<IHtmlToPdfService>();
 
             TrainingViewModel = new EditTrainingViewModel(Routing, Variables, _DialogService, _HtmlToPdfService);
             EmailViewModel = new EditEmailViewModel(Routing, Variables, _DialogService, _RestService);

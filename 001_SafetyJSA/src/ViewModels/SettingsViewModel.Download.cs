@@ -140,7 +140,7 @@ namespace SafetyJSA.ViewModels
             }
         }
 
-        private async Task<List<PPE>> TryToGetPPEFromService()
+        private async Task<List<Models.PPE>> TryToGetPPEFromService()
         {
             try
             {
@@ -151,7 +151,7 @@ namespace SafetyJSA.ViewModels
             }
         }
 
-        private async Task<List<Training>> TryToGetTrainingsFromService()
+        private async Task<List<Models.Training>> TryToGetTrainingsFromService()
         {
             try
             {
@@ -162,7 +162,7 @@ namespace SafetyJSA.ViewModels
             }
         }
 
-        private async Task<List<Chemical>> TryToGetChemicalsFromService()
+        private async Task<List<Models.Chemical>> TryToGetChemicalsFromService()
         {
             try
             {
@@ -226,7 +226,7 @@ namespace SafetyJSA.ViewModels
             }
         }
 
-        private async Task<bool> TryToSavePPEToDatabase(List<PPE> ppe)
+        private async Task<bool> TryToSavePPEToDatabase(List<Models.PPE> ppe)
         {
             try
             {
@@ -238,7 +238,7 @@ namespace SafetyJSA.ViewModels
         }
 
 
-        private async Task<bool> TryToSaveTrainingsToDatabase(List<Training> training)
+        private async Task<bool> TryToSaveTrainingsToDatabase(List<Models.Training> training)
         {
             try
             {
@@ -249,7 +249,7 @@ namespace SafetyJSA.ViewModels
             }
         }
 
-        private async Task<bool> TryToSaveChemicalsToDatabase(List<Chemical> chemicals)
+        private async Task<bool> TryToSaveChemicalsToDatabase(List<Models.Chemical> chemicals)
         {
             try
             {

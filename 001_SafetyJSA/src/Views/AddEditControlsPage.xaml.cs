@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
 using SafetyJSA.Helpers;
 using SafetyJSA.LocalizationResources;
 using SafetyJSA.ViewModels.Tasks;

@@ -1,11 +1,7 @@
 using SafetyJSA.LocalizationResources;
-using SafetyJSA.Temp.Views;
 using SafetyJSA.ViewModels;
 using SafetyJSA.ViewModels.Tasks;
-using SafetyJSA.Views.Popups;
 using Splat;
-using Quararel.Maui.Popups;
-using Quararel.Maui.Touch;
 
 namespace SafetyJSA.Views;
 

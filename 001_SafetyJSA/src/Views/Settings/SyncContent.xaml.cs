@@ -1,4 +1,3 @@
-using ac.Common.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
