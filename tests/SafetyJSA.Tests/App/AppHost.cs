@@ -1,9 +1,15 @@
 // Test fixture: starts SafetyJSA on the headless host (as stubs/SafetyJSA.Host does) with a fresh data folder and runs
 // a script on the app's UI loop. App tests share static state (Application.Current, Essentials): one at a time.
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Headless;
+using JsaServer;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using SafetyJSA.Host;
+using SafetyJSA.Services;
+using SQLite;
 using SafetyJSA.Services.HtmlToPdf;
 
 namespace SafetyJSA.Tests.App;
@@ -38,6 +44,42 @@ public static class AppHost
         ui.Start();
         ui.Join();
         if (error is not null) ExceptionDispatchInfo.Throw(error);
+    }
+
+    /// Starts the server stand-in in-process on a free port, points the app at it (JSA_API_HOST), signs the seeded user in
+    /// on the login page and runs script on the JSA list with the server's store.
+    public static async Task RunLoggedIn(Func<HeadlessHost, Store, Task> script, TimeSpan? timeout = null)
+    {
+        var dir = Directory.CreateTempSubdirectory("jsa-server-").FullName;
+        await using var server = JsaApp.Create("http://127.0.0.1:0", dir);
+        await server.StartAsync();
+        Environment.SetEnvironmentVariable("JSA_API_HOST", server.Urls.First());
+        try
+        {
+            Run(async host =>
+            {
+                await host.Until(() => Shell.Current?.CurrentPage is Views.LoginPage);
+                var login = (ViewModels.LoginViewModel)Shell.Current.CurrentPage.BindingContext;
+                (login.Username, login.Password) = (Store.SeedUser, Store.SeedPassword);
+                await login.LoginCommand.ExecuteAsync(null);
+                await host.Until(() => Shell.Current.CurrentState.Location.OriginalString == "//jsa");
+                await script(host, server.Services.GetRequiredService<Store>());
+            }, timeout: timeout);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("JSA_API_HOST", null);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    /// Closes the app's shared SQLite connection (SqliteDatabase keeps one per process), so that the next start opens
+    /// the database of its own data folder, as a first start does.
+    public static void ResetDatabase()
+    {
+        var connection = typeof(SqliteDatabase).GetField("_Connection", BindingFlags.NonPublic | BindingFlags.Static)!;
+        (connection.GetValue(null) as SQLiteAsyncConnection)?.CloseAsync().Wait();
+        connection.SetValue(null, null);
     }
 
     /// Lets the UI loop run until done() holds (Run's timeout ends a wait that never ends).
