@@ -87,4 +87,77 @@ public class TaskJobTests
         await host.Until(() => edit.TrainingViewModel.Tasks.Count == 1 && Shell.Current.CurrentPage is EditPage);
         Assert.Equal($"{AppResources.LblTask} (1): Climb the ladder", edit.TrainingViewModel.Tasks[0].Name);
     });
+
+    [Fact]
+    public Task Hazards_and_controls_are_added_with_notes_and_risk_and_removed_and_the_JSA_tab_shows_them_under_their_task() => AppHost.RunLoggedIn(async (host, store) =>
+    {
+        var id = Jsa(store);
+        int taskId;
+        lock (store) store.Db.Tasks.Add(new JsaTask { Id = taskId = store.Db.Next(), TopicId = id, Number = 1, Name = "Replace shingles" });
+        var edit = await OpenJsa(host, id);
+        var tab = edit.TrainingViewModel;
+        await host.Until(() => tab.Tasks.Count == 1);
+        Assert.Equal(AppResources.LblEnterHazard, tab.Tasks[0].Hazards[0].Name);
+
+        // 23: a new hazard for the library (an empty text is ignored)
+        var hazards = await Open<AddEditHazardsViewModel>(host, () => tab.AddEditHazardsCommand.ExecuteAsync(tab.Tasks[0].Hazards[0]));
+        Assert.True(hazards.CanAddHazards);
+        Assert.Equal("Replace shingles", hazards.CurrentTask.Name);
+        var alerts = host.Log.Count(l => l.StartsWith("alert "));
+        hazards.NewHazard = "";
+        await hazards.SaveNewHazardCommand.ExecuteAsync(null);
+        Assert.Equal(alerts, host.Log.Count(l => l.StartsWith("alert ")));
+        hazards.NewHazard = "Wet roof";
+        await hazards.SaveNewHazardCommand.ExecuteAsync(null);
+        Assert.StartsWith($"alert '{AppResources.TitleSuccessSavedHazard}'", LastAlert(host));
+        Assert.Equal("", hazards.NewHazard);
+
+        // 22: two hazards with notes and risk
+        var falling = hazards.Hazards.Single(h => h.Name == "Falling objects");
+        (falling.IsSelected, falling.Notes, falling.RiskLevel) = (true, "Tether tools", 3);
+        var wet = hazards.Hazards.Single(h => h.Name == "Wet roof");
+        (wet.IsSelected, wet.RiskLevel) = (true, 1);
+        await hazards.UpdateAllCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Tasks.Count == 1 && tab.Tasks[0].Hazards.Count == 2);
+        List<(string, string, int)> ServerHazards() { lock (store) return store.Db.TaskHazards.Where(l => l.ParentId == taskId)
+            .Select(l => (store.Db.Hazards.First(h => h.Id == l.ItemId).Name, l.Notes, l.Risk)).OrderBy(x => x.Item1).ToList(); }
+        Assert.Equal([("Falling objects", "Tether tools", 3), ("Wet roof", "", 1)], ServerHazards());
+        var shown = tab.Tasks[0].Hazards.Single(h => h.Name == $"{AppResources.LblHazard}: Falling objects");
+        Assert.Equal(("H", "Tether tools"), (shown.RiskLetter, shown.Notes));
+        Assert.Equal(AppResources.LblEnterControl, shown.Controls.Single().Name);
+
+        // 25 and 24: a new control for the library, then two controls of that hazard, one with notes
+        var controls = await Open<AddEditControlsViewModel>(host, () => tab.AddEditControlsCommand.ExecuteAsync(shown.Controls[0]));
+        Assert.Equal("Falling objects", controls.Hazard.Name);
+        Assert.True(controls.CanAddControls);
+        controls.NewControl = "Toe boards at the eaves";
+        await controls.SaveNewControlCommand.ExecuteAsync(null);
+        Assert.StartsWith($"alert '{AppResources.TitleSuccessSavedControl}'", LastAlert(host));
+        var toeBoards = controls.Controls.Single(c => c.Name == "Toe boards at the eaves");
+        (toeBoards.IsSelected, toeBoards.Notes) = (true, "Both sides");
+        controls.Controls.Single(c => c.Name == "Wear a hard hat").IsSelected = true;
+        await controls.UpdateCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Tasks.Count == 1 && tab.Tasks[0].Hazards.Count == 2
+            && tab.Tasks[0].Hazards.Any(h => h.Controls.Count == 2));
+        List<(string, string, string)> ServerControls() { lock (store) return store.Db.TaskControls
+            .Select(l => (th: store.Db.TaskHazards.FirstOrDefault(h => h.Id == l.ParentId && h.ParentId == taskId), l))
+            .Where(x => x.th != null).Select(x => (store.Db.Hazards.First(h => h.Id == x.th.ItemId).Name, store.Db.Controls.First(c => c.Id == x.l.ItemId).Name, x.l.Notes))
+            .OrderBy(x => x.Item2).ToList(); }
+        Assert.Equal([("Falling objects", "Toe boards at the eaves", "Both sides"), ("Falling objects", "Wear a hard hat", "")], ServerControls());
+        shown = tab.Tasks[0].Hazards.Single(h => h.Name == $"{AppResources.LblHazard}: Falling objects");
+        Assert.Equal([$"{AppResources.LblControl}: Toe boards at the eaves", $"{AppResources.LblControl}: Wear a hard hat"], shown.Controls.Select(c => c.Name).Order());
+        Assert.Equal("Both sides", shown.Controls.Single(c => c.Name.EndsWith("eaves")).Notes);
+
+        // removing: a control unticked, then a hazard unticked
+        controls = await Open<AddEditControlsViewModel>(host, () => tab.AddEditControlsCommand.ExecuteAsync(shown.Controls[0]));
+        controls.Controls.Single(c => c.Name == "Wear a hard hat").IsSelected = false;
+        await controls.UpdateCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage);
+        Assert.Equal([("Falling objects", "Toe boards at the eaves", "Both sides")], ServerControls());
+        hazards = await Open<AddEditHazardsViewModel>(host, () => tab.AddEditHazardsCommand.ExecuteAsync(shown));
+        hazards.Hazards.Single(h => h.Name == "Wet roof").IsSelected = false;
+        await hazards.UpdateAllCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage);
+        Assert.Equal([("Falling objects", "Tether tools", 3)], ServerHazards());
+    });
 }
