@@ -166,7 +166,8 @@ public partial class Api
         if (u == null) return "Invalid";
         if (State(r.Db.Accounts.First(x => x.Id == u.AccountId)) is { } state) return "Invalid: " + state;
         var bound = r["tablet"] == "1" ? u.Tuuid : u.Uuid;
-        return bound != "" && bound == r["uuid"] ? "Valid" : "Invalid";
+        // Microsoft sign-in sends no device id, so an account signed in only that way has no device bound: nothing to contradict.
+        return bound == "" || bound == r["uuid"] ? "Valid" : "Invalid";
     }
 
     string ResetPassword(Req r)

@@ -1,0 +1,186 @@
+using Headless;
+using JsaServer;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
+using SafetyJSA.LocalizationResources;
+using SafetyJSA.Services;
+using SafetyJSA.ViewModels;
+using SafetyJSA.Views;
+using SafetyJSA.Views.Settings;
+using Splat;
+
+namespace SafetyJSA.Tests.App;
+
+/// <summary>The server stand-in on a free loopback port in its own data folder; the app's API and sign-in hosts point at it.</summary>
+sealed class JsaServerRun : IAsyncDisposable
+{
+    public readonly string Dir = Directory.CreateTempSubdirectory("jsa-server-").FullName;
+    public WebApplication App { get; private set; } = null!;
+    public Db Db => App.Services.GetRequiredService<Store>().Db;
+    public string[] Mails => Directory.GetFiles(Path.Combine(Dir, "outbox")).Select(File.ReadAllText).ToArray();
+
+    public static async Task<JsaServerRun> Start()
+    {
+        var run = new JsaServerRun();
+        run.App = JsaApp.Create("http://127.0.0.1:0", run.Dir);
+        await run.App.StartAsync();
+        Environment.SetEnvironmentVariable("JSA_API_HOST", run.App.Urls.First());
+        Environment.SetEnvironmentVariable("JSA_LOGIN_HOST", run.App.Urls.First());
+        return run;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Environment.SetEnvironmentVariable("JSA_API_HOST", null);
+        Environment.SetEnvironmentVariable("JSA_LOGIN_HOST", null);
+        await App.DisposeAsync();
+        Directory.Delete(Dir, true);
+    }
+}
+
+/// <summary>What the session and account job tests do as the user: log in, open the Account tab, wait for a dialog.</summary>
+static class SessionSteps
+{
+    public static string Location => Shell.Current.CurrentState.Location.OriginalString;
+    public static IVariables Variables => Locator.Current.GetService<IVariables>()!;
+
+    /// Logs the seeded user in on the login page and waits for the JSA list.
+    public static async Task LogIn(HeadlessHost host)
+    {
+        await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+        var login = (LoginViewModel)Shell.Current.CurrentPage.BindingContext;
+        (login.Username, login.Password) = (Store.SeedUser, Store.SeedPassword);
+        await login.LoginCommand.ExecuteAsync(null);
+        await host.Until(() => Location == "//jsa");
+    }
+
+    /// Opens Settings from the menu; the Account tab's view model.
+    public static async Task<LoginViewModel> AccountTab(HeadlessHost host)
+    {
+        await Shell.Current.GoToAsync(Constants.SettingsPageRoute);
+        await host.Until(() => Shell.Current.CurrentPage is SettingsPage);
+        return (LoginViewModel)Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<LoginContent>().Single().BindingContext;
+    }
+
+    /// Does what the user does and returns the next dialog shown ("alert 'Title': message ...").
+    public static async Task<string> Alert(HeadlessHost host, Action act)
+    {
+        int Count() => host.Log.Count(l => l.StartsWith("alert "));
+        var before = Count();
+        act();
+        await host.Until(() => Count() > before);
+        return host.Log.Where(l => l.StartsWith("alert ")).ElementAt(before);
+    }
+}
+
+/// <summary>Jobs 1, 7, 8, 9 and 10: resume a session, log out (also on 401), delete the account, photo settings, online/offline.</summary>
+[Collection("App")]
+public class SessionJobTests
+{
+    [Fact]
+    public async Task A_saved_session_resumes_at_start_until_the_account_is_bound_to_another_device()
+    {
+        await using var server = await JsaServerRun.Start();
+        var dataDir = Directory.CreateTempSubdirectory("safetyjsa-app-").FullName;
+        AppHost.Run(host => SessionSteps.LogIn(host), dataDir);
+
+        AppHost.Run(async host =>
+        {
+            await host.Until(() => SessionSteps.Location == "//jsa");
+            Assert.DoesNotContain("page LoginPage", host.Log);
+            Assert.False(SessionSteps.Variables.IsFreeAccount);
+            var menu = await Locator.Current.GetService<IMenuItemDatabase>()!.GetAllMenuItems();
+            Assert.Equal(["jsa", "manageusers", "docs", "settings"], menu.Select(m => m.Action));
+            Assert.Contains(Shell.Current.Items, i => i.Title == AppResources.MenuManageUsers);
+        }, dataDir);
+
+        server.Db.Users.First(u => u.Username == Store.SeedUser).Uuid = "another-phone";
+        AppHost.Run(async host =>
+        {
+            await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+            Assert.Contains(host.Log, l => l.StartsWith("alert 'Alert': Your account has been used on another device"));
+            Assert.Equal(0, SessionSteps.Variables.Auth);
+        }, dataDir);
+    }
+
+    [Fact]
+    public async Task Logout_from_the_account_tab_and_an_expired_session_both_end_on_login()
+    {
+        await using var server = await JsaServerRun.Start();
+        AppHost.Run(async host =>
+        {
+            await SessionSteps.LogIn(host);
+            var account = await SessionSteps.AccountTab(host);
+            Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgLogout}",
+                await SessionSteps.Alert(host, () => account.LogoutCommand.Execute(null)));
+            await host.Until(() => SessionSteps.Location == "//login");
+            Assert.Equal(0, SessionSteps.Variables.Auth);
+            Assert.Null(SessionSteps.Variables.UsersLogin);
+
+            await SessionSteps.LogIn(host);
+            server.Db.Sessions.Clear();
+            var list = (ListViewModel)Shell.Current.CurrentPage.BindingContext;
+            Assert.StartsWith("alert 'Unauthorized': Your session has expired. Please log back in.",
+                await SessionSteps.Alert(host, () => list.SearchCommand.Execute(null)));
+            await host.Until(() => SessionSteps.Location == "//login");
+            Assert.Equal(0, SessionSteps.Variables.Auth);
+        });
+    }
+
+    [Fact]
+    public async Task The_account_tab_switches_offline_and_back_and_keeps_the_photo_settings()
+    {
+        await using var server = await JsaServerRun.Start();
+        AppHost.Run(async host =>
+        {
+            await SessionSteps.LogIn(host);
+            var account = await SessionSteps.AccountTab(host);
+            var providers = Locator.Current.GetService<IDataProviderObservable>()!;
+
+            host.Alerts.Answers.Enqueue(AppResources.BtnCancel);
+            await account.OnlineOfflineCommand.ExecuteAsync(null);
+            Assert.Equal("online", SessionSteps.Variables.OnlineStatus);
+            Assert.IsType<RestService>(providers.CurrentDataProvider);
+
+            host.Alerts.Answers.Enqueue(AppResources.BtnGoOffline);
+            await account.OnlineOfflineCommand.ExecuteAsync(null);
+            await host.Until(() => host.Log.Any(l => l.StartsWith($"alert '{AppResources.TitleAlert}': {AppResources.TitleDownloadOfflineDatabases}")));
+            Assert.Equal("offline", SessionSteps.Variables.OnlineStatus);
+            Assert.IsType<SqliteDatabase>(providers.CurrentDataProvider);
+            Assert.Equal(AppResources.BtnOffline, account.OnlineOfflineText);
+            Assert.True(((SettingsViewModel)Shell.Current.CurrentPage.BindingContext).IsDownloadTabSelected);
+
+            await account.OnlineOfflineCommand.ExecuteAsync(null);
+            Assert.Equal("online", SessionSteps.Variables.OnlineStatus);
+            Assert.IsType<RestService>(providers.CurrentDataProvider);
+            Assert.Equal(AppResources.BtnOnline, account.OnlineOfflineText);
+
+            (account.AutoCropPhotos, account.EditDescriptionAfterAutoCrop) = (true, true);
+            Assert.True(Preferences.Get(nameof(IVariables.AutoCropPhotos), false));
+            Assert.True(Preferences.Get(nameof(IVariables.EditDescriptionAfterAutoCrop), false));
+        });
+    }
+
+    [Fact]
+    public async Task Deleting_my_account_asks_first_then_removes_it_on_the_server()
+    {
+        await using var server = await JsaServerRun.Start();
+        var me = server.Db.Users.First(u => u.Username == Store.SeedUser);
+        AppHost.Run(async host =>
+        {
+            await SessionSteps.LogIn(host);
+            var account = await SessionSteps.AccountTab(host);
+
+            host.Alerts.Answers.Enqueue(AppResources.BtnCancel);
+            await account.DeleteAccountCommand.ExecuteAsync(null);
+            Assert.False(me.Deleted);
+
+            host.Alerts.Answers.Enqueue(AppResources.BtnDelete);
+            await account.DeleteAccountCommand.ExecuteAsync(null);
+            Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgSuccessDeleteAccount}", host.Log.Last(l => l.StartsWith("alert ")));
+            Assert.True(me.Deleted);
+        });
+    }
+}
