@@ -18,7 +18,10 @@ public static class HeadlessEssentials
         var dir = Directory.CreateDirectory(host.DataDir).FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         var store = new SettingsFile(Path.Combine(dir, "settings.json"));
-        Set(typeof(AppInfo), "SetCurrent", new AppInfoStub(app));
+        var appInfo = new AppInfoStub(app);
+        // Android gives each app the folder /data/data/<package>/ (the app keeps its photos and signatures there).
+        Directory.CreateDirectory($"/data/data/{appInfo.PackageName}");
+        Set(typeof(AppInfo), "SetCurrent", appInfo);
         Set(typeof(Preferences), "SetDefault", new PreferencesStub(store));
         Set(typeof(SecureStorage), "SetDefault", new SecureStorageStub(store));
         Set(typeof(FileSystem), "SetCurrent", new FileSystemStub(dir));

@@ -494,6 +494,7 @@ namespace SafetyJSA.Services
             foreach (var tu in users)
             {
                 tu.TopicId = topicId;
+                tu.SignatureFile = await _FileManager.ConvertToSavedPath(tu.SignatureFile, FileType.Signature);
 
                 await _Connection.InsertOrReplaceAsync(tu);
             }
@@ -535,7 +536,7 @@ namespace SafetyJSA.Services
             // given groups appears once per matching group.
             if (groupIds is { Length: > 0 })
             {
-                var userGroups = await _Connection.Table<UserGroupCrossReference>().Where(x => groupIds.Contains(x.GroupId)).ToListAsync();
+                var userGroups = await _Connection.Table<UserGroupCrossReference>().Where(x => Enumerable.Contains(groupIds, x.GroupId)).ToListAsync();
 
                 users = users.Join(userGroups, user => int.Parse(user.UserId), xref => xref.UserId, (user, xref) => user).ToList();
             }

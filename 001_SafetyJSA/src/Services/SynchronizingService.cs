@@ -312,7 +312,8 @@ namespace SafetyJSA.Services
 				.Select(x => new TopicUser
 				{
 					TopicId = topicId,
-					UserId = int.Parse(x.UserId)
+					UserId = int.Parse(x.UserId),
+					SignatureFile = x.SignatureFile
 				}).ToList();
 
 			await _Database.Save(topicId, selectedUsers);

@@ -1,0 +1,170 @@
+using CommunityToolkit.Mvvm.Input;
+using Headless;
+using JsaServer;
+using Microsoft.Maui.Controls;
+using SafetyJSA.LocalizationResources;
+using SafetyJSA.Services;
+using SafetyJSA.ViewModels;
+using SafetyJSA.Views;
+using ServerPhoto = JsaServer.Photo;
+using ServerTopic = JsaServer.Topic;
+
+namespace SafetyJSA.Tests.App;
+
+/// <summary>Working offline (jobs 11-14): the Settings page's Download and Sync tabs against the server stand-in.</summary>
+[Collection("App")]
+public class OfflineJobTests
+{
+    /// Opens Settings from the flyout and taps the tab with this header.
+    static async Task<SettingsPage> Settings(HeadlessHost host, string tab)
+    {
+        await Shell.Current.GoToAsync("///settings");
+        await host.Until(() => Shell.Current.CurrentPage is SettingsPage { BindingContext: SettingsViewModel { IsBusy: false } });
+        var page = (SettingsPage)Shell.Current.CurrentPage;
+        ((IButtonController)Buttons(page).Single(b => b.Text == tab)).SendClicked();
+        return page;
+    }
+
+    static IEnumerable<Button> Buttons(Page page) => page.GetVisualTreeDescendants().OfType<Button>();
+
+    /// Runs the command of the enabled button with this text, as a tap does, to its end.
+    static Task Press(Page page, string text)
+    {
+        var button = Buttons(page).Single(b => b.Text == text && b.IsVisible);
+        Assert.True(button.IsEnabled, text);
+        return ((IAsyncRelayCommand)button.Command).ExecuteAsync(button.CommandParameter);
+    }
+
+    static string LastAlert(HeadlessHost host) => host.Log.Last(l => l.StartsWith("alert "));
+
+    static readonly byte[] Jpeg = [0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9], Png = [0x89, 0x50, 0x4E, 0x47, 4, 5];
+
+    /// A JSA of the seeded account on the server: a task with a hazard and its control, PPE, training, a chemical, a
+    /// photo of the task and an attendee who signed.
+    static int SeedJsa(Store store)
+    {
+        lock (store)
+        {
+            var db = store.Db;
+            var topic = new ServerTopic { Id = db.Next(), AccountId = 1, Name = "Roof repair", Sections = "1,2,3,4,5,6,7", PageBreaks = "N,N,N,N,N,N,N", Changed = DateTime.Now };
+            var task = new JsaTask { Id = db.Next(), TopicId = topic.Id, Number = 1, Name = "Climb the ladder" };
+            var hazard = new Link { Id = db.Next(), ParentId = task.Id, ItemId = db.Hazards[1].Id, Risk = 2 };
+            db.Topics.Add(topic);
+            db.Tasks.Add(task);
+            db.TaskHazards.Add(hazard);
+            db.TaskControls.Add(new Link { Id = db.Next(), ParentId = hazard.Id, ItemId = db.Controls[1].Id });
+            db.TopicPpe.Add(new Link { Id = db.Next(), ParentId = topic.Id, ItemId = db.Ppe[0].Id });
+            db.TopicTraining.Add(new Link { Id = db.Next(), ParentId = topic.Id, ItemId = db.Training[0].Id });
+            db.TopicChemicals.Add(new Link { Id = db.Next(), ParentId = topic.Id, ItemId = db.Chemicals[0].Id, Name = db.Chemicals[0].Name, Desc = db.Chemicals[0].Desc });
+            db.Photos.Add(new ServerPhoto { Id = db.Next(), TopicId = topic.Id, TaskId = task.Id, Desc = "Ladder", File = store.Put("photos", Jpeg, ".jpg") });
+            db.Attendees.Add(new Attendee { TopicId = topic.Id, UserId = db.Users[1].Id, Sig = store.Put("signatures", Png, ".png") });
+            return topic.Id;
+        }
+    }
+
+    /// Taps the box of the JSA with this name on the selection page.
+    static void Tick(Page page, string name) =>
+        page.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.ColoredCheckbox>().Single(b => b.Label == name).IsChecked = true;
+
+    static async Task<SelectOfflineJSAsPage> SelectionPage(HeadlessHost host, Page settings)
+    {
+        await Press(settings, AppResources.BtnJSAsOffline);
+        await host.Until(() => Shell.Current.CurrentPage is SelectOfflineJSAsPage { BindingContext: SelectOfflineJSAsViewModel { IsBusy: false, BankJSAs.Count: > 0 } });
+        return (SelectOfflineJSAsPage)Shell.Current.CurrentPage;
+    }
+
+    static Task LoggedIn(Func<HeadlessHost, Store, Task> script)
+    {
+        AppHost.ResetDatabase(); // this test's own database
+        return AppHost.RunLoggedIn(script);
+    }
+
+    [Fact]
+    public Task Download_tab_stores_the_reference_lists_and_reports_a_list_that_did_not_come() => LoggedIn(async (host, store) =>
+    {
+        var settings = await Settings(host, AppResources.TabDownload);
+        await Press(settings, AppResources.BtnDownloadOfflineDatabases);
+        Assert.StartsWith($"alert '{AppResources.TitleDatabasesDownloaded}': ", LastAlert(host));
+
+        var db = new SqliteDatabase(null);
+        Assert.Equal(store.Db.Hazards.Select(x => x.Name).Order(), (await db.GetHazards()).Select(x => x.Name).Order());
+        Assert.Equal(7, (await db.GetControls()).Count);
+        Assert.Equal("Hard hat", (await db.GetPPE()).First().Description);
+        Assert.Equal(4, (await db.GetTrainings()).Count);
+        Assert.Equal(3, (await db.GetChemicals(0, "")).Count);
+        Assert.Equal(["All Users", "Field Crew", "Supervisors"], (await db.GetUserGroups()).Select(g => g.Name).Order());
+        var crew = store.Db.Groups.Single(g => g.Name == "Field Crew").Id;
+        Assert.Equal(["Ortiz", "Park"], (await db.GetUsers(0, [crew])).Select(u => u.LastName));
+
+        // The server sends no chemicals: the other lists are stored, and the log says which one is missing.
+        lock (store) store.Db.Chemicals.Clear();
+        await Press(settings, AppResources.BtnDownloadOfflineDatabases);
+        Assert.Contains($"alert '{AppResources.TitleErrorDownloading}': ", LastAlert(host));
+        Assert.Contains($"{AppResources.LogNo} {AppResources.LogDownloadChemicals} {AppResources.LogWereDownloaded}!", LastAlert(host));
+        Assert.Equal(6, (await db.GetHazards()).Count);
+    });
+
+    [Fact]
+    public Task Chosen_JSAs_and_bank_JSAs_are_stored_with_their_files_and_a_stored_one_is_asked_about() => LoggedIn(async (host, store) =>
+    {
+        var mine = SeedJsa(store);
+        var bank = store.Db.Topics.Single(t => t.Name == "Trench excavation").Id;
+        var settings = await Settings(host, AppResources.TabDownload);
+        var page = await SelectionPage(host, settings);
+        var vm = (SelectOfflineJSAsViewModel)page.BindingContext;
+        Assert.Equal(["Roof repair"], vm.JSAs.Select(x => x.Label));
+        Assert.Equal(["All JSAs", "Excavation", "Electrical"], vm.BankGroups.Select(x => x.Text));
+        Tick(page, "Roof repair");
+        Tick(page, "Trench excavation");
+        await host.Until(() => Buttons(page).Single(b => b.Text == AppResources.BtnDownloadSelectedJSAs).IsEnabled);
+        await Press(page, AppResources.BtnDownloadSelectedJSAs);
+        Assert.Contains($"alert '{AppResources.TitleConfirmDownloadJSAs}'", host.Log.Last(l => l.Contains(AppResources.MsgConfirmDownloadJSAs)));
+        Assert.StartsWith($"alert '': {AppResources.MsgDownloadComplete}", LastAlert(host));
+        Assert.Same(settings, Shell.Current.CurrentPage);
+
+        var db = new SqliteDatabase(null);
+        Assert.Equal((1, "Roof repair"), (await db.GetTopic(mine)) is { } t ? (t.Type, t.Name) : default);
+        Assert.Equal(["Trench excavation"], (await db.GetBanks("", "0")).Select(x => x.Name));
+        var task = Assert.Single(await db.GetTasks(mine));
+        Assert.Equal(("Climb the ladder", "Slips, trips and falls", "Keep walkways clear"), (task.Name, task.Hazards, task.Controls));
+        Assert.Equal(4, (await db.GetTasks(bank)).Count(x => x.Controls != null)); // a row per task, hazard and control
+        Assert.Equal(2, (await db.GetPPEForSync(bank)).Count);
+        Assert.Single(await db.GetPPEForSync(mine));
+        Assert.Single(await db.GetTrainingsForSync(mine));
+        Assert.Equal("Acetone", Assert.Single(await db.GetChemicals(mine)).Name);
+        var photo = Assert.Single(await db.GetPhotos(mine));
+        Assert.Equal(("Ladder", "Climb the ladder"), (photo.Description, photo.Name));
+        Assert.Equal(Jpeg, File.ReadAllBytes(photo.File));
+        var attendee = Assert.Single(await db.GetUsersForSync(mine));
+        Assert.Equal(Png, File.ReadAllBytes(attendee.SignatureFile));
+
+        // Ticking a JSA that is already stored asks first; No unticks it.
+        page = await SelectionPage(host, settings);
+        host.Alerts.Answers.Enqueue("No");
+        Tick(page, "Roof repair");
+        await host.Until(() => LastAlert(host).StartsWith($"alert '{AppResources.TitleAlreadyDownloaded}': {AppResources.MsgThe} 'Roof repair' {AppResources.MsgAlreadyDownloaded}"));
+        await host.Until(() => !((SelectOfflineJSAsViewModel)page.BindingContext).JSAs.Single().IsChecked);
+    });
+
+    [Fact]
+    public Task Delete_all_removes_the_stored_JSAs_and_their_files_but_keeps_the_lists() => LoggedIn(async (host, store) =>
+    {
+        var db = new SqliteDatabase(null);
+        await db.Save([new Models.Hazard { HazardId = 1, Name = "Noise" }]);
+        var id = await db.Save(new Models.Topic { Name = "Offline JSA", Sections = [] }, 0);
+        await db.Save(id, 0, "A photo", Jpeg);
+        var file = Assert.Single(await db.GetPhotos(id)).File;
+        var settings = await Settings(host, AppResources.TabDownload);
+
+        host.Alerts.Answers.Enqueue(AppResources.BtnCancel);
+        await Press(settings, AppResources.BtnDeleteAllOfflineJSAs);
+        Assert.NotNull(await db.GetTopic(id));
+
+        await Press(settings, AppResources.BtnDeleteAllOfflineJSAs);
+        Assert.StartsWith($"alert '{AppResources.OfflineJSAsDeletedMsg}'", LastAlert(host));
+        Assert.Null(await db.GetTopic(id));
+        Assert.Empty(await db.GetPhotos(id));
+        Assert.False(File.Exists(file));
+        Assert.Single(await db.GetHazards());
+    });
+}
