@@ -1129,6 +1129,7 @@ namespace SafetyJSA.Services
 
             await _Connection.ExecuteAsync("DELETE FROM topics WHERE topicId = ?", topicId);
             await _Connection.ExecuteAsync("DELETE FROM topicSections WHERE topicId = ?", topicId);
+            await _Connection.ExecuteAsync("DELETE FROM topicTasks WHERE topicId = ?", topicId);
             await _Connection.ExecuteAsync("DELETE FROM topicTaskHazards WHERE topicId = ?", topicId);
             await _Connection.ExecuteAsync("DELETE FROM topicTaskControls WHERE topicId = ?", topicId);
             await _Connection.ExecuteAsync("DELETE FROM topicTraining WHERE topicId = ?", topicId);

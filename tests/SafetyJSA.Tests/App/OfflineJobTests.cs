@@ -167,4 +167,51 @@ public class OfflineJobTests
         Assert.False(File.Exists(file));
         Assert.Single(await db.GetHazards());
     });
+
+    [Fact]
+    public Task Sync_sends_a_JSA_made_offline_with_all_its_parts_and_keeps_the_server_copy() => LoggedIn(async (host, store) =>
+    {
+        // Made offline, as the JSA tab's pages save it: a task with a hazard and its control, PPE, training, a chemical,
+        // a photo and an attendee who signed.
+        var (hazard, control, ppe, training, chemical, sam) = (store.Db.Hazards[2].Id, store.Db.Controls[2].Id, store.Db.Ppe[1].Id, store.Db.Training[2].Id, store.Db.Chemicals[1], store.Db.Users[1].Id);
+        var db = new SqliteDatabase(null);
+        var id = await db.Save(new Models.Topic { Name = "Panel swap", Sections = [new Models.TopicSection { SectionId = 2, ForcePageBreak = "N" }] }, 0);
+        var taskId = await db.Save(id, new Models.TopicTask { Name = "Open the panel" });
+        var taskHazardId = await db.Save(id, new Models.TaskHazard { TopicId = id, TaskId = taskId, HazardId = hazard.ToString(), RiskLevel = 3, Notes = "Live parts" });
+        await db.Save(id, new Models.TaskHazardControl { TopicId = id, TaskId = taskId, TaskHazardId = taskHazardId, ControlId = control, Notes = "" });
+        await db.Save(id, new Models.TopicPPE { TopicId = id, ReqPPEId = ppe, Notes = "" });
+        await db.Save(id, new Models.TopicTraining { TopicId = id, ReqTrainingId = training, Notes = "" });
+        await db.Save(id, new Models.TopicChemical { TopicId = id, ChemicalId = chemical.Id.ToString(), Name = chemical.Name });
+        await db.Save(id, 0, "The panel", Jpeg);
+        await db.Save([new Models.JSAUser { UserId = sam.ToString(), Selected = "1" }], id);
+        await db.SaveSignature(id, sam.ToString(), Png);
+
+        var settings = await Settings(host, AppResources.TabSync);
+        var vm = (SettingsViewModel)settings.BindingContext;
+        var sync = Buttons(settings).Single(b => b.Text == AppResources.BtnSyncJSACloud);
+        Assert.False(sync.IsEnabled); // nothing chosen yet
+        settings.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.DropDownList>().Single().SelectedItem = vm.JSAs.Single(x => x.Text == "Panel swap");
+        await Press(settings, AppResources.BtnSyncJSACloud);
+        Assert.StartsWith($"alert '{AppResources.TitleSyncComplete}': {AppResources.SyncCompleteMsg}", LastAlert(host));
+
+        var topic = store.Db.Topics.Single(t => t.Name == "Panel swap");
+        var task = store.Db.Tasks.Single(t => t.TopicId == topic.Id);
+        var link = store.Db.TaskHazards.Single(x => x.ParentId == task.Id);
+        Assert.Equal(("Open the panel", hazard, 3, "Live parts"), (task.Name, link.ItemId, link.Risk, link.Notes));
+        Assert.Equal(control, store.Db.TaskControls.Single(x => x.ParentId == link.Id).ItemId);
+        Assert.Equal(ppe, store.Db.TopicPpe.Single(x => x.ParentId == topic.Id).ItemId);
+        Assert.Equal(training, store.Db.TopicTraining.Single(x => x.ParentId == topic.Id).ItemId);
+        Assert.Equal(chemical.Id, store.Db.TopicChemicals.Single(x => x.ParentId == topic.Id).ItemId);
+        var photo = store.Db.Photos.Single(x => x.TopicId == topic.Id);
+        Assert.Equal(("The panel", Jpeg), (photo.Desc, store.Read(photo.File)), (a, b) => a.Item1 == b.Item1 && a.Item2.SequenceEqual(b.Item2));
+        Assert.Equal(Png, store.Read(store.Db.Attendees.Single(x => x.TopicId == topic.Id && x.UserId == sam).Sig));
+
+        // The device now holds the server's copy under the server's id, with nothing left to sync.
+        Assert.Null(await db.GetTopic(id));
+        Assert.Equal(0, (await db.GetTopic(topic.Id)).Modified);
+        Assert.Equal("Open the panel", Assert.Single(await db.GetTasks(topic.Id)).Name);
+        Assert.Single(await db.GetPhotos(topic.Id));
+        Assert.Empty(await db.GetTopicsForSync());
+        Assert.Empty(vm.JSAs);
+    });
 }
