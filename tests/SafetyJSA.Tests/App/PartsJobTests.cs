@@ -1,9 +1,13 @@
 using JsaServer;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
 using Quararel.Maui.Controls;
+using Quararel.Maui.Pages;
+using SkiaSharp;
 using SafetyJSA.LocalizationResources;
 using SafetyJSA.ViewModels;
 using SafetyJSA.ViewModels.Chemical;
+using SafetyJSA.ViewModels.Photo;
 using SafetyJSA.ViewModels.PPE;
 using SafetyJSA.ViewModels.Training;
 using SafetyJSA.Views;
@@ -79,5 +83,167 @@ public class PartsJobTests
         await vm.DeleteCommand.ExecuteAsync(vm.TopicChemicals[0]);
         Assert.Empty(vm.TopicChemicals);
         lock (store) Assert.DoesNotContain(store.Db.TopicChemicals, l => l.ParentId == id);
+    });
+
+    static void Click(Page page, string text) =>
+        ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == text)).SendClicked();
+
+    /// <summary>Draws a line on the signature pad of the current page and accepts it, as a finger and the Accept button do.</summary>
+    static void Sign(params PointF[] line)
+    {
+        var pad = Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<SignaturePad>().Single();
+        var canvas = (IGraphicsView)pad.GetVisualTreeDescendants().OfType<GraphicsView>().Single();
+        canvas.StartInteraction([line[0]]);
+        foreach (var p in line.Skip(1)) canvas.DragInteraction([p]);
+        canvas.EndInteraction([line[^1]], true);
+        Click(Shell.Current.CurrentPage, "Accept");
+    }
+
+    [Fact]
+    public Task Workers_are_chosen_by_group_search_and_select_all_and_their_signatures_captured_replaced_and_deleted() => AppHost.RunLoggedIn(async (host, store) =>
+    {
+        var id = Jsa(store);
+        var edit = await OpenJsa(host, id);
+        var users = edit.UsersViewModel;
+        await host.Until(() => users.Users.Count == 3 && !users.IsBusy);
+        var crew = users.UserGroups.Single(g => g.Label == "Field Crew");
+        crew.IsChecked = true;                                          // its box in the group list adds it to SelectedUserGroups
+        Assert.Equal([crew], users.SelectedUserGroups);
+        await host.Until(() => users.Users.Count == 2 && !users.IsBusy);
+        users.SearchTerm = "lee";
+        await users.SearchCommand.ExecuteAsync(null);
+        Assert.Equal(["Park, Lee"], users.Users.Select(u => u.Label));
+        users.Users[0].IsChecked = true;
+        await users.SaveUsersCommand.ExecuteAsync(null);
+        Assert.StartsWith($"alert '{AppResources.TitleSaveUser}'", LastAlert(host));
+        List<string> Attendees() { lock (store) return store.Db.Attendees.Where(a => a.TopicId == id).Select(a => store.Db.Users.First(u => u.Id == a.UserId).First).Order().ToList(); }
+        Assert.Equal(["Lee"], Attendees());
+        users.SearchTerm = "";                                          // clearing the search reloads
+        await host.Until(() => users.Users.Count == 2 && !users.IsBusy);
+        users.SelectAllCommand.Execute(null);
+        Assert.All(users.Users, u => Assert.True(u.IsChecked));
+        await users.SaveUsersCommand.ExecuteAsync(null);
+        Assert.Equal(["Lee", "Sam"], Attendees());
+
+        var sigs = edit.SignaturesViewModel;
+        await host.Until(() => sigs.Signatures.Count == 2);
+        string Signature() { lock (store) return store.Db.Attendees.Single(a => a.TopicId == id && store.Db.Users.First(u => u.Id == a.UserId).First == "Lee").Sig; }
+        async Task SelectLee()
+        {
+            await sigs.SelectSignatureCommand.ExecuteAsync(sigs.Signatures.Single(s => s.FirstName == "Lee"));
+            await host.Until(() => Shell.Current.CurrentPage is EditSingleSignaturePage && Shell.Current.CurrentPage.IsLoaded);
+        }
+        async Task Save()
+        {
+            await host.Until(() => sigs.SaveSignatureCommand.CanExecute(null));
+            await sigs.SaveSignatureCommand.ExecuteAsync(null);
+            await host.Until(() => Shell.Current.CurrentPage is EditPage && sigs.Signatures.Count == 2);
+        }
+        await SelectLee();
+        Assert.False(sigs.SaveSignatureCommand.CanExecute(null));      // nothing drawn yet
+        Sign(new(10, 10), new(60, 30));
+        await Save();
+        Assert.StartsWith($"alert '{AppResources.TitleSaveSignature}'", LastAlert(host));
+        var first = store.Read(Signature());
+        Assert.Equal(first, sigs.SelectedSignatureBytes);
+
+        await SelectLee();                                              // the saved signature is shown, then replaced
+        Assert.Equal(first, sigs.SelectedSignatureBytes);
+        Sign(new(5, 40), new(90, 5), new(120, 40));
+        await Save();
+        Assert.NotEqual(first, store.Read(Signature()));
+
+        await SelectLee();
+        await host.Until(() => sigs.DeleteSignatureCommand.CanExecute(null));
+        await sigs.DeleteSignatureCommand.ExecuteAsync(null);
+        Assert.StartsWith($"alert '{AppResources.TitleSuccessDeleteSignature}'", LastAlert(host));
+        Assert.Equal("", Signature());
+    });
+
+    /// <summary>Points the host's camera and gallery at a 64x48 picture.</summary>
+    static string Picture(string dir)
+    {
+        using var bitmap = new SKBitmap(64, 48);
+        bitmap.Erase(SKColors.SteelBlue);
+        var path = Path.Combine(dir, "roof.png");
+        File.WriteAllBytes(path, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        Environment.SetEnvironmentVariable("HEADLESS_PHOTO", path);
+        return path;
+    }
+
+    [Fact]
+    public Task A_photo_from_the_gallery_is_saved_at_once_then_turned_described_linked_to_a_task_and_deleted() => AppHost.RunLoggedIn(async (host, store) =>
+    {
+        var id = Jsa(store);
+        lock (store) store.Db.Tasks.Add(new JsaTask { Id = store.Db.Next(), TopicId = id, Number = 1, Name = "Replace shingles" });
+        var variables = Splat.Locator.Current.GetService<IVariables>();
+        (variables.AutoCropPhotos, variables.EditDescriptionAfterAutoCrop) = (true, true);  // job 9's switches
+        Picture(host.DataDir);
+        try
+        {
+            var tab = (await OpenJsa(host, id)).TrainingViewModel;
+            var picker = Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<PhotoPicker>().Single(p => p.UseMultiplePhotos);
+            // 29: saved as it is added; 2 s later the one new photo opens for its description (30)
+            var vm = await Open<AddEditPhotoViewModel>(host, () => picker.UseGalleryCommand.ExecuteAsync(null));
+            Photo Server() { lock (store) return store.Db.Photos.Single(p => p.TopicId == id); }
+            Assert.Equal(store.Read(Server().File), vm.PhotoBytes);
+            Assert.Equal("1. Replace shingles", vm.TaskList.Single().Text);
+
+            var page = (AddEditPhotoPage)Shell.Current.CurrentPage;
+            await page.StartEditingPhotoCommand.ExecuteAsync(null);    // a tap on the picture
+            await host.Until(() => Shell.Current.CurrentPage is ImageEditorPage);
+            Click(Shell.Current.CurrentPage, "Rotate");
+            Click(Shell.Current.CurrentPage, "Save");
+            await host.Until(() => Shell.Current.CurrentPage is AddEditPhotoPage);
+            using (var turned = SKBitmap.Decode(vm.PhotoBytes)) Assert.True(turned.Height > turned.Width);
+            vm.Description = "North slope";
+            vm.SelectedTask = vm.TaskList[0];
+            await vm.UpdateCommand.ExecuteAsync(null);
+            await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Photos.Count == 1 && tab.Photos[0].Description == "North slope");
+            lock (store) Assert.Equal(store.Db.Tasks.Single(t => t.TopicId == id).Id, Server().TaskId);
+            using (var saved = SKBitmap.Decode(store.Read(Server().File))) Assert.True(saved.Height > saved.Width);
+            Assert.Equal($"{AppResources.LblTask} (1): Replace shingles", tab.Photos[0].Task);
+
+            vm = await Open<AddEditPhotoViewModel>(host, () => tab.EditPhotoCommand.ExecuteAsync(tab.Photos[0]));
+            host.Alerts.Answers.Enqueue(AppResources.BtnDeletePhoto);
+            await vm.DeleteCommand.ExecuteAsync(null);
+            await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Photos.Count == 0);
+            lock (store) Assert.DoesNotContain(store.Db.Photos, p => p.TopicId == id);
+        }
+        finally { Environment.SetEnvironmentVariable("HEADLESS_PHOTO", null); }
+    });
+
+    [Fact]
+    public Task The_header_photo_is_taken_uploaded_shown_again_and_deleted_after_a_confirm() => AppHost.RunLoggedIn(async (host, store) =>
+    {
+        var id = Jsa(store);
+        Splat.Locator.Current.GetService<IVariables>().AutoCropPhotos = true;
+        Picture(host.DataDir);
+        try
+        {
+            var camera = (await OpenJsa(host, id)).PhotoViewModel;
+            Assert.False(camera.UploadCommand.CanExecute(null));
+            var picker = Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<PhotoPicker>().Single(p => !p.IsGalleryButtonShown);
+            await picker.UseCameraCommand.ExecuteAsync(null);
+            await host.Until(() => camera.UploadCommand.CanExecute(null));
+            await camera.UploadCommand.ExecuteAsync(null);
+            Assert.StartsWith($"alert '{AppResources.TitleUploadPhoto}'", LastAlert(host));
+            string Picture() { lock (store) return store.Db.Topics.Single(t => t.Id == id).Picture; }
+            Assert.Equal(camera.Photo, store.Read(Picture()));
+
+            await Shell.Current.GoToAsync("..");                       // open the JSA again: the photo loads from the server
+            camera = (await OpenJsa(host, id)).PhotoViewModel;
+            await host.Until(() => camera.DeleteCommand.CanExecute(null));
+            Assert.Equal(store.Read(Picture()), camera.Photo);
+            host.Alerts.Answers.Enqueue(AppResources.BtnCancel);
+            await camera.DeleteCommand.ExecuteAsync(null);
+            Assert.NotEqual("", Picture());
+            host.Alerts.Answers.Enqueue(AppResources.BtnDelete);
+            await camera.DeleteCommand.ExecuteAsync(null);
+            Assert.StartsWith($"alert '{AppResources.TitleDeletedPhoto}'", LastAlert(host));
+            Assert.Equal("", Picture());
+            Assert.Null(camera.Photo);
+        }
+        finally { Environment.SetEnvironmentVariable("HEADLESS_PHOTO", null); }
     });
 }
