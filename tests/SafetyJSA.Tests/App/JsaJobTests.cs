@@ -31,6 +31,12 @@ public class JsaJobTests
         return Vm<T>();
     }
 
+    static void GoOffline()
+    {
+        Splat.Locator.Current.GetService<IVariables>().OnlineStatus = "offline";
+        SafetyJSA.App.SetupDataProvider();
+    }
+
     static string LastAlert(HeadlessHost host) => host.Log.Last(l => l.StartsWith("alert "));
 
     static async Task<EditTrainingViewModel> Open(HeadlessHost host, int id)
@@ -55,6 +61,8 @@ public class JsaJobTests
         var trench = Seed(store, "Trench dig");
         await list.SearchCommand.ExecuteAsync(null);
         Assert.Equal([("Trench dig", "A", "Y"), ("Roof repair", "P", "N")], list.Records.Select(r => (r.Name, r.Status, r.Approved)));
+        var squares = ((IElementController)Shell.Current.CurrentPage).Descendants().OfType<Frame>().Where(f => f.BindingContext is Models.Topic);
+        Assert.Equal([Colors.Green, Colors.Yellow], squares.Select(f => f.BackgroundColor));
 
         list.SearchTerms = "TRENCH";
         await list.SearchCommand.ExecuteAsync(null);
@@ -110,10 +118,9 @@ public class JsaJobTests
     });
 
     [Fact]
-    public Task Offline_a_standard_JSA_is_created_listed_and_deleted_in_SQLite() => AppHost.RunLoggedIn(async (host, store) =>
+    public Task Offline_a_standard_JSA_is_created_edited_listed_and_deleted_in_SQLite() => AppHost.RunLoggedIn(async (host, store) =>
     {
-        Splat.Locator.Current.GetService<IVariables>().OnlineStatus = "offline";
-        SafetyJSA.App.SetupDataProvider();
+        GoOffline();
         var name = $"Offline {Guid.NewGuid():N}";
         var create = await CreateNew(host, AppResources.JSASourceStandard);
         create.Name = name;
@@ -124,6 +131,11 @@ public class JsaJobTests
         Assert.True(saved.TopicId < 0);
         Assert.Equal((name, "A", "Y", 1, "2"), (saved.Name, saved.Status, saved.Approved, saved.Type, string.Join(",", saved.Sections.Select(s => s.SectionId))));
         Assert.Empty(store.Db.Topics.Where(x => x.Type == 1));
+        var tab = edit.TrainingViewModel;
+        await host.Until(() => tab.Name == name && !tab.IsBusy);
+        name = tab.Name += " (edited)";
+        await tab.SaveCommand.ExecuteAsync(null);
+        Assert.Equal((name, 1), ((await db.GetTopic(saved.TopicId)).Name, (await db.GetTopic(saved.TopicId)).Modified));
 
         await Shell.Current.GoToAsync("..");
         var list = await Page<ListPage, ListViewModel>(host);
@@ -133,7 +145,7 @@ public class JsaJobTests
         Assert.Equal("safety_reports_logo_red.png", list.HeaderImage);
 
         list.SetSelectedRecordCommand.Execute(list.Records[0]);
-        var tab = await Opened(host);
+        tab = await Opened(host);
         host.Alerts.Answers.Enqueue(AppResources.BtnDelete);
         await tab.DeleteCommand.ExecuteAsync(null);
         Assert.StartsWith($"alert '{AppResources.TitleDeleteSuccessJSA}'", LastAlert(host));
@@ -167,6 +179,34 @@ public class JsaJobTests
         Assert.Equal(["Locate underground utilities", "Dig the trench"], store.Db.Tasks.Where(x => x.TopicId == t.Id).OrderBy(x => x.Number).Select(x => x.Name));
         Assert.Equal(2, store.Db.TopicPpe.Count(x => x.ParentId == t.Id));
     });
+
+    [Fact]
+    public Task Offline_a_JSA_from_a_stored_bank_JSA_gets_its_parts_and_with_none_stored_the_app_says_so()
+    {
+        AppHost.ResetDatabase(); // no bank JSA stored yet
+        return AppHost.RunLoggedIn(async (host, store) =>
+        {
+            GoOffline();
+            host.Alerts.Answers.Enqueue(AppResources.JSASourceJSABank);
+            await (await Page<ListPage, ListViewModel>(host)).CreateNewCommand.ExecuteAsync(null);
+            await host.Until(() => LastAlert(host).StartsWith($"alert '{AppResources.TitleDownloadJSABank}'") && Shell.Current.CurrentPage is ListPage);
+
+            var db = Splat.Locator.Current.GetService<IDataProviderObservable>().CurrentDataProvider;
+            var bankId = store.Db.Topics.Single(t => t.Name == "Trench excavation").Id;
+            await new SynchronizingService(db, (IDataProvider)Splat.Locator.Current.GetService<IRestService>()).DownloadJSA(bankId);
+            var create = await CreateNew(host, AppResources.JSASourceJSABank);
+            Assert.True(create.IsBanksShown);
+            create.SelectedBank = Assert.Single(create.Banks);
+            await host.Until(() => create.IsEditing && create.Name == "Trench excavation");
+            await create.SaveNewCommand.ExecuteAsync(null);
+            var edit = await Page<EditPage, EditViewModel>(host);
+            Assert.True(edit.TopicIdPassed < 0);
+            await host.Until(() => !edit.TrainingViewModel.IsBusy && edit.TrainingViewModel.Name != null);
+            Assert.Equal(["Task (1): Locate underground utilities", "Task (2): Dig the trench"], edit.TrainingViewModel.Tasks.Select(x => x.Name));
+            Assert.Equal(2, (await ((SqliteDatabase)db).GetPPEForSync(edit.TopicIdPassed)).Count);
+            Assert.Equal(4, (await db.GetTasks(bankId)).Count); // the bank JSA keeps its own
+        });
+    }
 
     [Fact]
     public Task Edit_loads_a_JSA_header_and_saves_changed_details_sections_and_page_breaks() => AppHost.RunLoggedIn(async (host, store) =>
