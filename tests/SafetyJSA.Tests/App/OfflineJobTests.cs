@@ -6,6 +6,7 @@ using SafetyJSA.LocalizationResources;
 using SafetyJSA.Services;
 using SafetyJSA.ViewModels;
 using SafetyJSA.Views;
+using Splat;
 using ServerPhoto = JsaServer.Photo;
 using ServerTopic = JsaServer.Topic;
 
@@ -214,4 +215,78 @@ public class OfflineJobTests
         Assert.Empty(await db.GetTopicsForSync());
         Assert.Empty(vm.JSAs);
     });
+
+    /// The database the Appcelerator app left: no primary keys, rows saved twice, files kept with their folders.
+    static readonly string[] Appcelerator =
+    [
+        "CREATE TABLE menu (t TEXT, a TEXT, au INTEGER, o INTEGER, oo INTEGER)",
+        "INSERT INTO menu VALUES ('JSAs', 'jsa', 1, 1, 0), ('Settings', 'settings', 0, 2, 0)",
+        "CREATE TABLE topics (topicId INTEGER, name TEXT, number TEXT, loc TEXT, status TEXT, approved TEXT, type INTEGER, modified INTEGER)",
+        "INSERT INTO topics VALUES (501, 'Legacy JSA', 'L-1', 'Yard', 'A', 'Y', 1, 0)",
+        "CREATE TABLE topicSections (topicId INTEGER, sectionId INTEGER, forcePageBreak TEXT)",
+        "INSERT INTO topicSections VALUES (501, 2, 'N'), (501, 2, 'N')",
+        "CREATE TABLE topicTasks (topicId INTEGER, taskId INTEGER, taskName TEXT, taskNumber INTEGER, del INTEGER)",
+        "INSERT INTO topicTasks VALUES (501, 601, 'Lift the load', 1, 0), (501, 601, 'Lift the load', 1, 0)",
+        "CREATE TABLE topicTaskHazards (topicId INTEGER, taskId INTEGER, taskHazardId INTEGER, hazardId INTEGER, hazards TEXT, hazardRiskLevel INTEGER, hazardSort INTEGER, hazardNotes TEXT, del INTEGER)",
+        "INSERT INTO topicTaskHazards VALUES (501, 601, 701, 11, 'Falling objects', 2, 1, '', 0)",
+        "CREATE TABLE topicTaskControls (topicId INTEGER, taskId INTEGER, taskHazardId INTEGER, taskHazardControlId INTEGER, controlId INTEGER, controls TEXT, controlSort INTEGER, controlNotes TEXT, del INTEGER)",
+        "INSERT INTO topicTaskControls VALUES (501, 601, 701, 801, 21, 'Wear a hard hat', 1, '', 0)",
+        "CREATE TABLE topicTraining (topicId INTEGER, reqTrainingId INTEGER, topicReqTrainingId INTEGER, desc TEXT, notes TEXT, sort INTEGER, del INTEGER)",
+        "CREATE TABLE topicPPE (topicId INTEGER, reqPPEId INTEGER, topicReqPPEId INTEGER, desc TEXT, notes TEXT, sort INTEGER, del INTEGER)",
+        "INSERT INTO topicPPE VALUES (501, 31, 901, 'Hard hat', '', 1, 0)",
+        "CREATE TABLE topicChemical (topicId INTEGER, topicChemicalId INTEGER, chemicalId INTEGER, name TEXT, hazard TEXT, del INTEGER)",
+        "CREATE TABLE topicPhotos (topicId INTEGER, pictureId INTEGER, taskId INTEGER, file TEXT, desc TEXT, modified INTEGER, del INTEGER)",
+        "INSERT INTO topicPhotos VALUES (501, 1001, 601, '/var/mobile/Applications/JSA/Documents/photo_7.jpg', 'The load', 0, 0)",
+        "CREATE TABLE topicUsers (topicId INTEGER, u INTEGER, del INTEGER, s TEXT, modified INTEGER)",
+        "INSERT INTO topicUsers VALUES (501, 41, 0, '/var/mobile/Applications/JSA/Documents/sig_3.png', 0), (501, 41, 0, '', 0)",
+        "CREATE TABLE hazards (hazardId INTEGER, name TEXT, desc TEXT)",
+        "INSERT INTO hazards VALUES (11, 'Falling objects', ''), (11, 'Falling objects', ''), (12, 'Noise', '')",
+        "CREATE TABLE controls (controlId INTEGER, name TEXT)",
+        "CREATE TABLE perProEquip (reqPPEId INTEGER, desc TEXT, sort INTEGER)",
+        "INSERT INTO perProEquip VALUES (31, 'Hard hat', 1), (32, 'Gloves', 2)",
+        "CREATE TABLE training (reqTrainingId INTEGER, desc TEXT, sort INTEGER)",
+        "CREATE TABLE chemical (chemicalId INTEGER, name TEXT, hazard TEXT)",
+        "CREATE TABLE groups (g INTEGER, gn TEXT)",
+        "CREATE TABLE users (u INTEGER, f TEXT, l TEXT)",
+        "INSERT INTO users VALUES (41, 'Sam', 'Ortiz'), (42, 'Lee', 'Park')",
+        "CREATE TABLE userGroupXRef (u INTEGER, g TEXT)",
+        "INSERT INTO userGroupXRef VALUES (41, '5'), (41, '5'), (42, '6')",
+    ];
+
+    [Fact]
+    public void An_Appcelerator_database_is_migrated_at_the_first_start_and_read_offline()
+    {
+        var dir = Directory.CreateTempSubdirectory("safetyjsa-app-").FullName;
+        using (var old = new SQLite.SQLiteConnection(Path.Combine(dir, "srtdb")))
+            foreach (var sql in Appcelerator) old.Execute(sql);
+        File.WriteAllText(Path.Combine(dir, "settings.json"), """{ "preferences": { "OnlineStatus": "offline" } }""");
+        AppHost.ResetDatabase(); // the first SqliteDatabase of this start migrates
+        try
+        {
+            AppHost.Run(async host =>
+            {
+                var db = Assert.IsType<SqliteDatabase>(Locator.Current.GetService<IDataProviderObservable>().CurrentDataProvider);
+                var topic = Assert.Single(await db.GetTopics("", 1));
+                Assert.Equal(("Legacy JSA", 501), (topic.Name, topic.TopicId));
+                Assert.Equal([2], (await db.GetTopic(501)).Sections.Select(x => x.SectionId));
+                var task = Assert.Single(await db.GetTasks(501));
+                Assert.Equal(("Lift the load", "Falling objects", "Wear a hard hat"), (task.Name, task.Hazards, task.Controls));
+                Assert.Equal(["Hard hat"], (await db.GetPPE(501)).Where(x => x.IsSelected).Select(x => x.Description));
+                Assert.Equal("/data/data/safetyjsa/photo_7.jpg", Assert.Single(await db.GetPhotos(501)).File);
+                var attendee = Assert.Single(await db.GetUsers(501, null), u => u.Selected == "1");
+                Assert.Equal(("Ortiz", "/data/data/safetyjsa/sig_3.png"), (attendee.LastName, attendee.SignatureFile));
+                Assert.Equal(["Ortiz"], (await db.GetUsers(0, [5])).Select(u => u.LastName));
+                Assert.Equal(2, (await db.GetHazards()).Count);
+                Assert.Equal(["JSAs", "Settings"], (await db.GetAllMenuItems()).Select(m => m.Title));
+
+                // Offline work goes on in the migrated tables: a new task gets a key of its own.
+                Assert.Equal(-1, await db.Save(501, new Models.TopicTask { Name = "Set it down" }));
+                Assert.Equal(2, (await db.GetTasksForSync(501)).Count);
+            }, dir);
+        }
+        finally
+        {
+            AppHost.ResetDatabase();
+        }
+    }
 }
