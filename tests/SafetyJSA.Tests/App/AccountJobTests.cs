@@ -24,6 +24,13 @@ public class AccountJobTests
         AppHost.Run(async host =>
         {
             await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+            // The sign-in browser closed without an answer: the app stays on login and says nothing.
+            Environment.SetEnvironmentVariable("JSA_LOGIN_HOST", "http://127.0.0.1:1");
+            await LoginPageModel().SsoLoginCommand.ExecuteAsync(null);
+            Assert.Contains("sign-in closed", host.Log);
+            Assert.DoesNotContain(host.Log, l => l.StartsWith("alert "));
+            Environment.SetEnvironmentVariable("JSA_LOGIN_HOST", server.App.Urls.First());
+
             await LoginPageModel().SsoLoginCommand.ExecuteAsync(null);
             Assert.StartsWith($"alert '{AppResources.TitleLoginSuccess}'", host.Log.Last(l => l.StartsWith("alert ")));
             await host.Until(() => SessionSteps.Location == "//jsa");

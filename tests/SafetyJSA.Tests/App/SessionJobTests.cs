@@ -150,7 +150,7 @@ public class SessionJobTests
             Assert.Equal("offline", SessionSteps.Variables.OnlineStatus);
             Assert.IsType<SqliteDatabase>(providers.CurrentDataProvider);
             Assert.Equal(AppResources.BtnOffline, account.OnlineOfflineText);
-            Assert.True(((SettingsViewModel)Shell.Current.CurrentPage.BindingContext).IsDownloadTabSelected);
+            Assert.Equal(1, Shell.Current.CurrentPage.FindByName<Syncfusion.Maui.TabView.SfTabView>("tabView").SelectedIndex);
 
             await account.OnlineOfflineCommand.ExecuteAsync(null);
             Assert.Equal("online", SessionSteps.Variables.OnlineStatus);
