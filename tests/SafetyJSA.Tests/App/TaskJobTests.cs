@@ -2,6 +2,7 @@ using Headless;
 using JsaServer;
 using Microsoft.Maui.Controls;
 using SafetyJSA.LocalizationResources;
+using SafetyJSA.Services;
 using SafetyJSA.ViewModels;
 using SafetyJSA.ViewModels.Tasks;
 using SafetyJSA.Views;
@@ -41,6 +42,20 @@ public class TaskJobTests
         var vm = (T)Shell.Current.CurrentPage.BindingContext;
         await host.Until(() => !vm.IsBusy);
         return vm;
+    }
+
+    /// <summary>Downloads the reference lists (Download tab), switches to offline as the Account tab does and makes an
+    /// offline JSA; returns the SQLite provider and the JSA's (negative) id.</summary>
+    internal static async Task<(SqliteDatabase, int)> OfflineJsa(HeadlessHost host)
+    {
+        await new SettingsViewModel().DownloadDatabasesCommand.ExecuteAsync(null);
+        Assert.StartsWith($"alert '{AppResources.TitleDatabasesDownloaded}'", LastAlert(host));
+        Splat.Locator.Current.GetService<IVariables>().OnlineStatus = "offline";
+        SafetyJSA.App.SetupDataProvider();
+        var db = (SqliteDatabase)Splat.Locator.Current.GetService<IDataProviderObservable>().CurrentDataProvider;
+        var id = await db.Save(new Models.Topic { Name = "Offline roof repair", Sections = [new() { SectionId = 2, ForcePageBreak = "N" }] }, 0);
+        Assert.True(id < 0);
+        return (db, id);
     }
 
     internal static string LastAlert(HeadlessHost host) => host.Log.Last(l => l.StartsWith("alert "));
@@ -159,5 +174,51 @@ public class TaskJobTests
         await hazards.UpdateAllCommand.ExecuteAsync(null);
         await host.Until(() => Shell.Current.CurrentPage is EditPage);
         Assert.Equal([("Falling objects", "Tether tools", 3)], ServerHazards());
+    });
+
+    [Fact]
+    public Task Offline_tasks_hazards_and_controls_are_kept_in_SQLite_and_shown_on_the_JSA_tab() => AppHost.RunLoggedIn(async (host, store) =>
+    {
+        var (db, id) = await OfflineJsa(host);
+        var tab = (await OpenJsa(host, id)).TrainingViewModel;
+
+        var tasks = await Open<AddEditTasksViewModel>(host, () => tab.AddEditTasksCommand.ExecuteAsync(null));
+        foreach (var name in new[] { "Set up the ladder", "Climb to the roof", "Check the gutters" })
+        {
+            tasks.NewTaskText = name;
+            await tasks.SaveCommand.ExecuteAsync(null);
+        }
+        await tasks.MoveDownCommand.ExecuteAsync(tasks.Tasks[0]);
+        Assert.StartsWith($"alert '{AppResources.TitleMoveDownTask}'", LastAlert(host));
+        await tasks.EditCommand.ExecuteAsync(tasks.Tasks[2]);
+        tasks.NewTaskText = "Clean the gutters";
+        await tasks.SaveCommand.ExecuteAsync(null);
+        host.Alerts.Answers.Enqueue(AppResources.BtnDelete);
+        await tasks.DeleteCommand.ExecuteAsync(tasks.Tasks[1]);
+        Assert.Equal([(1, "Climb to the roof"), (3, "Clean the gutters")], (await db.GetTasksForSync(id)).Select(t => (t.Number, t.Name)));
+        Assert.All(await db.GetTasksForSync(id), t => Assert.True(t.TaskId < 0));
+        tasks.BackButtonCommand.Execute(BackNavigationSource.ShellNavigation);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Tasks.Count == 2);
+
+        var task = tab.Tasks[0];
+        var hazards = await Open<AddEditHazardsViewModel>(host, () => tab.AddEditHazardsCommand.ExecuteAsync(task.Hazards[0]));
+        Assert.False(hazards.CanAddHazards);                            // the library grows online only
+        var falling = hazards.Hazards.Single(h => h.Name == "Falling objects");
+        (falling.IsSelected, falling.Notes, falling.RiskLevel) = (true, "Tether tools", 2);
+        await hazards.UpdateAllCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Tasks.Count == 2 && tab.Tasks[0].Hazards[0].HazardId != 0);
+        var saved = (await db.GetTaskHazardsForSync(id, task.TaskId)).Single();
+        Assert.Equal(("Tether tools", 2), (saved.Notes, saved.RiskLevel));
+
+        var shown = tab.Tasks[0].Hazards.Single();
+        Assert.Equal(("M", $"{AppResources.LblHazard}: Falling objects"), (shown.RiskLetter, shown.Name));
+        var controls = await Open<AddEditControlsViewModel>(host, () => tab.AddEditControlsCommand.ExecuteAsync(shown.Controls[0]));
+        Assert.False(controls.CanAddControls);
+        var hat = controls.Controls.Single(c => c.Name == "Wear a hard hat");
+        (hat.IsSelected, hat.Notes) = (true, "Chin strap on");
+        await controls.UpdateCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Tasks.Count == 2 && tab.Tasks[0].Hazards[0].Controls[0].ControlId != 0);
+        Assert.Equal("Chin strap on", (await db.GetTaskHazardControlsForSync(id, task.TaskId, saved.TaskHazardId)).Single().Notes);
+        Assert.Equal(($"{AppResources.LblControl}: Wear a hard hat", "Chin strap on"), (tab.Tasks[0].Hazards[0].Controls[0].Name, tab.Tasks[0].Hazards[0].Controls[0].Notes));
     });
 }
