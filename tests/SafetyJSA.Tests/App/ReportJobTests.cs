@@ -151,9 +151,9 @@ public class ReportJobTests
             using (var pdf = PdfDocument.Open(edit.TrainingViewModel.LocalPdfFilePath))
             {
                 var text = string.Join(" ", pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));
-                foreach (var part in new[] { "Trench", "ladder", "Slips,", "walkways", "Hard", "Ortiz" })
+                foreach (var part in new[] { "Trench dig", "Task (1): Set up the ladder", "Hazard: Slips, trips and falls", "Control: Keep walkways clear", "Hard hat", "Sam Ortiz" })
                     Assert.Contains(part, text);
-                Assert.DoesNotContain("Park", text);
+                Assert.DoesNotContain("Lee Park", text);
             }
 
             // The share button under it hands the file to the share sheet.
