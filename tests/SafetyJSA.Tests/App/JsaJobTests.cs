@@ -133,6 +133,7 @@ public class JsaJobTests
         Assert.Empty(store.Db.Topics.Where(x => x.Type == 1));
         var tab = edit.TrainingViewModel;
         await host.Until(() => tab.Name == name && !tab.IsBusy);
+        Assert.False(tab.CloneCommand.CanExecute(null)); // cloning is online only
         name = tab.Name += " (edited)";
         await tab.SaveCommand.ExecuteAsync(null);
         Assert.Equal((name, 1), ((await db.GetTopic(saved.TopicId)).Name, (await db.GetTopic(saved.TopicId)).Modified));
