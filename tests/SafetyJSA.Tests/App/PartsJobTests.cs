@@ -246,4 +246,67 @@ public class PartsJobTests
         }
         finally { Environment.SetEnvironmentVariable("HEADLESS_PHOTO", null); }
     });
+
+    [Fact]
+    public Task Offline_PPE_training_chemicals_workers_and_signatures_are_kept_in_SQLite() => AppHost.RunLoggedIn(async (host, store) =>
+    {
+        var (db, id) = await OfflineJsa(host);
+        var edit = await OpenJsa(host, id);
+        var tab = edit.TrainingViewModel;
+
+        var ppe = await Open<AddEditPPEViewModel>(host, () => tab.AddEditPPECommand.ExecuteAsync(null));
+        var glasses = ppe.PPE.Single(p => p.Description == "Safety glasses");
+        (glasses.IsSelected, glasses.Notes) = (true, "Tinted outdoors");
+        await ppe.UpdateCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.PPE.Count == 1);
+        Assert.Equal(("Tinted outdoors", 0), (await db.GetPPEForSync(id)).Select(p => (p.Notes, p.Delete)).Single());
+
+        var training = await Open<AddEditTrainingViewModel>(host, () => tab.AddEditTrainingCommand.ExecuteAsync(null));
+        training.Trainings.Single(t => t.Description == "First aid").IsSelected = true;
+        await training.UpdateCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Trainings.Count == 1);
+        Assert.Equal("First aid", tab.Trainings[0].Name);
+        Assert.Single(await db.GetTrainingsForSync(id));
+
+        var chemicals = await Open<AddEditChemicalViewModel>(host, () => tab.AddEditChemicalCommand.ExecuteAsync(null));
+        chemicals.SelectedChemical = chemicals.Chemicals.Single(c => c.Text == "Diesel fuel");
+        await host.Until(() => chemicals.AddCommand.CanExecute(null));
+        await chemicals.AddCommand.ExecuteAsync(null);
+        Assert.Equal(["Diesel fuel"], (await db.GetChemicals(id)).Select(c => c.Name));
+        host.Alerts.Answers.Enqueue(AppResources.BtnDelete);
+        await chemicals.DeleteCommand.ExecuteAsync(chemicals.TopicChemicals[0]);
+        Assert.Empty(await db.GetChemicalsForSync(id));
+        chemicals.BackButtonCommand.Execute(BackNavigationSource.ShellNavigation);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage);
+
+        // 32: the people still come from the server; the choice is kept in SQLite
+        var users = edit.UsersViewModel;
+        await host.Until(() => users.Users.Count == 3 && !users.IsBusy);
+        users.Users.Single(u => u.Label == "Ortiz, Sam").IsChecked = true;
+        await users.SaveUsersCommand.ExecuteAsync(null);
+        Assert.StartsWith($"alert '{AppResources.TitleSaveUser}'", LastAlert(host));
+        Assert.Equal("Sam", (await db.GetTopicUsers(id)).Single().FirstName);
+
+        // 33: the signature is a file beside the app's data
+        var sigs = edit.SignaturesViewModel;
+        await host.Until(() => sigs.Signatures.Count == 1);
+        async Task<byte[]> Select()
+        {
+            await sigs.SelectSignatureCommand.ExecuteAsync(sigs.Signatures.Single());
+            await host.Until(() => Shell.Current.CurrentPage is EditSingleSignaturePage && Shell.Current.CurrentPage.IsLoaded);
+            return sigs.SelectedSignatureBytes;
+        }
+        await Select();
+        Sign(new(10, 10), new(60, 30));
+        var drawn = sigs.SelectedSignatureBytes;
+        await host.Until(() => sigs.SaveSignatureCommand.CanExecute(null));
+        await sigs.SaveSignatureCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage && sigs.Signatures.Count == 1 && sigs.Signatures[0].SignatureFile != "");
+        Assert.Equal(drawn, File.ReadAllBytes(sigs.Signatures[0].SignatureFile));
+        Assert.Equal(drawn, await Select());
+        await host.Until(() => sigs.DeleteSignatureCommand.CanExecute(null));
+        await sigs.DeleteSignatureCommand.ExecuteAsync(null);
+        Assert.StartsWith($"alert '{AppResources.TitleSuccessDeleteSignature}'", LastAlert(host));
+        Assert.Equal("", (await db.GetTopicUsers(id)).Single().SignatureFile);
+    });
 }
