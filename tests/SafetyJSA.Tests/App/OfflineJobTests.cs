@@ -214,6 +214,19 @@ public class OfflineJobTests
         Assert.Single(await db.GetPhotos(topic.Id));
         Assert.Empty(await db.GetTopicsForSync());
         Assert.Empty(vm.JSAs);
+
+        // Changes to the stored copy go back too: a renamed task and a removed PPE.
+        var stored = Assert.Single(await db.GetTasksForSync(topic.Id));
+        stored.Name = "Open the main panel";
+        await db.Save(topic.Id, stored);
+        await db.Delete(topic.Id, Assert.Single(await db.GetPPEForSync(topic.Id)));
+        await Shell.Current.GoToAsync("///jsa");
+        settings = await Settings(host, AppResources.TabSync);
+        vm.SelectedJSA = vm.JSAs.Single(x => x.Value == topic.Id.ToString());
+        await Press(settings, AppResources.BtnSyncJSACloud);
+        Assert.Equal("Open the main panel", store.Db.Tasks.Single(t => t.TopicId == topic.Id).Name);
+        Assert.DoesNotContain(store.Db.TopicPpe, x => x.ParentId == topic.Id);
+        Assert.Empty(await db.GetPPEForSync(topic.Id));
     });
 
     /// The database the Appcelerator app left: no primary keys, rows saved twice, files kept with their folders.
