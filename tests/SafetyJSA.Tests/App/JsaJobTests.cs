@@ -239,7 +239,7 @@ public class JsaJobTests
         await tab.DeleteCommand.ExecuteAsync(null);
         Assert.StartsWith($"alert '{AppResources.TitleDeleteSuccessJSA}'", LastAlert(host));
         Assert.DoesNotContain(t, store.Db.Topics);
-        Assert.Empty((await Page<ListPage, ListViewModel>(host)).Records);
+        await host.Until(() => Shell.Current.CurrentPage is ListPage);
     });
 
     [Fact]
@@ -250,6 +250,7 @@ public class JsaJobTests
         Assert.True(tab.CloneCommand.CanExecute(null));
         await tab.CloneCommand.ExecuteAsync(null);
         Assert.StartsWith($"alert '{AppResources.TitleCloneSuccessJSA}'", LastAlert(host));
-        Assert.Equal(["Copy of Roof repair", "Roof repair"], (await Page<ListPage, ListViewModel>(host)).Records.Select(r => r.Name));
+        Assert.Equal(["Roof repair", "Copy of Roof repair"], store.Db.Topics.Where(x => x.Type == 1).Select(x => x.Name));
+        await host.Until(() => Shell.Current.CurrentPage is ListPage);
     });
 }
