@@ -115,9 +115,14 @@ public class OfflineJobTests
         var vm = (SelectOfflineJSAsViewModel)page.BindingContext;
         Assert.Equal(["Roof repair"], vm.JSAs.Select(x => x.Label));
         Assert.Equal(["All JSAs", "Excavation", "Electrical"], vm.BankGroups.Select(x => x.Text));
+        Assert.Equal(2, vm.BankJSAs.Count);
+        var download = Buttons(page).Single(b => b.Text == AppResources.BtnDownloadSelectedJSAs);
+        Assert.False(download.IsEnabled); // nothing ticked yet
+        page.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.DropDownList>().Single().SelectedItem = vm.BankGroups[1];
+        await host.Until(() => vm.BankJSAs.Count == 1);
         Tick(page, "Roof repair");
         Tick(page, "Trench excavation");
-        await host.Until(() => Buttons(page).Single(b => b.Text == AppResources.BtnDownloadSelectedJSAs).IsEnabled);
+        await host.Until(() => download.IsEnabled);
         await Press(page, AppResources.BtnDownloadSelectedJSAs);
         Assert.Contains($"alert '{AppResources.TitleConfirmDownloadJSAs}'", host.Log.Last(l => l.Contains(AppResources.MsgConfirmDownloadJSAs)));
         Assert.StartsWith($"alert '': {AppResources.MsgDownloadComplete}", LastAlert(host));
