@@ -69,6 +69,9 @@ public partial class AppShell : IObserver<IDataProvider>
     public async Task GetMenuHttp()
     {
         List<MenuItem> menuObj = await _RestService.GetMenuAsync();
+        // A failed request gives null (a 401 has already logged out and gone to login): keep the stored menu.
+        if (menuObj == null)
+            return;
         //get menu items from db if exist
         List<MenuItem> tmpMenuObj = await _MenuItemDatabase.GetAllMenuItems();
         // Stored rows are cleared before the fetched list is saved, so the table mirrors the last

@@ -106,9 +106,10 @@ public class SessionJobTests
     }
 
     [Fact]
-    public async Task Logout_from_the_account_tab_and_an_expired_session_both_end_on_login()
+    public async Task Logout_from_the_account_tab_and_a_session_expired_by_the_next_start_both_end_on_login()
     {
         await using var server = await JsaServerRun.Start();
+        var dataDir = Directory.CreateTempSubdirectory("safetyjsa-app-").FullName;
         AppHost.Run(async host =>
         {
             await SessionSteps.LogIn(host);
@@ -116,17 +117,20 @@ public class SessionJobTests
             Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgLogout}",
                 await SessionSteps.Alert(host, () => account.LogoutCommand.Execute(null)));
             await host.Until(() => SessionSteps.Location == "//login");
+            Assert.True(((LoginViewModel)Shell.Current.CurrentPage.BindingContext).IsLoginShown);
             Assert.Equal(0, SessionSteps.Variables.Auth);
             Assert.Null(SessionSteps.Variables.UsersLogin);
-
             await SessionSteps.LogIn(host);
-            server.Db.Sessions.Clear();
-            var list = (ListViewModel)Shell.Current.CurrentPage.BindingContext;
-            Assert.StartsWith("alert 'Unauthorized': Your session has expired. Please log back in.",
-                await SessionSteps.Alert(host, () => list.SearchCommand.Execute(null)));
-            await host.Until(() => SessionSteps.Location == "//login");
+        }, dataDir);
+
+        server.Db.Sessions.Clear();
+        AppHost.Run(async host =>
+        {
+            await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+            Assert.Contains("alert 'Unauthorized': Your session has expired. Please log back in. [|OK] -> OK", host.Log);
             Assert.Equal(0, SessionSteps.Variables.Auth);
-        });
+            await Task.Delay(500);   // the start-up job ends after the 401 (its menu request failed) without an error
+        }, dataDir);
     }
 
     [Fact]
