@@ -247,9 +247,9 @@ namespace SafetyJSA.ViewModels
 		#region Lifecycle Methods
 		protected override async Task OnPageAppearing()
 		{
-			// A session can be cleared elsewhere while this page is hidden. Both an empty login
-			// and Auth of zero are required before the page resets itself to the logged-out state.
-			if (string.IsNullOrWhiteSpace(Variables.UsersLogin) && Variables.Auth == 0)
+			// A session can be cleared elsewhere while this page is hidden (a logout, or the start-up
+			// device check setting Auth to 0). Auth of zero means no session, as in the constructor.
+			if (Variables.Auth == 0)
 			{
 				// user logged off
 				SetVariablesAfterLogout();

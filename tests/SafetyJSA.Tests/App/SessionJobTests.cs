@@ -102,6 +102,7 @@ public class SessionJobTests
             await host.Until(() => Shell.Current.CurrentPage is LoginPage);
             Assert.Contains(host.Log, l => l.StartsWith("alert 'Alert': Your account has been used on another device"));
             Assert.Equal(0, SessionSteps.Variables.Auth);
+            Assert.True(((LoginViewModel)Shell.Current.CurrentPage.BindingContext).IsLoginShown);
         }, dataDir);
     }
 
