@@ -135,9 +135,10 @@ public class PartsJobTests
         }
         async Task Save()
         {
+            var shown = sigs.Signatures.ToList();
             await host.Until(() => sigs.SaveSignatureCommand.CanExecute(null));
             await sigs.SaveSignatureCommand.ExecuteAsync(null);
-            await host.Until(() => Shell.Current.CurrentPage is EditPage && sigs.Signatures.Count == 2);
+            await host.Until(() => Shell.Current.CurrentPage is EditPage && sigs.Signatures.Count == 2 && !shown.Contains(sigs.Signatures[0]));
         }
         await SelectLee();
         Assert.False(sigs.SaveSignatureCommand.CanExecute(null));      // nothing drawn yet
@@ -198,8 +199,9 @@ public class PartsJobTests
             using (var turned = SKBitmap.Decode(vm.PhotoBytes)) Assert.True(turned.Height > turned.Width);
             vm.Description = "North slope";
             vm.SelectedTask = vm.TaskList[0];
+            var passed = AddEditPhotoViewModel.PassedPhoto;            // the tab's row, updated in place: wait for the reload
             await vm.UpdateCommand.ExecuteAsync(null);
-            await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Photos.Count == 1 && tab.Photos[0].Description == "North slope");
+            await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Photos.Count == 1 && tab.Photos[0] != passed && tab.Photos[0].Description == "North slope");
             lock (store) Assert.Equal(store.Db.Tasks.Single(t => t.TopicId == id).Id, Server().TaskId);
             using (var saved = SKBitmap.Decode(store.Read(Server().File))) Assert.True(saved.Height > saved.Width);
             Assert.Equal($"{AppResources.LblTask} (1): Replace shingles", tab.Photos[0].Task);
@@ -308,5 +310,40 @@ public class PartsJobTests
         await sigs.DeleteSignatureCommand.ExecuteAsync(null);
         Assert.StartsWith($"alert '{AppResources.TitleSuccessDeleteSignature}'", LastAlert(host));
         Assert.Equal("", (await db.GetTopicUsers(id)).Single().SignatureFile);
+    });
+
+    [Fact]
+    public Task Offline_a_photo_from_the_gallery_is_a_file_in_the_app_folder_then_described_linked_to_a_task_and_deleted() => AppHost.RunLoggedIn(async (host, store) =>
+    {
+        var (db, id) = await OfflineJsa(host);
+        var taskId = await db.Save(id, new Models.TopicTask { Name = "Replace shingles" });
+        var variables = Splat.Locator.Current.GetService<IVariables>();
+        (variables.AutoCropPhotos, variables.EditDescriptionAfterAutoCrop) = (true, true);
+        Picture(host.DataDir);
+        try
+        {
+            var tab = (await OpenJsa(host, id)).TrainingViewModel;
+            var picker = Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<PhotoPicker>().Single(p => p.UseMultiplePhotos);
+            var vm = await Open<AddEditPhotoViewModel>(host, () => picker.UseGalleryCommand.ExecuteAsync(null));
+            var photo = (await db.GetPhotosForSync(id)).Single();
+            Assert.True(photo.PictureId < 0);
+            Assert.Equal(File.ReadAllBytes(photo.File), vm.PhotoBytes);
+
+            vm.Description = "North slope";
+            vm.SelectedTask = vm.TaskList.Single();
+            var passed = AddEditPhotoViewModel.PassedPhoto;            // the tab's row, updated in place: wait for the reload
+            await vm.UpdateCommand.ExecuteAsync(null);
+            await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Photos.Count == 1 && tab.Photos[0] != passed && tab.Photos[0].Description == "North slope");
+            photo = (await db.GetPhotosForSync(id)).Single();
+            Assert.Equal(("North slope", taskId), (photo.Description, photo.TaskId));
+            Assert.Equal(vm.PhotoBytes, File.ReadAllBytes(photo.File));
+
+            vm = await Open<AddEditPhotoViewModel>(host, () => tab.EditPhotoCommand.ExecuteAsync(tab.Photos[0]));
+            host.Alerts.Answers.Enqueue(AppResources.BtnDeletePhoto);
+            await vm.DeleteCommand.ExecuteAsync(null);
+            await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Photos.Count == 0);
+            Assert.Empty(await db.GetPhotosForSync(id));
+        }
+        finally { Environment.SetEnvironmentVariable("HEADLESS_PHOTO", null); }
     });
 }
