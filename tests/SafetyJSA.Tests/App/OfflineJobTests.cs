@@ -153,6 +153,28 @@ public class OfflineJobTests
     });
 
     [Fact]
+    public Task A_free_account_has_no_Download_or_Sync_tab() => LoggedIn(async (host, store) =>
+    {
+        lock (store)
+        {
+            store.Db.Accounts.Add(new Account { Id = 100000, Expires = DateTime.Today.AddDays(30) });
+            store.Db.Users.First(u => u.Username == Store.SeedUser).AccountId = 100000;
+        }
+        Locator.Current.GetService<IVariables>().Logout();
+        await Shell.Current.GoToAsync("///login");
+        await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+        var login = (LoginViewModel)Shell.Current.CurrentPage.BindingContext;
+        (login.Username, login.Password) = (Store.SeedUser, Store.SeedPassword);
+        await login.LoginCommand.ExecuteAsync(null);
+        await host.Until(() => Shell.Current.CurrentPage is ListPage);
+
+        await Shell.Current.GoToAsync("///settings");
+        await host.Until(() => Shell.Current.CurrentPage is SettingsPage);
+        bool Shown(string tab) => ((VisualElement)Buttons(Shell.Current.CurrentPage).Single(b => b.Text == tab).Parent).IsVisible;
+        Assert.Equal((true, false, false), (Shown(AppResources.TabAccount), Shown(AppResources.TabDownload), Shown(AppResources.TabSync)));
+    });
+
+    [Fact]
     public Task Delete_all_removes_the_stored_JSAs_and_their_files_but_keeps_the_lists() => LoggedIn(async (host, store) =>
     {
         var db = new SqliteDatabase(null);
