@@ -58,6 +58,13 @@ public class TaskJobTests
         return (db, id);
     }
 
+    /// <summary>Picks a risk level in the hazard's drop-down on the hazards page.</summary>
+    static void PickRisk(object hazard, string text)
+    {
+        var list = Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.DropDownList>().Single(d => d.BindingContext == hazard);
+        list.SelectedItem = list.ItemsSource.Cast<Quararel.Maui.Models.DropDownListItem>().Single(i => i.Text == text);
+    }
+
     internal static string LastAlert(HeadlessHost host) => host.Log.Last(l => l.StartsWith("alert "));
 
     [Fact]
@@ -129,9 +136,11 @@ public class TaskJobTests
 
         // 22: two hazards with notes and risk
         var falling = hazards.Hazards.Single(h => h.Name == "Falling objects");
-        (falling.IsSelected, falling.Notes, falling.RiskLevel) = (true, "Tether tools", 3);
+        (falling.IsSelected, falling.Notes) = (true, "Tether tools");
+        PickRisk(falling, AppResources.DdlItemHigh);
         var wet = hazards.Hazards.Single(h => h.Name == "Wet roof");
-        (wet.IsSelected, wet.RiskLevel) = (true, 1);
+        wet.IsSelected = true;
+        PickRisk(wet, AppResources.DdlItemLow);
         await hazards.UpdateAllCommand.ExecuteAsync(null);
         await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Tasks.Count == 1 && tab.Tasks[0].Hazards.Count == 2);
         List<(string, string, int)> ServerHazards() { lock (store) return store.Db.TaskHazards.Where(l => l.ParentId == taskId)
