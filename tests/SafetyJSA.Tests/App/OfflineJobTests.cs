@@ -249,7 +249,7 @@ public class OfflineJobTests
         await db.Delete(topic.Id, Assert.Single(await db.GetPPEForSync(topic.Id)));
         await Shell.Current.GoToAsync("///jsa");
         settings = await Settings(host, AppResources.TabSync);
-        vm.SelectedJSA = vm.JSAs.Single(x => x.Value == topic.Id.ToString());
+        settings.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.DropDownList>().Single().SelectedItem = vm.JSAs.Single(x => x.Value == topic.Id.ToString());
         await Press(settings, AppResources.BtnSyncJSACloud);
         Assert.Equal("Open the main panel", store.Db.Tasks.Single(t => t.TopicId == topic.Id).Name);
         Assert.DoesNotContain(store.Db.TopicPpe, x => x.ParentId == topic.Id);
