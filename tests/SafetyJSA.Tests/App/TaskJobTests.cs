@@ -58,6 +58,20 @@ public class TaskJobTests
         return (db, id);
     }
 
+    /// <summary>Taps the row of the current page that shows text, as a finger runs its TapGestureRecognizer.</summary>
+    internal static Task Tap(string text)
+    {
+        Element e = Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Label>().First(l => l.Text == text);
+        while (e is not View { GestureRecognizers.Count: > 0 }) e = e.Parent;
+        var tap = ((View)e).GestureRecognizers.OfType<TapGestureRecognizer>().Single();
+        tap.Command.Execute(tap.CommandParameter);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The texts of the visible labels of the current page.</summary>
+    internal static List<string> Shown() =>
+        Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Label>().Where(l => l.IsVisible && l.Text != null).Select(l => l.Text).ToList();
+
     /// <summary>Picks a risk level in the hazard's drop-down on the hazards page.</summary>
     static void PickRisk(object hazard, string text)
     {
@@ -85,6 +99,11 @@ public class TaskJobTests
         Assert.Equal([(1, "Set up the ladder"), (2, "Climb to the roof")], Server());
 
         await vm.EditCommand.ExecuteAsync(vm.Tasks[1]);
+        vm.BackButtonCommand.Execute(BackNavigationSource.ShellNavigation);  // back while editing only leaves edit mode
+        Assert.False(vm.IsEditing);
+        Assert.IsType<AddEditTasksPage>(Shell.Current.CurrentPage);
+        await vm.EditCommand.ExecuteAsync(vm.Tasks[1]);
+        Assert.Equal((true, "Climb to the roof"), (vm.IsEditing, vm.NewTaskText));
         vm.NewTaskText = "Climb the ladder";
         await vm.SaveCommand.ExecuteAsync(null);
         Assert.False(vm.IsEditing);
@@ -122,7 +141,7 @@ public class TaskJobTests
         Assert.Equal(AppResources.LblEnterHazard, tab.Tasks[0].Hazards[0].Name);
 
         // 23: a new hazard for the library (an empty text is ignored)
-        var hazards = await Open<AddEditHazardsViewModel>(host, () => tab.AddEditHazardsCommand.ExecuteAsync(tab.Tasks[0].Hazards[0]));
+        var hazards = await Open<AddEditHazardsViewModel>(host, () => Tap(AppResources.LblEnterHazard));
         Assert.True(hazards.CanAddHazards);
         Assert.Equal("Replace shingles", hazards.CurrentTask.Name);
         var alerts = host.Log.Count(l => l.StartsWith("alert "));
@@ -151,7 +170,7 @@ public class TaskJobTests
         Assert.Equal(AppResources.LblEnterControl, shown.Controls.Single().Name);
 
         // 25 and 24: a new control for the library, then two controls of that hazard, one with notes
-        var controls = await Open<AddEditControlsViewModel>(host, () => tab.AddEditControlsCommand.ExecuteAsync(shown.Controls[0]));
+        var controls = await Open<AddEditControlsViewModel>(host, () => Tap(AppResources.LblEnterControl));
         Assert.Equal("Falling objects", controls.Hazard.Name);
         Assert.True(controls.CanAddControls);
         controls.NewControl = "Toe boards at the eaves";
@@ -171,6 +190,10 @@ public class TaskJobTests
         shown = tab.Tasks[0].Hazards.Single(h => h.Name == $"{AppResources.LblHazard}: Falling objects");
         Assert.Equal([$"{AppResources.LblControl}: Toe boards at the eaves", $"{AppResources.LblControl}: Wear a hard hat"], shown.Controls.Select(c => c.Name).Order());
         Assert.Equal("Both sides", shown.Controls.Single(c => c.Name.EndsWith("eaves")).Notes);
+        var labels = Shown();                                           // the JSA tab's rows, in order
+        var from = labels.IndexOf($"{AppResources.LblTask} (1): Replace shingles");
+        Assert.Equal([$"{AppResources.LblHazard}: Falling objects", "H", "Tether tools", $"{AppResources.LblControl}: Toe boards at the eaves", "Both sides",
+            $"{AppResources.LblControl}: Wear a hard hat", $"{AppResources.LblHazard}: Wet roof", "L", AppResources.LblEnterControl], labels.Skip(from + 1).Take(9));
 
         // removing: a control unticked, then a hazard unticked
         controls = await Open<AddEditControlsViewModel>(host, () => tab.AddEditControlsCommand.ExecuteAsync(shown.Controls[0]));
