@@ -140,11 +140,15 @@ public class PartsJobTests
             await sigs.SaveSignatureCommand.ExecuteAsync(null);
             await host.Until(() => Shell.Current.CurrentPage is EditPage && sigs.Signatures.Count == 2 && !shown.Contains(sigs.Signatures[0]));
         }
+        string Icon() => ((FileImageSource)Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Image>()
+            .Single(i => i.BindingContext is Models.JSAUser { FirstName: "Lee" }).Source).File;
+        Assert.Equal("redsignature.png", Icon());                      // the Signatures tab: not signed yet
         await SelectLee();
         Assert.False(sigs.SaveSignatureCommand.CanExecute(null));      // nothing drawn yet
         Sign(new(10, 10), new(60, 30));
         await Save();
         Assert.StartsWith($"alert '{AppResources.TitleSaveSignature}'", LastAlert(host));
+        Assert.Equal("signature.png", Icon());
         var first = store.Read(Signature());
         Assert.Equal(first, sigs.SelectedSignatureBytes);
 
