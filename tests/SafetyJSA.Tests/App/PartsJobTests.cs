@@ -347,6 +347,7 @@ public class PartsJobTests
             await vm.DeleteCommand.ExecuteAsync(null);
             await host.Until(() => Shell.Current.CurrentPage is EditPage && tab.Photos.Count == 0);
             Assert.Empty(await db.GetPhotosForSync(id));
+            Assert.False(File.Exists(photo.File));
         }
         finally { Environment.SetEnvironmentVariable("HEADLESS_PHOTO", null); }
     });
