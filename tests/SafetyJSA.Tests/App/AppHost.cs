@@ -46,31 +46,16 @@ public static class AppHost
         if (error is not null) ExceptionDispatchInfo.Throw(error);
     }
 
-    /// Starts the server stand-in in-process on a free port, points the app at it (JSA_API_HOST), signs the seeded user in
+    /// Starts the server stand-in in-process on a free port, points the app at it, signs the seeded user in
     /// on the login page and runs script on the JSA list with the server's store.
     public static async Task RunLoggedIn(Func<HeadlessHost, Store, Task> script, TimeSpan? timeout = null)
     {
-        var dir = Directory.CreateTempSubdirectory("jsa-server-").FullName;
-        await using var server = JsaApp.Create("http://127.0.0.1:0", dir);
-        await server.StartAsync();
-        Environment.SetEnvironmentVariable("JSA_API_HOST", server.Urls.First());
-        try
+        await using var server = await JsaServerRun.Start();
+        Run(async host =>
         {
-            Run(async host =>
-            {
-                await host.Until(() => Shell.Current?.CurrentPage is Views.LoginPage);
-                var login = (ViewModels.LoginViewModel)Shell.Current.CurrentPage.BindingContext;
-                (login.Username, login.Password) = (Store.SeedUser, Store.SeedPassword);
-                await login.LoginCommand.ExecuteAsync(null);
-                await host.Until(() => Shell.Current.CurrentState.Location.OriginalString == "//jsa");
-                await script(host, server.Services.GetRequiredService<Store>());
-            }, timeout: timeout);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("JSA_API_HOST", null);
-            Directory.Delete(dir, true);
-        }
+            await SessionSteps.LogIn(host);
+            await script(host, server.App.Services.GetRequiredService<Store>());
+        }, timeout: timeout);
     }
 
     /// Closes the app's shared SQLite connection (SqliteDatabase keeps one per process), so that the next start opens
@@ -86,5 +71,32 @@ public static class AppHost
     public static async Task Until(this HeadlessHost host, Func<bool> done)
     {
         while (!done()) await Task.Delay(20);
+    }
+}
+
+/// <summary>The server stand-in on a free loopback port in its own data folder; the app's API and sign-in hosts point at it.</summary>
+sealed class JsaServerRun : IAsyncDisposable
+{
+    public readonly string Dir = Directory.CreateTempSubdirectory("jsa-server-").FullName;
+    public WebApplication App { get; private set; } = null!;
+    public Db Db => App.Services.GetRequiredService<Store>().Db;
+    public string[] Mails => Directory.GetFiles(Path.Combine(Dir, "outbox")).Select(File.ReadAllText).ToArray();
+
+    public static async Task<JsaServerRun> Start()
+    {
+        var run = new JsaServerRun();
+        run.App = JsaApp.Create("http://127.0.0.1:0", run.Dir);
+        await run.App.StartAsync();
+        Environment.SetEnvironmentVariable("JSA_API_HOST", run.App.Urls.First());
+        Environment.SetEnvironmentVariable("JSA_LOGIN_HOST", run.App.Urls.First());
+        return run;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Environment.SetEnvironmentVariable("JSA_API_HOST", null);
+        Environment.SetEnvironmentVariable("JSA_LOGIN_HOST", null);
+        await App.DisposeAsync();
+        Directory.Delete(Dir, true);
     }
 }

@@ -16,44 +16,33 @@ public class LoginJobTests
     [Fact]
     public async Task Login_checks_the_fields_the_password_and_a_new_device_before_it_signs_in()
     {
-        var dir = Directory.CreateTempSubdirectory("jsa-server-").FullName;
-        await using var server = JsaApp.Create("http://127.0.0.1:0", dir);
-        await server.StartAsync();
+        await using var server = await JsaServerRun.Start();
         // The seeded user already uses another phone, so this one is a new device.
-        server.Services.GetRequiredService<Store>().Db.Users.First(u => u.Username == Store.SeedUser).Uuid = "another-phone";
-        Environment.SetEnvironmentVariable("JSA_API_HOST", server.Urls.First());
-        try
+        server.Db.Users.First(u => u.Username == Store.SeedUser).Uuid = "another-phone";
+        AppHost.Run(async host =>
         {
-            AppHost.Run(async host =>
+            await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+            var login = (LoginViewModel)Shell.Current.CurrentPage.BindingContext;
+            async Task<string> Login()
             {
-                await host.Until(() => Shell.Current.CurrentPage is LoginPage);
-                var login = (LoginViewModel)Shell.Current.CurrentPage.BindingContext;
-                async Task<string> Login()
-                {
-                    await login.LoginCommand.ExecuteAsync(null);
-                    return host.Log.Last(l => l.StartsWith("alert "));
-                }
+                await login.LoginCommand.ExecuteAsync(null);
+                return host.Log.Last(l => l.StartsWith("alert "));
+            }
 
-                Assert.StartsWith($"alert '{AppResources.TitleUsername}'", await Login());
-                (login.Username, login.Password) = (Store.SeedUser, "wrong");
-                Assert.StartsWith($"alert '{AppResources.TitleInvalid}': {AppResources.MsgInvalidUserNamePassword}", await Login());
+            Assert.StartsWith($"alert '{AppResources.TitleUsername}'", await Login());
+            (login.Username, login.Password) = (Store.SeedUser, "wrong");
+            Assert.StartsWith($"alert '{AppResources.TitleInvalid}': {AppResources.MsgInvalidUserNamePassword}", await Login());
 
-                login.Password = Store.SeedPassword;
-                Assert.StartsWith($"alert '{AppResources.TitleAccessCodeRequired}'", await Login());
-                Assert.True(login.IsAccessCodeShown);
-                Assert.StartsWith($"alert '{AppResources.TitleAccessCode}'", await Login());
+            login.Password = Store.SeedPassword;
+            Assert.StartsWith($"alert '{AppResources.TitleAccessCodeRequired}'", await Login());
+            Assert.True(login.IsAccessCodeShown);
+            Assert.StartsWith($"alert '{AppResources.TitleAccessCode}'", await Login());
 
-                var mail = File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "outbox")).Single());
-                login.AccessCode = Regex.Match(mail, "access code (\\d+)").Groups[1].Value;
-                Assert.StartsWith($"alert '{AppResources.TitleLoginSuccess}'", await Login());
-                Assert.Equal("Dana Miller", login.LoggedInAsName);
-                await host.Until(() => Shell.Current.CurrentState.Location.OriginalString == "//jsa");
-            });
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("JSA_API_HOST", null);
-            Directory.Delete(dir, true);
-        }
+            var mail = server.Mails.Single();
+            login.AccessCode = Regex.Match(mail, "access code (\\d+)").Groups[1].Value;
+            Assert.StartsWith($"alert '{AppResources.TitleLoginSuccess}'", await Login());
+            Assert.Equal("Dana Miller", login.LoggedInAsName);
+            await host.Until(() => Shell.Current.CurrentState.Location.OriginalString == "//jsa");
+        });
     }
 }

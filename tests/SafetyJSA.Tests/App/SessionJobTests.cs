@@ -13,33 +13,6 @@ using Splat;
 
 namespace SafetyJSA.Tests.App;
 
-/// <summary>The server stand-in on a free loopback port in its own data folder; the app's API and sign-in hosts point at it.</summary>
-sealed class JsaServerRun : IAsyncDisposable
-{
-    public readonly string Dir = Directory.CreateTempSubdirectory("jsa-server-").FullName;
-    public WebApplication App { get; private set; } = null!;
-    public Db Db => App.Services.GetRequiredService<Store>().Db;
-    public string[] Mails => Directory.GetFiles(Path.Combine(Dir, "outbox")).Select(File.ReadAllText).ToArray();
-
-    public static async Task<JsaServerRun> Start()
-    {
-        var run = new JsaServerRun();
-        run.App = JsaApp.Create("http://127.0.0.1:0", run.Dir);
-        await run.App.StartAsync();
-        Environment.SetEnvironmentVariable("JSA_API_HOST", run.App.Urls.First());
-        Environment.SetEnvironmentVariable("JSA_LOGIN_HOST", run.App.Urls.First());
-        return run;
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        Environment.SetEnvironmentVariable("JSA_API_HOST", null);
-        Environment.SetEnvironmentVariable("JSA_LOGIN_HOST", null);
-        await App.DisposeAsync();
-        Directory.Delete(Dir, true);
-    }
-}
-
 /// <summary>What the session and account job tests do as the user: log in, open the Account tab, wait for a dialog.</summary>
 static class SessionSteps
 {
