@@ -106,6 +106,7 @@ public class AccountJobTests
             await host.Until(() => Shell.Current.CurrentPage is RegistrationPage);
             var page = Shell.Current.CurrentPage;
             var register = ButtonOf(page, AppResources.BtnRegister);
+            Assert.Same(((BaseViewModel)page.BindingContext).Advertisements, page.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.Advertisement>().Single().ItemsSource);
 
             Assert.StartsWith($"alert '{AppResources.TitleMissingFirstName}'", await SessionSteps.Alert(host, () => Tap(register)));
 

@@ -6,6 +6,7 @@ using Quararel.Maui.Pages;
 using SafetyJSA.LocalizationResources;
 using SafetyJSA.ViewModels;
 using SafetyJSA.Views;
+using Syncfusion.Maui.TabView;
 
 namespace SafetyJSA.Tests.App;
 
@@ -106,16 +107,20 @@ public class MenuJobTests
         });
 
     [Fact]
-    public Task The_ads_fetched_when_a_JSA_opens_show_in_the_Advertisement_control_and_a_tap_opens_the_offer() =>
+    public Task The_ads_fetched_when_a_JSA_opens_show_on_its_Email_tab_and_a_tap_opens_the_offer() =>
         AppHost.RunLoggedIn(async (host, store) =>
         {
             // The list is static, as one per app process: empty it, as at a new start after an earlier test in this process.
             ((BaseViewModel)Shell.Current.CurrentPage.BindingContext).Advertisements.Clear();
             await Shell.Current.GoToAsync($"edit?id={ReportJobTests.AddJsa(store, "Roof repair", "Y")}&isnew=false");
-            await host.Until(() => Shell.Current.CurrentPage is EditPage { BindingContext: EditViewModel { EmailViewModel.Advertisements.Count: > 0 } });
-            var ads = ((EditViewModel)Shell.Current.CurrentPage.BindingContext).EmailViewModel.Advertisements;
+            await host.Until(() => Shell.Current.CurrentPage is EditPage { BindingContext: EditViewModel { IsBusy: false } });
+            var page = (EditPage)Shell.Current.CurrentPage;
+            var tabs = page.FindByName<SfTabView>("tabView");
+            var tab = page.FindByName<SfTabItem>("tabEmail");
+            tabs.SelectedIndex = tabs.Items.IndexOf(tab);
 
-            using var ad = new Advertisement { IntervalSeconds = 1, ItemsSource = ads };
+            // The banner turns at the control's own interval (10 s), the first time as well.
+            var ad = tab.GetVisualTreeDescendants().OfType<Advertisement>().Single();
             var image = ad.FindByName<ImageButton>("AdImageButton");
             await host.Until(() => image.Source is UriImageSource);
             // A 1080-pixel phone at density 2.625 is 411 units wide: the 360 banner, 56 high.
@@ -125,5 +130,5 @@ public class MenuJobTests
             ((IButtonController)image).SendClicked();
             await host.Until(() => host.Log.Skip(from).Any(l => l.StartsWith("browser ")));
             Assert.EndsWith("/files/ads/offer.html", Opened(host, "browser ", from));
-        });
+        }, TimeSpan.FromSeconds(60));
 }
