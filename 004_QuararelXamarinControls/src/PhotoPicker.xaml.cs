@@ -688,14 +688,14 @@ namespace Quararel.Xamarin.Controls {
       // or failure back to the awaiting caller, so its try/catch can report the error. The task
       // completes once the page is pushed, not when editing ends.
       Dispatcher.BeginInvokeOnMainThread(async () => {
-        try {
-          // Storage write permission is requested each time before the editor opens. A refusal fails
-          // the returned task instead of opening the page.
-          if (await Permissions.RequestAsync<Permissions.StorageWrite>() != PermissionStatus.Granted) {
-            tcs.SetException(new Exception($"Write permission is required so we can save your edited images to your library."));
-            return;
-          }
+        // Storage write permission is requested each time before the editor opens. A refusal fails
+        // the returned task instead of opening the page.
+        if (await Permissions.RequestAsync<Permissions.StorageWrite>() != PermissionStatus.Granted) {
+          tcs.SetException(new Exception($"Write permission is required so we can save your edited images to your library."));
+          return;
+        }
 
+        try {
           _EditorPage.ImageSource = image;
           await Navigation.PushAsync(_EditorPage);
           tcs.SetResult(null);

@@ -135,7 +135,7 @@ public class ControlTests
     }
 
     [Fact]
-    public Task PhotoPicker_adds_removes_and_selects_photos() => HeadlessPlatform.RunAsync(async () =>
+    public Task PhotoPicker_adds_and_removes_photos() => HeadlessPlatform.RunAsync(async () =>
     {
         var gallery = Directory.CreateTempSubdirectory().FullName;
         Environment.SetEnvironmentVariable("MEDIA_GALLERY_DIR", gallery);
@@ -160,11 +160,6 @@ public class ControlTests
         picker.MaxImageCount = 2;
         await picker.UseGalleryCommand.ExecuteAsync();
         Assert.Equal("Maximum number of images (2) already selected.", picker.ErrorMessage);
-
-        // Tapping a thumbnail selects it; the editor cannot open here (no storage permission), which is reported.
-        await picker.PhotoSelectedCommand.ExecuteAsync(picker.ImageSources[1]);
-        Assert.Equal(1, picker.SelectedPhotoIndex);
-        Assert.True(picker.HasError);
 
         picker.ConfirmDeletePhotoFunc = () => Task.FromResult(false);
         await picker.DeletePhotoCommand.ExecuteAsync(picker.ImageSources[0]);

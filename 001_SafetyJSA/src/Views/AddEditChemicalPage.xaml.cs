@@ -1,6 +1,7 @@
 using Microsoft.Maui.Controls.Xaml;
 using SafetyJSA.LocalizationResources;
 using SafetyJSA.ViewModels.Chemical;
+using Quararel.Maui.Helpers;
 
 
 namespace SafetyJSA.Views;
