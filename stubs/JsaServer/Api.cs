@@ -1,5 +1,5 @@
-// The stand-in's transport (ASMX <string> envelope, bearer session, syskey), the session and account calls (REST.md group A),
-// the Microsoft sign-in stand-in (REST.md section 4) and the file routes.
+// The stand-in's transport (ASMX <string> envelope, bearer session, syskey), the session and account calls,
+// the Microsoft sign-in stand-in and the file routes, as 001_SafetyJSA/src/Services/RestService.cs calls them.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -256,7 +256,7 @@ public partial class Api
             var grant = f["grant_type"].ToString() switch
             {
                 "authorization_code" => db.Grants.FirstOrDefault(x => x.Code == f["code"] && x.Redirect == f["redirect_uri"] && x.ClientId == f["client_id"]),
-                // Not bound to client_id: the app refreshes under another id than it signed in with (REST.md section 6 #3).
+                // Not bound to client_id: the app refreshes under another id than it signed in with (001_SafetyJSA/src/Services/IdentityService.cs).
                 "refresh_token" => db.Grants.FirstOrDefault(x => x.Code == "r" + f["refresh_token"]),
                 _ => null
             };

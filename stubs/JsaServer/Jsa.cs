@@ -1,4 +1,4 @@
-// The stand-in's JSA calls (REST.md groups B to H): topics, bank, tasks, hazards, controls, PPE, training, chemicals, photos,
+// The stand-in's JSA calls, as 001_SafetyJSA/src/Services/RestService.cs makes them: topics, bank, tasks, hazards, controls, PPE, training, chemicals, photos,
 // attendees and signatures, users, the report (preview page and mailed report), ads and safety docs. Every call is scoped to
 // the session's account; bank JSAs and the shared catalogues (account 0) are read-only to all accounts.
 using System.Text;
@@ -164,8 +164,21 @@ public partial class Api
         var t = Own(r, r.I("jsaTopicId"));
         (t.Status, t.Approved) = ("P", "N");
         var approvers = Users(r).Where(u => u.Admin && u.Username != null).Select(u => u.Email);
-        store.Mail(string.Join(", ", approvers), $"Approval requested: {t.Name}", $"{r.Me.First} {r.Me.Last} asks you to approve JSA {t.Id} \"{t.Name}\".");
+        store.Mail(string.Join(", ", approvers), $"Approval requested: {t.Name}", $"{r.Me.First} {r.Me.Last} asks you to approve JSA {t.Id} \"{t.Name}\".\nApprove: {r.Url($"approve/{t.Id}")}");
         return Ok;
+    }
+
+    /// <summary>The approver's act, done in the web portal, which the app does not have: the link in the request mail approves the JSA.</summary>
+    public string Approve(int id)
+    {
+        lock (store)
+        {
+            var t = store.Db.Topics.FirstOrDefault(x => x.Id == id && x.Status == "P");
+            if (t == null) return "No JSA awaits approval under this link.";
+            (t.Status, t.Approved) = ("A", "Y");
+            store.Save();
+            return $"JSA {t.Id} \"{t.Name}\" is approved.";
+        }
     }
 
     string Preview(Req r)
@@ -391,7 +404,7 @@ public partial class Api
             { controlId = x.Id, controlName = x.Name, taskHazardControlId = l?.Id ?? 0, notes = l?.Notes ?? "", taskHazardId = thId })));
     }
 
-    /// <summary>Links a control to a task hazard; the task comes from the task hazard, since the client sends taskId 0 (REST.md section 6 #2).</summary>
+    /// <summary>Links a control to a task hazard; the task comes from the task hazard, since the client sends taskId 0 (001_SafetyJSA/src/ViewModels/Tasks/AddEditControlsViewModel.cs).</summary>
     static string SaveControl(Req r)
     {
         var t = Own(r, r.I("jsaTopicId"));

@@ -1,6 +1,6 @@
 // Stands in for the SafetyJSA web service (jsa.asmx, SafetyDocs.asmx and the files it serves) and for the Microsoft
 // sign-in (login.microsoftonline.com/common/oauth2), which the app calls and which cannot be had here.
-// The contract is the client code (001 Services/RestService.cs), written up in shared/spec/REST.md.
+// The contract is the client code: 001_SafetyJSA/src/Services/RestService.cs.
 // Usage: dotnet run --project stubs/JsaServer [-- PORT [DATA_FOLDER]]   (or JSA_SERVER_PORT / JSA_SERVER_DATA)
 using JsaServer;
 
@@ -28,6 +28,7 @@ namespace JsaServer
             app.MapMethods("/{service}.asmx/{method}", ["GET", "POST"], (HttpContext ctx, string service, string method) => api.Handle(ctx, service, method));
             app.MapGet("/{tenant}/oauth2/authorize", api.Authorize);
             app.MapPost("/{tenant}/oauth2/token", (Delegate)api.Token);
+            app.MapGet("/approve/{id:int}", api.Approve);
             return app;
         }
     }

@@ -65,7 +65,7 @@ public class Db
 public class Store
 {
     static readonly JsonSerializerOptions Opts = new() { IncludeFields = true };
-    public const string SeedUser = "demo", SeedPassword = "demo123", SeedEmail = "demo@acme.example";
+    public const string SeedUser = "demo", SeedPassword = "demo123", SeedEmail = "demo@acme.test";
     public readonly string Dir;
     readonly string file;
     int mails;
@@ -120,8 +120,8 @@ public class Store
         int Group(string name) { var g = new Item { Id = db.Next(), AccountId = 1, Name = name }; db.Groups.Add(g); return g.Id; }
         int all = Group("All Users"), crew = Group("Field Crew"), sup = Group("Supervisors");
         db.Users.Add(new User { Id = db.Next(), AccountId = 1, Username = SeedUser, Password = SeedPassword, Email = SeedEmail, First = "Dana", Last = "Miller", Admin = true, AddHazards = 1, AddControls = 1, Groups = [all, sup] });
-        db.Users.Add(new User { Id = db.Next(), AccountId = 1, Email = "sam@acme.example", First = "Sam", Last = "Ortiz", Groups = [all, crew] });
-        db.Users.Add(new User { Id = db.Next(), AccountId = 1, Email = "lee@acme.example", First = "Lee", Last = "Park", Groups = [all, crew] });
+        db.Users.Add(new User { Id = db.Next(), AccountId = 1, Email = "sam@acme.test", First = "Sam", Last = "Ortiz", Groups = [all, crew] });
+        db.Users.Add(new User { Id = db.Next(), AccountId = 1, Email = "lee@acme.test", First = "Lee", Last = "Park", Groups = [all, crew] });
 
         int Add(List<Item> list, string name, string desc = "") { var i = new Item { Id = db.Next(), Name = name, Desc = desc, Sort = list.Count + 1 }; list.Add(i); return i.Id; }
         var h = new[] { "Falling objects", "Slips, trips and falls", "Electrical shock", "Noise", "Cave-in", "Hot surfaces" }.Select(x => Add(db.Hazards, x)).ToArray();

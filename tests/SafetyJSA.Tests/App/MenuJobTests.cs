@@ -64,7 +64,7 @@ public class MenuJobTests
             Assert.True(vm.IsEditing && !vm.IsGroupListShown);
             vm.SelectedUserFirstName = "Samuel";
             await vm.SaveCommand.ExecuteAsync(null);
-            Assert.Equal("Samuel", store.Db.Users.Single(u => u.Email == "sam@acme.example").First);
+            Assert.Equal("Samuel", store.Db.Users.Single(u => u.Email == "sam@acme.test").First);
             Assert.Contains("Samuel Ortiz", Names());
 
             // A worker on a JSA is kept, with a warning; a user on none is deleted.
