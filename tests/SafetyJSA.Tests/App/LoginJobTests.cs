@@ -45,4 +45,32 @@ public class LoginJobTests
             await host.Until(() => Shell.Current.CurrentState.Location.OriginalString == "//jsa");
         });
     }
+
+    [Fact]
+    public async Task A_held_or_expired_account_is_told_so_and_stays_on_the_login_page()
+    {
+        await using var server = await JsaServerRun.Start();
+        var account = server.Db.Accounts.Single(a => a.Id == 1);
+        AppHost.Run(async host =>
+        {
+            await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+            var login = (LoginViewModel)Shell.Current.CurrentPage.BindingContext;
+            (login.Username, login.Password) = (Store.SeedUser, Store.SeedPassword);
+            async Task<string> Login()
+            {
+                await login.LoginCommand.ExecuteAsync(null);
+                return host.Log.Last(l => l.StartsWith("alert "));
+            }
+
+            account.Status = "H";
+            Assert.StartsWith($"alert '{AppResources.TitleAccountOnHold}': {AppResources.MsgAccountOnHold}", await Login());
+            (account.Status, account.Expires) = ("A", DateTime.Today.AddDays(-1));
+            Assert.StartsWith($"alert '{AppResources.TitleExpiredAccount}': {AppResources.MsgExpiredAccount}", await Login());
+            // A free (registered) account that ran out is told how to subscribe.
+            server.Db.Accounts.Add(new Account { Id = 100000, Expires = DateTime.Today.AddDays(-1) });
+            server.Db.Users.First(u => u.Username == Store.SeedUser).AccountId = 100000;
+            Assert.StartsWith($"alert '{AppResources.TitleExpiredAccount}': {AppResources.MsgExpired}:", await Login());
+            Assert.Equal("//login", SessionSteps.Location);
+        });
+    }
 }

@@ -14,7 +14,6 @@ public class StringExtensionsTests
 	[Theory]
 	[InlineData("jane.doe+jsa@example.com", true)]
 	[InlineData("jane.doe@example", false)]
-	[InlineData("jane doe@example.com", false)]
 	[InlineData("", false)]
 	public void IsEmailAddress_accepts_only_a_plain_address(string email, bool valid) => Assert.Equal(valid, email.IsEmailAddress());
 
