@@ -737,11 +737,14 @@ namespace SafetyJSA.Converters
                 sb.Append("<div>");
                 sb.Append("<div style=\"" + fontSize + "; padding-left: 2px;\">" + Encode(x.Name) + "</div>");
                 sb.Append("</div>");
-                sb.Append("</td></tr>");
+                sb.Append("</td>");
 
                 foreach (var y in x.Hazards)
                 {
-                    sb.AppendLine("<tr>");
+                    if (x.Hazards.IndexOf(y) > 0)
+                    {
+                        sb.AppendLine("<tr>");
+                    }
 
                     // The hazard's rowspan is its own control count. The counts summed here must
                     // agree with the rows the control loop emits, or the columns shift.
@@ -775,7 +778,7 @@ namespace SafetyJSA.Converters
                     sb.AppendLine("<div style=\"" + fontSize + "; padding-left: 2px;\">" + Encode(y.Name) + hzdImg + "</div>");
                     sb.AppendLine("</div>");
 
-                    sb.AppendLine("</td></tr>");
+                    sb.AppendLine("</td>");
 
                     foreach (var cntrl in y.Controls)
                     {
