@@ -11,6 +11,8 @@ namespace SafetyJSA.Services;
 /// </summary>
 public class ShellRoutingService : IRoutingService
 {
+    private SelectOfflineJSAsPage _SelectOfflineJSAsPage;
+
     public Task Registration()
     {
         return Shell.Current.GoToAsync(Constants.RegistrationPageRoute);
@@ -21,9 +23,15 @@ public class ShellRoutingService : IRoutingService
         return Shell.Current.GoToAsync(Constants.LoginAssistance);
     }
 
+    /// <summary>
+    /// One page serves the view model on every visit, so no page closed earlier stays bound to it.
+    /// </summary>
     public Task SelectOfflineJSAs(SelectOfflineJSAsViewModel viewModel)
     {
-        return Shell.Current.Navigation.PushAsync(new SelectOfflineJSAsPage { BindingContext = viewModel });
+        if (_SelectOfflineJSAsPage?.BindingContext != viewModel)
+            _SelectOfflineJSAsPage = new SelectOfflineJSAsPage { BindingContext = viewModel };
+
+        return Shell.Current.Navigation.PushAsync(_SelectOfflineJSAsPage);
     }
 
     /// <summary>

@@ -196,6 +196,7 @@ namespace SafetyJSA.ViewModels
         private async Task LoadJSAs()
         {
             JSAs.Clear();
+            SelectedJSAs.Clear();
 
             var jsas = await TryToGetJSAsFromService();
             if (jsas == null || jsas.Count == 0)
@@ -227,6 +228,7 @@ namespace SafetyJSA.ViewModels
         private async Task LoadBankJSAs()
         {
             BankJSAs.Clear();
+            SelectedBankJSAs.Clear();
 
             // With no group selected, "0" is sent as the group filter.
             var jsas = await _Service.GetBanks(string.Empty, SelectedBankGroup?.Value ?? "0");

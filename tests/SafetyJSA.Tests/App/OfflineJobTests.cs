@@ -144,12 +144,16 @@ public class OfflineJobTests
         var attendee = Assert.Single(await db.GetUsersForSync(mine));
         Assert.Equal(Png, File.ReadAllBytes(attendee.SignatureFile));
 
-        // Ticking a JSA that is already stored asks first; No unticks it.
+        // A second visit starts with nothing selected and Download disabled. Ticking a JSA that is already stored asks
+        // once; No unticks it.
         page = await SelectionPage(host, settings);
+        Assert.Equal((0, 0, false), (vm.SelectedJSAs.Count, vm.SelectedBankJSAs.Count, vm.DownloadSelectedCommand.CanExecute(null)));
+        var from = host.Log.Count;
         host.Alerts.Answers.Enqueue("No");
         Tick(page, "Roof repair");
         await host.Until(() => LastAlert(host).StartsWith($"alert '{AppResources.TitleAlreadyDownloaded}': {AppResources.MsgThe} 'Roof repair' {AppResources.MsgAlreadyDownloaded}"));
         await host.Until(() => !((SelectOfflineJSAsViewModel)page.BindingContext).JSAs.Single().IsChecked);
+        Assert.Single(host.Log.Skip(from), l => l.StartsWith($"alert '{AppResources.TitleAlreadyDownloaded}'"));
     });
 
     [Fact]
