@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Headless;
 using JsaServer;
 using Microsoft.Maui.Controls;
@@ -93,10 +94,10 @@ public class ReportJobTests
                 Assert.Contains("Roof repair", await http.GetStringAsync(opened["open ".Length..]));
 
             // 35: a mistyped copy address is named and nothing is sent; then the Word report goes to To and both copies,
-            // the unticked one too. (The app takes top-level domains of 2 to 4 letters, so not the seeded ".example".)
+            // the unticked one too.
             var send = tab.FindByName<Button>("BtnEmailJSADocument");
             Assert.Equal(AppResources.BtnEmailJSADocument, send.Text);
-            (email.ToEmail, email.Cc1Email) = ("dana@acme.co", "boss@acme");
+            email.Cc1Email = "boss@acme";
             Assert.StartsWith($"alert '': {AppResources.ValidateEmaiCC1}", await Press(host, send, "alert "));
             Assert.Empty(Mails(store));
 
@@ -105,7 +106,7 @@ public class ReportJobTests
             Assert.StartsWith($"alert '{AppResources.TitleEmailSent}': {AppResources.MsgEmailSent}", await Press(host, send, "alert "));
             await host.Until(() => Shell.Current.CurrentState.Location.OriginalString == "//jsa");
             var mail = Assert.Single(Mails(store));
-            Assert.Contains($"To: dana@acme.co\nCc: boss@acme.co,crew@acme.co\nSubject: Job Safety Analysis: Roof repair", mail);
+            Assert.Contains($"To: {Store.SeedEmail}\nCc: boss@acme.co,crew@acme.co\nSubject: Job Safety Analysis: Roof repair", mail);
             var report = Directory.GetFiles(Path.Combine(store.Dir, "outbox"), "*-report.doc").Single();
             Assert.Contains("Set up the ladder", File.ReadAllText(report));
             // Only the ticked copy address is kept for the next report.
@@ -122,6 +123,12 @@ public class ReportJobTests
             Assert.Equal("P", store.Db.Topics.Single(t => t.Id == pendingId).Status);
             Assert.Contains("Subject: Approval requested: Boiler shutdown", Mails(store).Last());
             Assert.Equal(2, Mails(store).Length);
+
+            // The approver's link in that mail approves it: reopened, it can be mailed.
+            using (var http = new HttpClient())
+                await http.GetStringAsync(Regex.Match(Mails(store).Last(), "Approve: (\\S+)").Groups[1].Value);
+            (page, edit) = await OpenJsa(host, pendingId);
+            Assert.Equal(AppResources.BtnEmailJSADocument, Tab<EmailContent>(page, "tabEmail").FindByName<Button>("BtnEmailJSADocument").Text);
         });
 
     [Fact]
