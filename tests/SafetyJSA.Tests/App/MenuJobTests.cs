@@ -6,7 +6,7 @@ using Quararel.Maui.Pages;
 using SafetyJSA.LocalizationResources;
 using SafetyJSA.ViewModels;
 using SafetyJSA.Views;
-using Syncfusion.Maui.TabView;
+using SafetyJSA.Views.Edit;
 
 namespace SafetyJSA.Tests.App;
 
@@ -112,12 +112,8 @@ public class MenuJobTests
         {
             // The list is static, as one per app process: empty it, as at a new start after an earlier test in this process.
             ((BaseViewModel)Shell.Current.CurrentPage.BindingContext).Advertisements.Clear();
-            await Shell.Current.GoToAsync($"edit?id={ReportJobTests.AddJsa(store, "Roof repair", "Y")}&isnew=false");
-            await host.Until(() => Shell.Current.CurrentPage is EditPage { BindingContext: EditViewModel { IsBusy: false } });
-            var page = (EditPage)Shell.Current.CurrentPage;
-            var tabs = page.FindByName<SfTabView>("tabView");
-            var tab = page.FindByName<SfTabItem>("tabEmail");
-            tabs.SelectedIndex = tabs.Items.IndexOf(tab);
+            var (page, _) = await ReportJobTests.OpenJsa(host, ReportJobTests.AddJsa(store, "Roof repair", "Y"));
+            var tab = ReportJobTests.Tab<EmailContent>(page, "tabEmail");
 
             // The banner turns at the control's own interval (10 s), the first time as well.
             var ad = tab.GetVisualTreeDescendants().OfType<Advertisement>().Single();

@@ -41,16 +41,15 @@ public class ReportJobTests
     }
 
     /// Opens the JSA from the list as a row tap does and waits until its page has loaded.
-    static async Task<(EditPage, EditViewModel)> OpenJsa(HeadlessHost host, int topicId)
+    internal static async Task<(EditPage, EditViewModel)> OpenJsa(HeadlessHost host, int topicId)
     {
-        await Shell.Current.GoToAsync($"edit?id={topicId}&isnew=false");
-        await host.Until(() => Shell.Current.CurrentPage is EditPage { BindingContext: EditViewModel { Topic: not null, IsBusy: false } });
-        var page = (EditPage)Shell.Current.CurrentPage;
-        return (page, (EditViewModel)page.BindingContext);
+        var edit = await TaskJobTests.OpenJsa(host, topicId);
+        await host.Until(() => !edit.IsBusy);
+        return ((EditPage)Shell.Current.CurrentPage, edit);
     }
 
     /// Taps a tab of the edit page and returns what it shows.
-    static T Tab<T>(EditPage page, string name)
+    internal static T Tab<T>(EditPage page, string name)
     {
         var tabs = page.FindByName<SfTabView>("tabView");
         var tab = page.FindByName<SfTabItem>(name);
