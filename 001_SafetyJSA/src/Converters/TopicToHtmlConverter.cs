@@ -724,8 +724,8 @@ namespace SafetyJSA.Converters
             {
                 // The task's rowspan is the total number of controls across its hazards. Example:
                 // hazards with 2 and 1 controls give rowspan 3. A task with no hazards, or whose
-                // hazards have no controls, gets rowspan 0.
-                var sumOfControls = x.Hazards.Sum(x => x.Controls.Count);
+                // hazards have no controls, spans one row.
+                var sumOfControls = Math.Max(1, x.Hazards.Sum(x => x.Controls.Count));
 
                 sb.AppendLine("<tr>");
 
@@ -746,9 +746,10 @@ namespace SafetyJSA.Converters
                         sb.AppendLine("<tr>");
                     }
 
-                    // The hazard's rowspan is its own control count. The counts summed here must
-                    // agree with the rows the control loop emits, or the columns shift.
-                    var cntrlCount = y.Controls.Count;
+                    // The hazard's rowspan is its own control count, or one row for a hazard with
+                    // no controls yet. The counts summed here must agree with the rows emitted, or
+                    // the columns shift.
+                    var cntrlCount = Math.Max(1, y.Controls.Count);
 
                     sb.AppendLine("<td valign=\"top\" rowspan=\"" + cntrlCount.ToString() + "\" style=\"height:100%; width:" + hazardNameColWidth + ";\">");
 

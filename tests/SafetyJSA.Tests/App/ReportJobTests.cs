@@ -135,7 +135,12 @@ public class ReportJobTests
         AppHost.RunLoggedIn(async (host, store) =>
         {
             var id = AddJsa(store, "Trench dig", "Y");
-            lock (store) store.Db.Tasks.Add(new JsaTask { Id = store.Db.Next(), TopicId = id, Number = 2, Name = "Clear the site" });
+            // A task with no hazard yet comes first.
+            lock (store)
+            {
+                store.Db.Tasks.Single(t => t.TopicId == id).Number = 2;
+                store.Db.Tasks.Add(new JsaTask { Id = store.Db.Next(), TopicId = id, Number = 1, Name = "Clear the site" });
+            }
             // Settings > Download: the reference databases and this JSA; then offline.
             await Shell.Current.GoToAsync("//settings");
             await host.Until(() => Shell.Current.CurrentPage is SettingsPage);
@@ -158,11 +163,11 @@ public class ReportJobTests
             using (var pdf = PdfDocument.Open(edit.TrainingViewModel.LocalPdfFilePath))
             {
                 var text = string.Join(" ", pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));
-                foreach (var part in new[] { "Trench dig", "Task (1): Set up the ladder", "Task (2): Clear the site", "Hazard: Slips, trips and falls", "Control: Keep walkways clear", "Hard hat", "Sam Ortiz" })
+                foreach (var part in new[] { "Trench dig", "Task (1): Clear the site", "Task (2): Set up the ladder", "Hazard: Slips, trips and falls", "Control: Keep walkways clear", "Hard hat", "Sam Ortiz" })
                     Assert.Contains(part, text);
                 Assert.DoesNotContain("Lee Park", text);
-                // Task 1's hazard and control stand beside it, each in its column: left to right, the task, the hazard,
-                // the Hazard header (centred), the control, the Control header.
+                // Task 2's hazard and control stand beside it, each in its column, below task 1 with no hazard: left to
+                // right, the task, the hazard, the Hazard header (centred), the control, the Control header.
                 var words = pdf.GetPage(1).GetWords().ToList();
                 var left = new[] { "Set", "Slips,", "Hazard", "Keep", "Control" }.Select(t => words.First(w => w.Text == t).BoundingBox.Left).ToArray();
                 Assert.Equal(left.Order(), left);
