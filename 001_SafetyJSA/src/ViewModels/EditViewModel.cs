@@ -147,14 +147,14 @@ namespace SafetyJSA.ViewModels
             // get html from the variety of viewmodels
             var converter = new TopicToHtmlConverter(Variables);
             // Only users whose row is checked in the Users tab are included, matched by UserId
-            // string. UserList is null until that tab has loaded, which would throw here.
+            // string. UserList is null until that tab has loaded, and then no user is included.
             var html = converter.Convert(Topic,
                                         TrainingViewModel.Tasks.ToList(),
                                         TrainingViewModel.PPE.ToList(),
                                         TrainingViewModel.Trainings.ToList(),
                                         TrainingViewModel.Chemicals.ToList(),
                                         TrainingViewModel.Photos.ToList(),
-                                        UsersViewModel.UserList.Where(x => UsersViewModel.Users.Any(z => z.IsChecked && z.Value == x.UserId.ToString())).ToList());
+                                        (UsersViewModel.UserList ?? new List<JSAUser>()).Where(x => UsersViewModel.Users.Any(z => z.IsChecked && z.Value == x.UserId.ToString())).ToList());
 
             var fileManager = Splat.Locator.Current.GetService<IFileManager>();
             // The file name depends only on the topic id, so rebuilding for the same topic targets

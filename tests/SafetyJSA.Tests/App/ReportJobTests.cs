@@ -176,5 +176,21 @@ public class ReportJobTests
             // The share button under it hands the file to the share sheet.
             var shared = await Press(host, (Button)((Layout)generate.Parent).Children[1], "share -> ");
             Assert.True(File.Exists(Path.Combine(shared["share -> ".Length..], $"JSA-{id}.pdf")));
+
+            // With no connection the Users tab cannot load its list: the PDF is still printed, without workers.
+            var apiHost = Environment.GetEnvironmentVariable("JSA_API_HOST");
+            Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+            await Shell.Current.GoToAsync("//jsa");
+            (page, edit) = await OpenJsa(host, id);
+            await host.Until(() => edit.TrainingViewModel.Tasks.Count > 0);
+            Tap(Tab<TrainingContent>(page, "tabTraining").FindByName<Button>("GeneratePdfButton"));
+            await host.Until(() => edit.TrainingViewModel.IsLocalPdfVisible);
+            Environment.SetEnvironmentVariable("JSA_API_HOST", apiHost);
+            using (var pdf = PdfDocument.Open(edit.TrainingViewModel.LocalPdfFilePath))
+            {
+                var text = string.Join(" ", pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));
+                Assert.Contains("Task (2): Set up the ladder", text);
+                Assert.DoesNotContain("Sam Ortiz", text);
+            }
         });
 }
