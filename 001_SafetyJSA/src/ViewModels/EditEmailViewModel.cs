@@ -126,7 +126,7 @@ public class EditEmailViewModel : BaseViewModel
         _ShouldRequestApprovalAndNotEmail = false;
         // Approval replaces emailing only when approvals are required, the level is "R" and this
         // topic is not yet approved; any other combination emails the report.
-        if (Variables.RequireApprovals == "Y" && Variables.ApprovalLevel == "R" && Topic.Approved == "N")
+        if (Variables.RequireApprovals == "Y" && Variables.ApprovalLevel == "R" && Topic?.Approved == "N")
         {
             EmailButtonLabel = AppResources.BtnRequestApproval;
             _ShouldRequestApprovalAndNotEmail = true;

@@ -135,10 +135,12 @@ namespace SafetyJSA.ViewModels
         }
 
         /// <summary>
-        /// Local PDF generation is offered only offline and only until one has been built.
+        /// Local PDF generation needs a loaded topic and is offered only offline and only until
+        /// one has been built.
         /// </summary>
         private bool CanGeneratePdf() =>
-            !IsOnline && !TrainingViewModel.IsLocalPdfVisible;
+            Topic != null
+            && !IsOnline && !TrainingViewModel.IsLocalPdfVisible;
 
         private async Task GeneratePdf()
         {
@@ -179,9 +181,11 @@ namespace SafetyJSA.ViewModels
             if (Topic != null)
                 return;
 
-            // A failed fetch leaves Topic null; every tab then gets null and the next appearance
-            // tries again.
+            // A failed fetch shows an error and leaves Topic null; every tab then gets null and
+            // the next appearance tries again.
             Topic = await TryToGetTopicFromDataProvider();
+            if (Topic == null)
+                await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
 
             EmailViewModel.Topic = Topic;
             TrainingViewModel.Topic = Topic;
@@ -240,6 +244,7 @@ namespace SafetyJSA.ViewModels
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 PreviewCommand.NotifyCanExecuteChanged();
+                GeneratePdfCommand.NotifyCanExecuteChanged();
                 EmailViewModel.EmailCommand.NotifyCanExecuteChanged();
             });
         }

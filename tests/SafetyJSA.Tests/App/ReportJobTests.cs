@@ -128,6 +128,16 @@ public class ReportJobTests
                 await http.GetStringAsync(Regex.Match(Mails(store).Last(), "Approve: (\\S+)").Groups[1].Value);
             (page, edit) = await OpenJsa(host, pendingId);
             Assert.Equal(AppResources.BtnEmailJSADocument, Tab<EmailContent>(page, "tabEmail").FindByName<Button>("BtnEmailJSADocument").Text);
+
+            // With the server gone the JSA cannot load: the error shows and the page stays.
+            var apiHost = Environment.GetEnvironmentVariable("JSA_API_HOST");
+            Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+            var from = host.Log.Count;
+            await Shell.Current.GoToAsync($"edit?id={approvedId}&isnew=false");
+            await host.Until(() => host.Log.Skip(from).Any(l => l.StartsWith("alert ")));
+            Environment.SetEnvironmentVariable("JSA_API_HOST", apiHost);
+            Assert.StartsWith($"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}", host.Log.Skip(from).First(l => l.StartsWith("alert ")));
+            Assert.IsType<EditPage>(Shell.Current.CurrentPage);
         });
 
     [Fact]
