@@ -290,9 +290,9 @@ namespace SafetyJSA.Converters
 
             sb.AppendLine("<tr>");
 
-            sb.AppendLine("<th scope=\"col\" style=\"" + fontSize + "; background-color: silver; width: " + chemDescColWidth + "; min-width: " + chemDescColWidth + "; max-width: " + chemDescColWidth + ";\">Chemicals</th>");
+            sb.AppendLine("<th scope=\"col\" style=\"" + fontSize + "; background-color: silver; width: " + chemNameColWidth + "; min-width: " + chemNameColWidth + "; max-width: " + chemNameColWidth + ";\">Chemicals</th>");
 
-            sb.AppendLine("<th scope=\"col\" style=\"" + fontSize + "; background-color: silver; width: " + chemNameColWidth + "; min-width: " + chemNameColWidth + "; max-width: " + chemNameColWidth + ";\">Chemical Description</th>");
+            sb.AppendLine("<th scope=\"col\" style=\"" + fontSize + "; background-color: silver; width: " + chemDescColWidth + "; min-width: " + chemDescColWidth + "; max-width: " + chemDescColWidth + ";\">Chemical Description</th>");
 
             sb.AppendLine("</tr>");
 
