@@ -132,6 +132,8 @@ namespace SafetyJSA.ViewModels
 
             if (!string.IsNullOrWhiteSpace(previewUrl))
                 await _DialogService.OpenUrl(previewUrl);
+            else
+                await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
         }
 
         /// <summary>
