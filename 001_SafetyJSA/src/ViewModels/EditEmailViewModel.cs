@@ -203,6 +203,10 @@ public class EditEmailViewModel : BaseViewModel
             await _DialogService.DisplayAlert(AppResources.TitleEmailRequestSent, msg, AppResources.BtnOK);
             await Routing.NavigateTo("///jsa");
         }
+        else
+        {
+            await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
+        }
     }
 
     private async Task SendEmail()
@@ -225,6 +229,10 @@ public class EditEmailViewModel : BaseViewModel
             }
             await _DialogService.DisplayAlert(AppResources.TitleEmailSent, msg, AppResources.BtnOK);
             await Routing.NavigateTo("///jsa");
+        }
+        else
+        {
+            await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
         }
     }
 
@@ -376,7 +384,7 @@ public class EditEmailViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Any exception is reported as false, so the caller shows no dialog and stays on the page.
+    /// Any exception is reported as false, so the caller shows the error and stays on the page.
     /// </summary>
     private async Task<bool> TryToSendEmailInRestServcie()
     {
@@ -391,7 +399,7 @@ public class EditEmailViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// An exception counts as failure, so no confirmation is shown and the page stays open.
+    /// An exception counts as failure, so the error is shown and the page stays open.
     /// </summary>
     private async Task<bool> TryToRequestApprovalInRestService()
     {
