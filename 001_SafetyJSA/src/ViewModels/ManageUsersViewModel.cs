@@ -197,6 +197,8 @@ namespace SafetyJSA.ViewModels
 
             if (jsaUsers == null || jsaUsers.Count == 0)
             {
+                if (jsaUsers == null)
+                    await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
                 return;
             }
 
@@ -391,8 +393,8 @@ namespace SafetyJSA.ViewModels
         {
             try
             {
-                // A null search term is sent as an empty string; a failed call yields null, which
-                // the caller treats the same as no users.
+                // A null search term is sent as an empty string; a failed call yields null, for
+                // which the caller shows the error.
                 return await _RestService.GetUsers(SearchTerm ?? string.Empty);
             }
             catch
