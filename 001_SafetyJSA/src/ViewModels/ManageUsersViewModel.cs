@@ -245,6 +245,12 @@ namespace SafetyJSA.ViewModels
         {
             IsBusy = true;
             await LoadUserGroups();
+            if (UserGroups.Count == 0)
+            {
+                await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
+                IsBusy = false;
+                return;
+            }
             // UserId "0" marks a new user. Save, IsValid and SetState all test for this value to
             // require and send group choices.
             SelectedUser = new JSAUser { UserId = "0" };
