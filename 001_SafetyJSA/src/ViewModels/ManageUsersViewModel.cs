@@ -268,8 +268,9 @@ namespace SafetyJSA.ViewModels
             }
 
             IsBusy = true;
-            // Names are copied from the form fields only here, so Cancel leaves the user object
-            // unchanged.
+            // Names are copied from the form fields only here, and put back if the save fails, so
+            // Cancel leaves the user object unchanged.
+            var (firstName, lastName) = (SelectedUser.FirstName, SelectedUser.LastName);
             SelectedUser.FirstName = SelectedUserFirstName;
             SelectedUser.LastName = SelectedUserLastName;
 
@@ -282,6 +283,7 @@ namespace SafetyJSA.ViewModels
 
             if (!await TryToSaveUserInRestService())
             {
+                (SelectedUser.FirstName, SelectedUser.LastName) = (firstName, lastName);
                 await _DialogService.DisplayAlert(AppResources.TitleErrorSaveUser, string.Empty, AppResources.BtnOK);
                 // On failure the form stays open with its values, so the user can retry.
                 IsBusy = false;
