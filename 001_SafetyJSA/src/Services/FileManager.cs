@@ -71,7 +71,7 @@ namespace SafetyJSA.Services
 
             try
             {
-                var response = request.GetResponse();
+                using var response = request.GetResponse();
             }
             catch
             {
