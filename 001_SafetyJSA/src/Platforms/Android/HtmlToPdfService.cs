@@ -154,7 +154,7 @@ public class PdfLayoutResultCallback : PrintDocumentAdapter.LayoutResultCallback
             // it.
             var parcelFD = ParcelFileDescriptor.Open(new File(Options.PdfFilePath),
                 ParcelFileMode.Create | ParcelFileMode.Truncate | ParcelFileMode.WriteOnly);
-            var writeResultCallback = new PdfWriteResultCallback(Options);
+            var writeResultCallback = new PdfWriteResultCallback(Options) { FileDescriptor = parcelFD };
             Adapter.OnWrite(new[] { PageRange.AllPages }, parcelFD, new CancellationSignal(), writeResultCallback);
         }
         catch (Exception)
@@ -179,11 +179,13 @@ public class PdfLayoutResultCallback : PrintDocumentAdapter.LayoutResultCallback
 
 /// <summary>
 /// Completed is set only here, after all pages are written. Cancel and failure both report Failed.
+/// The output file's descriptor is closed when the write ends, before the status is set.
 /// </summary>
 [Register("android/print/PdfWriteResultMaui")]
 public class PdfWriteResultCallback : PrintDocumentAdapter.WriteResultCallback
 {
     readonly HtmlToPdfOptions _Options;
+    public ParcelFileDescriptor FileDescriptor { get; set; }
 
     public PdfWriteResultCallback(HtmlToPdfOptions options, IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer)
     {
@@ -198,18 +200,21 @@ public class PdfWriteResultCallback : PrintDocumentAdapter.WriteResultCallback
     public override void OnWriteFinished(PageRange[]? pages)
     {
         base.OnWriteFinished(pages);
+        FileDescriptor?.Close();
         _Options.Status = HtmlToPdfResult.Completed;
     }
 
     public override void OnWriteCancelled()
     {
         base.OnWriteCancelled();
+        FileDescriptor?.Close();
         _Options.Status = HtmlToPdfResult.Failed;
     }
 
     public override void OnWriteFailed(Java.Lang.ICharSequence? error)
     {
         base.OnWriteFailed(error);
+        FileDescriptor?.Close();
         _Options.Status = HtmlToPdfResult.Failed;
     }
 }
