@@ -530,13 +530,24 @@ namespace SafetyJSA.ViewModels
 		{
 			try
 			{
-				var authUrl = new Uri($"{RestService.LoginHost}/common/oauth2/authorize?client_id=YOUR_AZURE_CLIENT_ID&response_type=code&redirect_uri=safetyjsa://auth&scope=openid&state=12345&response_mode=query");
+				var state = Guid.NewGuid().ToString("N");
+				var authUrl = new Uri($"{RestService.LoginHost}/common/oauth2/authorize?client_id=YOUR_AZURE_CLIENT_ID&response_type=code&redirect_uri=safetyjsa://auth&scope=openid&state={state}&response_mode=query");
 				var successUrl = new Uri("safetyjsa://auth");
 				// The redirect URI here must match the one sent in the token request in
 				// ProcessSsoCode.
 				var result = await WebAuthenticator.AuthenticateAsync(authUrl, successUrl);
 
-				string loginCode = result?.Properties["code"];
+				// A redirect without this attempt's state, or with an error in place of a code, is
+				// not a sign-in.
+				if (result?.Properties.GetValueOrDefault("state") != state || !result.Properties.TryGetValue("code", out var loginCode))
+				{
+					await _DialogService.DisplayAlert(
+						SafetyJSA.LocalizationResources.AppResources.TitleAlert,
+						SafetyJSA.LocalizationResources.AppResources.MsgInvalidLogin,
+						SafetyJSA.LocalizationResources.AppResources.BtnOK);
+
+					return;
+				}
 
 				await ProcessSsoCode(loginCode);
 			}

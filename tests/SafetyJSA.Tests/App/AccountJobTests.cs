@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using JsaServer;
 using Microsoft.Maui.Controls;
 using SafetyJSA.LocalizationResources;
@@ -31,11 +32,22 @@ public class AccountJobTests
             Assert.DoesNotContain(host.Log, l => l.StartsWith("alert "));
             Environment.SetEnvironmentVariable("JSA_LOGIN_HOST", server.App.Urls.First());
 
+            // The sign-in answers with an error in place of a code (no such user): told so, still on login.
+            var me = server.Db.Users.First(u => u.Username == Store.SeedUser);
+            me.Deleted = true;
+            await LoginPageModel().SsoLoginCommand.ExecuteAsync(null);
+            Assert.StartsWith($"alert '{AppResources.TitleAlert}': {AppResources.MsgInvalidLogin}", host.Log.Last(l => l.StartsWith("alert ")));
+            Assert.Equal("//login", SessionSteps.Location);
+            me.Deleted = false;
+
             await LoginPageModel().SsoLoginCommand.ExecuteAsync(null);
             Assert.StartsWith($"alert '{AppResources.TitleLoginSuccess}'", host.Log.Last(l => l.StartsWith("alert ")));
             await host.Until(() => SessionSteps.Location == "//jsa");
             Assert.Equal(Store.SeedUser, SessionSteps.Variables.UsersLogin);
             Assert.NotNull(SessionSteps.Variables.RefreshToken);
+            // Each attempt sends a state of its own.
+            var states = host.Log.Where(l => l.StartsWith("sign-in http")).Select(l => Regex.Match(l, "state=(\\w+)").Groups[1].Value);
+            Assert.Equal(3, states.Distinct().Count());
         }, dataDir);
 
         AppHost.Run(async host =>
