@@ -498,6 +498,7 @@ namespace SafetyJSA.ViewModels
 				SafetyJSA.LocalizationResources.AppResources.BtnOK);
 
 			LoggedInAsName = Variables.UsersFullName;
+			IsLoginShown = false;
 			IsLogoutShown = true;
 			IsDeleteShown = Variables.SelectedApp != 2;
 

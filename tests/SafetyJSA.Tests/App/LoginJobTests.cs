@@ -42,6 +42,7 @@ public class LoginJobTests
             login.AccessCode = Regex.Match(mail, "access code (\\d+)").Groups[1].Value;
             Assert.StartsWith($"alert '{AppResources.TitleLoginSuccess}'", await Login());
             Assert.Equal("Dana Miller", login.LoggedInAsName);
+            Assert.False(login.IsLoginShown);
             await host.Until(() => Shell.Current.CurrentState.Location.OriginalString == "//jsa");
         });
     }
