@@ -687,6 +687,8 @@ namespace SafetyJSA.ViewModels
 							SafetyJSA.LocalizationResources.AppResources.TitleNotification,
 							SafetyJSA.LocalizationResources.AppResources.MsgSuccessDeleteAccount,
 							SafetyJSA.LocalizationResources.AppResources.BtnOK);
+
+						await Logout();
 					}
 					else
 					{

@@ -157,8 +157,13 @@ public class SessionJobTests
 
             host.Alerts.Answers.Enqueue(AppResources.BtnDelete);
             await account.DeleteAccountCommand.ExecuteAsync(null);
-            Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgSuccessDeleteAccount}", host.Log.Last(l => l.StartsWith("alert ")));
+            var alerts = host.Log.Where(l => l.StartsWith("alert ")).TakeLast(2).ToArray();
+            Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgSuccessDeleteAccount}", alerts[0]);
             Assert.True(me.Deleted);
+            // The session ends as a logout does.
+            Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgLogout}", alerts[1]);
+            await host.Until(() => SessionSteps.Location == "//login");
+            Assert.Equal(0, SessionSteps.Variables.Auth);
         });
     }
 }
