@@ -89,8 +89,8 @@ namespace SafetyJSA.Services
         {
             try
             {
-                // TryToVerifyUUIDInTheService turns exceptions into false, so an offline device
-                // gets the "another device" path, not the catch block.
+                // A device that is offline, or a server that fails, throws here and gets the catch
+                // block; only the server's answer gives the "another device" path.
                 bool result = await TryToVerifyUUIDInTheService();
 
                 if (!result)
@@ -115,14 +115,7 @@ namespace SafetyJSA.Services
 
         private async Task<bool> TryToVerifyUUIDInTheService()
         {
-            try
-            {
-                return await _RestService.VerifyUUIDAsync();
-            }
-            catch
-            {
-                return false;
-            }
+            return await _RestService.VerifyUUIDAsync();
         }
 
         #endregion

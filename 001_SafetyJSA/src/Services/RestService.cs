@@ -197,6 +197,9 @@ public class RestService : IRestService, IDataProvider
         {
             TryHandleUnauthorizedResponse(httpResponse);
             
+            // Only a 401 (handled above) answers the check; any other failed status is the server's
+            // error and throws, as an unreachable server does.
+            if (httpResponse.StatusCode != System.Net.HttpStatusCode.Unauthorized) httpResponse.EnsureSuccessStatusCode();
             return false;
         }
 

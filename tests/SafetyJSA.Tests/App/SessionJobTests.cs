@@ -69,6 +69,16 @@ public class SessionJobTests
             Assert.Contains(Shell.Current.Items, i => i.Title == AppResources.MenuManageUsers);
         }, dataDir);
 
+        // Offline at start: the check cannot be made, which is said, and the session is kept.
+        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+        AppHost.Run(async host =>
+        {
+            await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+            Assert.Contains(host.Log, l => l.StartsWith("alert 'Alert': Unable to verify your account. Please ensure your device is online."));
+            Assert.Equal(1, SessionSteps.Variables.Auth);
+        }, dataDir);
+        Environment.SetEnvironmentVariable("JSA_API_HOST", server.App.Urls.First());
+
         server.Db.Users.First(u => u.Username == Store.SeedUser).Uuid = "another-phone";
         AppHost.Run(async host =>
         {
