@@ -131,9 +131,7 @@ public partial class App : Application
 
 		var width = (int)mainDisplayInfo.Width;
 		var height = (int)mainDisplayInfo.Height;
-		var density = (int)mainDisplayInfo.Density;
-		// Density is truncated to int first, so 2.75 becomes 2 and the size grows; a density below
-		// 1 becomes 0 and this division throws.
+		var density = mainDisplayInfo.Density;
 		var screenWidth = width / density;
 		var screenHeight = height / density;
 

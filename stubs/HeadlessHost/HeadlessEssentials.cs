@@ -10,7 +10,8 @@ namespace Headless;
 /// Installs the stand-ins through the facades' internal static SetDefault/SetCurrent (reflection), before the app is built.
 /// The data folder is the app's private folder: Preferences and SecureStorage live in settings.json there (so a saved
 /// session resumes at the next start), and LocalApplicationData points there (as Android maps it into the app's folder).
-/// Settings: HEADLESS_IDIOM=Tablet makes the device a tablet (default a phone).
+/// Settings: HEADLESS_IDIOM=Tablet makes the device a tablet (default a phone); HEADLESS_DISPLAY=720x1280@1.75 is its screen
+/// in pixels at a density (default 1080x2400@2.625).
 public static class HeadlessEssentials
 {
     public static void Install(HeadlessHost host, Assembly app)
@@ -127,7 +128,10 @@ public static class HeadlessEssentials
     sealed class DeviceDisplayStub : IDeviceDisplay
     {
         public bool KeepScreenOn { get; set; }
-        public DisplayInfo MainDisplayInfo => new(1080, 2400, 2.625, DisplayOrientation.Portrait, DisplayRotation.Rotation0, 60);
+        public DisplayInfo MainDisplayInfo => Environment.GetEnvironmentVariable("HEADLESS_DISPLAY")?.Split('x', '@')
+            .Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray() is [var w, var h, var d]
+            ? new(w, h, d, DisplayOrientation.Portrait, DisplayRotation.Rotation0, 60)
+            : new(1080, 2400, 2.625, DisplayOrientation.Portrait, DisplayRotation.Rotation0, 60);
         public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
     }
 

@@ -15,4 +15,21 @@ public class StartTests
         Assert.Contains("page LoadingPage", host.Log);
         Assert.Equal("//login", Shell.Current.CurrentState.Location.OriginalString);
     });
+
+    [Theory]
+    [InlineData("720x1280@1.75")]   // 411 x 731
+    [InlineData("240x320@0.75")]    // 320 x 427
+    public void A_small_phone_starts_with_the_small_styles(string display)
+    {
+        Environment.SetEnvironmentVariable("HEADLESS_DISPLAY", display);
+        try
+        {
+            AppHost.Run(async host =>
+            {
+                await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+                Assert.Contains(DevicesStyleSmall.SharedInstance, Application.Current!.Resources.MergedDictionaries);
+            });
+        }
+        finally { Environment.SetEnvironmentVariable("HEADLESS_DISPLAY", null); }
+    }
 }
