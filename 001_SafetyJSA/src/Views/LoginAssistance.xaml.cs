@@ -41,8 +41,14 @@ public partial class LoginAssistance : ContentPage
                 return;
             }
             // The server returns a JSON-encoded string, so it is decoded before comparing; a reply
-            // that is not a JSON string throws here.
-            var value = JsonConvert.DeserializeObject<string>(returnStr);
+            // that is not a JSON string, or is JSON null, is shown as the same server error.
+            string value = null;
+            try { value = JsonConvert.DeserializeObject<string>(returnStr); } catch (JsonException) { }
+            if(value == null){
+                await Application.Current.MainPage.DisplayAlert(LocalizationResources.AppResources.TitleNotification,
+                    LocalizationResources.AppResources.EmailServerErrorMsg, LocalizationResources.AppResources.BtnOK);
+                return;
+            }
             // Every "/g" sequence is removed before the reply is matched against the known values.
             value = value.Replace("/g", "");
             if(value  == "Success-Verification") {
@@ -61,7 +67,7 @@ public partial class LoginAssistance : ContentPage
     }
     /// <summary>
     /// Opens the device mail app with a message addressed to support; when that fails, the user
-    /// sees nothing.
+    /// is told so.
     /// </summary>
     private async void EmailMyCredentialsCommandTwo(object sender, EventArgs e)
     {
@@ -78,10 +84,11 @@ public partial class LoginAssistance : ContentPage
         catch (FeatureNotSupportedException fbsEx)
         {
             // Email is not supported on this device
+            await Application.Current.MainPage.DisplayAlert(LocalizationResources.AppResources.TitleError, LocalizationResources.AppResources.ErrorOccurredMsg, LocalizationResources.AppResources.BtnOK);
         }
         catch (Exception ex)
         {
-
+            await Application.Current.MainPage.DisplayAlert(LocalizationResources.AppResources.TitleError, LocalizationResources.AppResources.ErrorOccurredMsg, LocalizationResources.AppResources.BtnOK);
         }
     }
     private void SetElementSize()
