@@ -6,7 +6,7 @@ namespace SafetyJSA.Utilities
     {
         public static bool IsValidEmail(string email)
         {
-            string strRegex = @"^[A-Z0-9._%+-]+@[A-Z0-9.-]+\.[A-Z]{2,4}$";
+            string strRegex = @"^[A-Z0-9._%+-]+@[A-Z0-9.-]+\.[A-Z]{2,}$";
             Regex re = new Regex(strRegex, RegexOptions.IgnoreCase);
             return re.IsMatch(email);
         }
