@@ -360,7 +360,17 @@ namespace SafetyJSA.ViewModels
 				return;
 			}
 
-			var user = await _RestService.UserLogin(Username, Password, AccessCode);
+			// A request that cannot be sent (no connection) is shown as an error, on the same page.
+			JSAUser user;
+			try
+			{
+				user = await _RestService.UserLogin(Username, Password, AccessCode);
+			}
+			catch
+			{
+				await DisplayRequestError();
+				return;
+			}
 
 			await ProcessUserAfterLogin(user);
 		}
@@ -517,6 +527,14 @@ namespace SafetyJSA.ViewModels
 			Variables.Logout();
 		}
 
+		private Task DisplayRequestError()
+		{
+			return _DialogService.DisplayAlert(
+				SafetyJSA.LocalizationResources.AppResources.TitleError,
+				SafetyJSA.LocalizationResources.AppResources.ErrorOccurredMsg,
+				SafetyJSA.LocalizationResources.AppResources.BtnOK);
+		}
+
 		private Task LoginAssistance()
 		{
 			return Routing.NavigateTo("///loginassistance");
@@ -616,7 +634,7 @@ namespace SafetyJSA.ViewModels
 
 		/// <summary>
 		/// The username is required because the reset is requested by that value. The confirmation
-		/// alert appears regardless of what the service returns.
+		/// alert appears regardless of what the service returns, once the request has been sent.
 		/// </summary>
 		private async Task ResetPassword()
 		{
@@ -630,7 +648,16 @@ namespace SafetyJSA.ViewModels
 				return;
 			}
 
-			await _RestService.ResetPassword(Username);
+			try
+			{
+				await _RestService.ResetPassword(Username);
+			}
+			catch
+			{
+				await DisplayRequestError();
+				return;
+			}
+
 			await _DialogService.DisplayAlert(
 				SafetyJSA.LocalizationResources.AppResources.TitleNotification,
 				SafetyJSA.LocalizationResources.AppResources.MsgResetPassword,

@@ -63,6 +63,10 @@ public class LoginJobTests
                 return host.Log.Last(l => l.StartsWith("alert "));
             }
 
+            // No connection: told so, as a held or expired account is.
+            Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+            Assert.StartsWith($"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}", await Login());
+            Environment.SetEnvironmentVariable("JSA_API_HOST", server.App.Urls.First());
             account.Status = "H";
             Assert.StartsWith($"alert '{AppResources.TitleAccountOnHold}': {AppResources.MsgAccountOnHold}", await Login());
             (account.Status, account.Expires) = ("A", DateTime.Today.AddDays(-1));
