@@ -360,7 +360,17 @@ namespace SafetyJSA.ViewModels
 				return;
 			}
 
-			var user = await _RestService.UserLogin(Username, Password, AccessCode);
+			// A request that cannot be sent (no connection) is shown as an error, on the same page.
+			JSAUser user;
+			try
+			{
+				user = await _RestService.UserLogin(Username, Password, AccessCode);
+			}
+			catch
+			{
+				await DisplayRequestError();
+				return;
+			}
 
 			await ProcessUserAfterLogin(user);
 		}
@@ -498,6 +508,7 @@ namespace SafetyJSA.ViewModels
 				SafetyJSA.LocalizationResources.AppResources.BtnOK);
 
 			LoggedInAsName = Variables.UsersFullName;
+			IsLoginShown = false;
 			IsLogoutShown = true;
 			IsDeleteShown = Variables.SelectedApp != 2;
 
@@ -516,6 +527,14 @@ namespace SafetyJSA.ViewModels
 			Variables.Logout();
 		}
 
+		private Task DisplayRequestError()
+		{
+			return _DialogService.DisplayAlert(
+				SafetyJSA.LocalizationResources.AppResources.TitleError,
+				SafetyJSA.LocalizationResources.AppResources.ErrorOccurredMsg,
+				SafetyJSA.LocalizationResources.AppResources.BtnOK);
+		}
+
 		private Task LoginAssistance()
 		{
 			return Routing.NavigateTo("///loginassistance");
@@ -530,13 +549,24 @@ namespace SafetyJSA.ViewModels
 		{
 			try
 			{
-				var authUrl = new Uri($"{RestService.LoginHost}/common/oauth2/authorize?client_id=YOUR_AZURE_CLIENT_ID&response_type=code&redirect_uri=safetyjsa://auth&scope=openid&state=12345&response_mode=query");
+				var state = Guid.NewGuid().ToString("N");
+				var authUrl = new Uri($"{RestService.LoginHost}/common/oauth2/authorize?client_id=YOUR_AZURE_CLIENT_ID&response_type=code&redirect_uri=safetyjsa://auth&scope=openid&state={state}&response_mode=query");
 				var successUrl = new Uri("safetyjsa://auth");
 				// The redirect URI here must match the one sent in the token request in
 				// ProcessSsoCode.
 				var result = await WebAuthenticator.AuthenticateAsync(authUrl, successUrl);
 
-				string loginCode = result?.Properties["code"];
+				// A redirect without this attempt's state, or with an error in place of a code, is
+				// not a sign-in.
+				if (result?.Properties.GetValueOrDefault("state") != state || !result.Properties.TryGetValue("code", out var loginCode))
+				{
+					await _DialogService.DisplayAlert(
+						SafetyJSA.LocalizationResources.AppResources.TitleAlert,
+						SafetyJSA.LocalizationResources.AppResources.MsgInvalidLogin,
+						SafetyJSA.LocalizationResources.AppResources.BtnOK);
+
+					return;
+				}
 
 				await ProcessSsoCode(loginCode);
 			}
@@ -604,7 +634,7 @@ namespace SafetyJSA.ViewModels
 
 		/// <summary>
 		/// The username is required because the reset is requested by that value. The confirmation
-		/// alert appears regardless of what the service returns.
+		/// alert appears regardless of what the service returns, once the request has been sent.
 		/// </summary>
 		private async Task ResetPassword()
 		{
@@ -618,7 +648,16 @@ namespace SafetyJSA.ViewModels
 				return;
 			}
 
-			await _RestService.ResetPassword(Username);
+			try
+			{
+				await _RestService.ResetPassword(Username);
+			}
+			catch
+			{
+				await DisplayRequestError();
+				return;
+			}
+
 			await _DialogService.DisplayAlert(
 				SafetyJSA.LocalizationResources.AppResources.TitleNotification,
 				SafetyJSA.LocalizationResources.AppResources.MsgResetPassword,
@@ -675,6 +714,8 @@ namespace SafetyJSA.ViewModels
 							SafetyJSA.LocalizationResources.AppResources.TitleNotification,
 							SafetyJSA.LocalizationResources.AppResources.MsgSuccessDeleteAccount,
 							SafetyJSA.LocalizationResources.AppResources.BtnOK);
+
+						await Logout();
 					}
 					else
 					{

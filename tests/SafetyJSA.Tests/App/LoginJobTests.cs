@@ -42,6 +42,7 @@ public class LoginJobTests
             login.AccessCode = Regex.Match(mail, "access code (\\d+)").Groups[1].Value;
             Assert.StartsWith($"alert '{AppResources.TitleLoginSuccess}'", await Login());
             Assert.Equal("Dana Miller", login.LoggedInAsName);
+            Assert.False(login.IsLoginShown);
             await host.Until(() => Shell.Current.CurrentState.Location.OriginalString == "//jsa");
         });
     }
@@ -62,6 +63,10 @@ public class LoginJobTests
                 return host.Log.Last(l => l.StartsWith("alert "));
             }
 
+            // No connection: told so, as a held or expired account is.
+            Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+            Assert.StartsWith($"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}", await Login());
+            Environment.SetEnvironmentVariable("JSA_API_HOST", server.App.Urls.First());
             account.Status = "H";
             Assert.StartsWith($"alert '{AppResources.TitleAccountOnHold}': {AppResources.MsgAccountOnHold}", await Login());
             (account.Status, account.Expires) = ("A", DateTime.Today.AddDays(-1));

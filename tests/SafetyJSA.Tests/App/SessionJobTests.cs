@@ -69,6 +69,16 @@ public class SessionJobTests
             Assert.Contains(Shell.Current.Items, i => i.Title == AppResources.MenuManageUsers);
         }, dataDir);
 
+        // Offline at start: the check cannot be made, which is said, and the session is kept.
+        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+        AppHost.Run(async host =>
+        {
+            await host.Until(() => Shell.Current.CurrentPage is LoginPage);
+            Assert.Contains(host.Log, l => l.StartsWith("alert 'Alert': Unable to verify your account. Please ensure your device is online."));
+            Assert.Equal(1, SessionSteps.Variables.Auth);
+        }, dataDir);
+        Environment.SetEnvironmentVariable("JSA_API_HOST", server.App.Urls.First());
+
         server.Db.Users.First(u => u.Username == Store.SeedUser).Uuid = "another-phone";
         AppHost.Run(async host =>
         {
@@ -157,8 +167,13 @@ public class SessionJobTests
 
             host.Alerts.Answers.Enqueue(AppResources.BtnDelete);
             await account.DeleteAccountCommand.ExecuteAsync(null);
-            Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgSuccessDeleteAccount}", host.Log.Last(l => l.StartsWith("alert ")));
+            var alerts = host.Log.Where(l => l.StartsWith("alert ")).TakeLast(2).ToArray();
+            Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgSuccessDeleteAccount}", alerts[0]);
             Assert.True(me.Deleted);
+            // The session ends as a logout does.
+            Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgLogout}", alerts[1]);
+            await host.Until(() => SessionSteps.Location == "//login");
+            Assert.Equal(0, SessionSteps.Variables.Auth);
         });
     }
 }
