@@ -12,6 +12,6 @@ public class InverseBoolConverter : IValueConverter
 
 	public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 	{
-		return value;
+		return !(bool)value;
 	}
 }

@@ -11,10 +11,10 @@ public class ConverterTests
 	static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
 	[Fact]
-	public void InverseBool_inverts_and_passes_back_unchanged()
+	public void InverseBool_inverts_both_ways()
 	{
 		Assert.Equal(false, new InverseBoolConverter().Convert(true, typeof(bool), null, Culture));
-		Assert.Equal(true, new InverseBoolConverter().ConvertBack(true, typeof(bool), null, Culture));
+		Assert.Equal(false, new InverseBoolConverter().ConvertBack(true, typeof(bool), null, Culture));
 	}
 
 	[Fact]
