@@ -19,8 +19,8 @@ public partial class SafetyChecklistCheckboxList : PrimaryControlBase
 	/// </summary>
 	public static readonly BindableProperty SelectedItemsProperty = BindableProperty.Create("SelectedItems", typeof(IList<object>), typeof(SafetyChecklistCheckboxList), null, BindingMode.OneWay, defaultValueCreator: _ => new List<object>());
 	/// <summary>
-	/// Filled by BindingContextChanged, which can fire more than once per checkbox, so the same
-	/// checkbox may appear several times; nothing ever removes entries.
+	/// Filled by BindingContextChanged, which fires again whenever a checkbox is given another item
+	/// or removed, so each checkbox is held once and only while it shows an item.
 	/// </summary>
 	public static readonly BindableProperty CheckboxListProperty = BindableProperty.Create("CheckboxList", typeof(IList<ColoredCheckbox>), typeof(SafetyChecklistCheckboxList), null, BindingMode.OneWay, defaultValueCreator: _ => new List<ColoredCheckbox>());
 	public static readonly BindableProperty LabelFontSizeProperty = BindableProperty.Create("LabelFontSize", typeof(double), typeof(SafetyChecklistCheckboxList), Device.GetNamedSize(NamedSize.Large, typeof(Label)), BindingMode.OneWay);
@@ -220,6 +220,8 @@ public partial class SafetyChecklistCheckboxList : PrimaryControlBase
 		checkbox.LabelMaxLines = LabelMaxLines;
 		checkbox.LabelLineBreakMode = LabelLineBreakMode;
 
-		CheckboxList.Add(checkbox);
+		CheckboxList.Remove(checkbox);
+		if (checkbox.BindingContext != null)
+			CheckboxList.Add(checkbox);
 	}
 }

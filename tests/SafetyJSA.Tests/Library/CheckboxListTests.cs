@@ -71,4 +71,27 @@ public class CheckboxListTests
 		Assert.True(first[2].IsReadOnly);
 		Assert.DoesNotContain(second, b => b.IsReadOnly);
 	});
+
+	[Fact]
+	public void Two_checkbox_lists_keep_their_own_selections() => MauiUi.Run(() =>
+	{
+		var first = Bound(new CheckboxList(), Items(2), null);
+		var second = Bound(new CheckboxList(), Items(2), null);
+
+		MauiUi.Find<ColoredCheckbox>(first)[0].IsChecked = true;
+		Assert.Single(first.SelectedItems);
+		Assert.Empty(second.SelectedItems);
+	});
+
+	[Fact]
+	public void SafetyChecklist_holds_only_the_shown_boxes_after_its_context_changes() => MauiUi.Run(() =>
+	{
+		var list = Bound(new SafetyChecklistCheckboxList(), Items(4), null);
+		list.BindingContext = new { Items = Items(3) };
+		var boxes = MauiUi.Find<ColoredCheckbox>(list);
+
+		boxes[0].IsChecked = boxes[1].IsChecked = true;
+		Assert.True(boxes[2].IsReadOnly);
+		Assert.Equal(boxes, list.CheckboxList);
+	});
 }
