@@ -639,14 +639,14 @@ namespace Quararel.Xamarin.Controls {
               cropped.Encode(SKEncodedImageFormat.Jpeg, 75).SaveTo(memoryStream);
               memoryStream.Seek(0, SeekOrigin.Begin);
 
-              return memoryStream.GetBuffer();
+              return memoryStream.ToArray();
             }
             using var autoCropBytes = originalBitmap.OrientCropAndResize(codec, LongEdgeSize, ShortEdgeSize);
             using var ms = new MemoryStream();
             autoCropBytes.Encode(SKEncodedImageFormat.Jpeg, 75).SaveTo(ms);
             ms.Seek(0, SeekOrigin.Begin);
 
-            return ms.GetBuffer();
+            return ms.ToArray();
           }
         }
       }

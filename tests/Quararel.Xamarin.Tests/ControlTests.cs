@@ -118,7 +118,9 @@ public class ControlTests
     static byte[] Jpeg(int width, int height, byte? exifOrientation = null)
     {
         using var bitmap = new SKBitmap(width, height);
-        bitmap.Erase(SKColors.SteelBlue);
+        // A camera photo's detail (here noise): its cropped JPEG runs past 80 KB, as a real one can.
+        var random = new Random(1);
+        bitmap.Pixels = Enumerable.Range(0, width * height).Select(_ => new SKColor((uint)random.Next() | 0xFF000000)).ToArray();
         var jpeg = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
         if (exifOrientation == null)
             return jpeg;
@@ -153,6 +155,8 @@ public class ControlTests
         var picker = new PhotoPicker { UseMultiplePhotos = true, ImagesBytes = new ObservableCollection<byte[]>() };
         await picker.UseGalleryCommand.ExecuteAsync();
         Assert.Equal(new[] { (600, 540), (540, 600) }, picker.ImagesBytes.Select(Size));
+        // Each photo is its JPEG alone, ending at the end-of-image marker.
+        Assert.All(picker.ImagesBytes, photo => Assert.Equal(new byte[] { 0xFF, 0xD9 }, photo[^2..]));
         await Task.Yield();
         Assert.Equal(2, picker.ImageSources.Count);
         Assert.All(Tree(picker).OfType<FlexLayout>().Last().Children, thumbnail => Assert.NotNull(thumbnail.Style));
