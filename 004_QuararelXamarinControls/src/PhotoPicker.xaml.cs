@@ -185,9 +185,8 @@ namespace Quararel.Xamarin.Controls {
         return;
       }
       var newBytes = (Byte[])newValue;
-      var newStream = new MemoryStream(newBytes);
 
-      control.ImageSource = ImageSource.FromStream(() => newStream);
+      control.ImageSource = ImageSource.FromStream(() => new MemoryStream(newBytes));
     }
 
     /// <summary>
@@ -364,8 +363,7 @@ namespace Quararel.Xamarin.Controls {
       var newIndex = ImageSources.IndexOf(_CurrentlySelectedImage);
       SelectedPhotoIndex = newIndex;
       var newBytes = ImagesBytes[newIndex];
-      var newStream = new MemoryStream(newBytes);
-      var newImage = ImageSource.FromStream(() => newStream);
+      var newImage = ImageSource.FromStream(() => new MemoryStream(newBytes));
       try {
         await StartPhotoEditor(newImage);
       }
@@ -669,7 +667,8 @@ namespace Quararel.Xamarin.Controls {
             using (var originalBitmap = SKBitmap.Decode(codec)) {
               using (var oriented = originalBitmap.Orient(codec)) {
                 using (var encoded = oriented.Encode(SKEncodedImageFormat.Jpeg, 75)) {
-                  var newImage = ImageSource.FromStream(() => { return encoded.AsStream(); });
+                  var bytes = encoded.ToArray();
+                  var newImage = ImageSource.FromStream(() => new MemoryStream(bytes));
                   await StartPhotoEditor(newImage);
                 }
               }
@@ -743,9 +742,8 @@ namespace Quararel.Xamarin.Controls {
         ImageSources.Clear();
 
         foreach (var b in ImagesBytes) {
-          // Each image gets its own stream captured by its own lambda.
-          var newStream = new MemoryStream(b);
-          ImageSources.Add(ImageSource.FromStream(() => newStream));
+          // Each load of an image gets a new stream over its own bytes.
+          ImageSources.Add(ImageSource.FromStream(() => new MemoryStream(b)));
         }
       });
     }

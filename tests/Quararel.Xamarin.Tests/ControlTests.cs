@@ -136,6 +136,15 @@ public class ControlTests
         return (bitmap.Width, bitmap.Height);
     }
 
+    /// <summary>As an Image loads its source: a stream is asked for, read and disposed.</summary>
+    static async Task<(int, int)> Load(ImageSource source)
+    {
+        using var stream = await ((StreamImageSource)source).Stream(CancellationToken.None);
+        using var bytes = new MemoryStream();
+        await stream.CopyToAsync(bytes);
+        return Size(bytes.ToArray());
+    }
+
     [Fact]
     public Task PhotoPicker_adds_and_removes_photos() => HeadlessPlatform.RunAsync(async () =>
     {
@@ -148,6 +157,9 @@ public class ControlTests
         var single = new PhotoPicker { AutoCropSinglePhoto = true };
         await single.UseGalleryCommand.ExecuteAsync();
         Assert.Equal((600, 540), Size(single.ImageBytes));
+        // The image loads again, as when its page shows again.
+        Assert.Equal((600, 540), await Load(single.ImageSource));
+        Assert.Equal((600, 540), await Load(single.ImageSource));
         await single.UseCameraCommand.ExecuteAsync();
         Assert.Equal("Permission to camera is not granted or no camera is available", single.ErrorMessage);
 
@@ -159,6 +171,9 @@ public class ControlTests
         Assert.All(picker.ImagesBytes, photo => Assert.Equal(new byte[] { 0xFF, 0xD9 }, photo[^2..]));
         await Task.Yield();
         Assert.Equal(2, picker.ImageSources.Count);
+        // A thumbnail loads again, as when its cell is recycled on scroll.
+        Assert.Equal((540, 600), await Load(picker.ImageSources[1]));
+        Assert.Equal((540, 600), await Load(picker.ImageSources[1]));
         Assert.All(Tree(picker).OfType<FlexLayout>().Last().Children, thumbnail => Assert.NotNull(thumbnail.Style));
 
         picker.MaxImageCount = 2;
