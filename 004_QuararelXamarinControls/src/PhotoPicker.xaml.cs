@@ -1020,12 +1020,11 @@ namespace Quararel.Xamarin.Controls {
 		 declaringType: typeof(PhotoPicker));
 
 		/// <summary>
-		/// The property is registered as Command, but the getter casts to Command&lt;dynamic&gt;.
-		/// Assigning a plain Command makes the getter throw an InvalidCastException.
+		/// The property is registered as Command, so a plain Command and a Command&lt;T&gt; both fit.
 		/// </summary>
-		public Command<dynamic> OpenPhotoCommand
+		public Command OpenPhotoCommand
 		{
-			get => (Command<dynamic>)GetValue(OpenPhotoCommandProperty);
+			get => (Command)GetValue(OpenPhotoCommandProperty);
 			set => SetValue(OpenPhotoCommandProperty, value);
 		}
 
@@ -1034,9 +1033,9 @@ namespace Quararel.Xamarin.Controls {
 									returnType: typeof(Command),
 									declaringType: typeof(PhotoPicker));
 
-		public Command<dynamic> AddTakePhotoCommand
+		public Command AddTakePhotoCommand
 		{
-			get => (Command<dynamic>)GetValue(AddTakePhotoCommandProperty);
+			get => (Command)GetValue(AddTakePhotoCommandProperty);
 			set => SetValue(AddTakePhotoCommandProperty, value);
 		}
 
@@ -1045,9 +1044,9 @@ namespace Quararel.Xamarin.Controls {
 									returnType: typeof(Command),
 									declaringType: typeof(PhotoPicker));
 
-		public Command<dynamic> AddSelectPhotoCommand
+		public Command AddSelectPhotoCommand
 		{
-			get => (Command<dynamic>)GetValue(AddSelectPhotoCommandProperty);
+			get => (Command)GetValue(AddSelectPhotoCommandProperty);
 			set => SetValue(AddSelectPhotoCommandProperty, value);
 		}
 
@@ -1076,9 +1075,9 @@ namespace Quararel.Xamarin.Controls {
 									returnType: typeof(Command),
 									declaringType: typeof(PhotoPicker));
 
-		public Command<dynamic> EditPhotoCommand
+		public Command EditPhotoCommand
 		{
-			get => (dynamic)GetValue(EditPhotoCommandProperty);
+			get => (Command)GetValue(EditPhotoCommandProperty);
 			set => SetValue(EditPhotoCommandProperty, value);
 		}
 
