@@ -413,7 +413,7 @@ namespace Quararel.Xamarin.Controls {
 
             if (SaveCameraImagesToGallery) {
               if (await Permissions.RequestAsync<SaveMediaPermission>() == PermissionStatus.Granted) {
-                var stream = await photo.OpenReadAsync();
+                using var stream = await photo.OpenReadAsync();
                 // A new GUID name keeps saved photos from overwriting each other in the gallery.
                 await MediaGallery.SaveAsync(MediaFileType.Image, stream, $"{Guid.NewGuid()}.jpg");
               }
