@@ -185,9 +185,8 @@ namespace Quararel.Xamarin.Controls {
         return;
       }
       var newBytes = (Byte[])newValue;
-      var newStream = new MemoryStream(newBytes);
 
-      control.ImageSource = ImageSource.FromStream(() => newStream);
+      control.ImageSource = ImageSource.FromStream(() => new MemoryStream(newBytes));
     }
 
     /// <summary>
@@ -364,8 +363,7 @@ namespace Quararel.Xamarin.Controls {
       var newIndex = ImageSources.IndexOf(_CurrentlySelectedImage);
       SelectedPhotoIndex = newIndex;
       var newBytes = ImagesBytes[newIndex];
-      var newStream = new MemoryStream(newBytes);
-      var newImage = ImageSource.FromStream(() => newStream);
+      var newImage = ImageSource.FromStream(() => new MemoryStream(newBytes));
       try {
         await StartPhotoEditor(newImage);
       }
@@ -415,7 +413,7 @@ namespace Quararel.Xamarin.Controls {
 
             if (SaveCameraImagesToGallery) {
               if (await Permissions.RequestAsync<SaveMediaPermission>() == PermissionStatus.Granted) {
-                var stream = await photo.OpenReadAsync();
+                using var stream = await photo.OpenReadAsync();
                 // A new GUID name keeps saved photos from overwriting each other in the gallery.
                 await MediaGallery.SaveAsync(MediaFileType.Image, stream, $"{Guid.NewGuid()}.jpg");
               }
@@ -639,14 +637,14 @@ namespace Quararel.Xamarin.Controls {
               cropped.Encode(SKEncodedImageFormat.Jpeg, 75).SaveTo(memoryStream);
               memoryStream.Seek(0, SeekOrigin.Begin);
 
-              return memoryStream.GetBuffer();
+              return memoryStream.ToArray();
             }
             using var autoCropBytes = originalBitmap.OrientCropAndResize(codec, LongEdgeSize, ShortEdgeSize);
             using var ms = new MemoryStream();
             autoCropBytes.Encode(SKEncodedImageFormat.Jpeg, 75).SaveTo(ms);
             ms.Seek(0, SeekOrigin.Begin);
 
-            return ms.GetBuffer();
+            return ms.ToArray();
           }
         }
       }
@@ -669,7 +667,8 @@ namespace Quararel.Xamarin.Controls {
             using (var originalBitmap = SKBitmap.Decode(codec)) {
               using (var oriented = originalBitmap.Orient(codec)) {
                 using (var encoded = oriented.Encode(SKEncodedImageFormat.Jpeg, 75)) {
-                  var newImage = ImageSource.FromStream(() => { return encoded.AsStream(); });
+                  var bytes = encoded.ToArray();
+                  var newImage = ImageSource.FromStream(() => new MemoryStream(bytes));
                   await StartPhotoEditor(newImage);
                 }
               }
@@ -743,9 +742,8 @@ namespace Quararel.Xamarin.Controls {
         ImageSources.Clear();
 
         foreach (var b in ImagesBytes) {
-          // Each image gets its own stream captured by its own lambda.
-          var newStream = new MemoryStream(b);
-          ImageSources.Add(ImageSource.FromStream(() => newStream));
+          // Each load of an image gets a new stream over its own bytes.
+          ImageSources.Add(ImageSource.FromStream(() => new MemoryStream(b)));
         }
       });
     }
@@ -1022,12 +1020,11 @@ namespace Quararel.Xamarin.Controls {
 		 declaringType: typeof(PhotoPicker));
 
 		/// <summary>
-		/// The property is registered as Command, but the getter casts to Command&lt;dynamic&gt;.
-		/// Assigning a plain Command makes the getter throw an InvalidCastException.
+		/// The property is registered as Command, so a plain Command and a Command&lt;T&gt; both fit.
 		/// </summary>
-		public Command<dynamic> OpenPhotoCommand
+		public Command OpenPhotoCommand
 		{
-			get => (Command<dynamic>)GetValue(OpenPhotoCommandProperty);
+			get => (Command)GetValue(OpenPhotoCommandProperty);
 			set => SetValue(OpenPhotoCommandProperty, value);
 		}
 
@@ -1036,9 +1033,9 @@ namespace Quararel.Xamarin.Controls {
 									returnType: typeof(Command),
 									declaringType: typeof(PhotoPicker));
 
-		public Command<dynamic> AddTakePhotoCommand
+		public Command AddTakePhotoCommand
 		{
-			get => (Command<dynamic>)GetValue(AddTakePhotoCommandProperty);
+			get => (Command)GetValue(AddTakePhotoCommandProperty);
 			set => SetValue(AddTakePhotoCommandProperty, value);
 		}
 
@@ -1047,9 +1044,9 @@ namespace Quararel.Xamarin.Controls {
 									returnType: typeof(Command),
 									declaringType: typeof(PhotoPicker));
 
-		public Command<dynamic> AddSelectPhotoCommand
+		public Command AddSelectPhotoCommand
 		{
-			get => (Command<dynamic>)GetValue(AddSelectPhotoCommandProperty);
+			get => (Command)GetValue(AddSelectPhotoCommandProperty);
 			set => SetValue(AddSelectPhotoCommandProperty, value);
 		}
 
@@ -1078,9 +1075,9 @@ namespace Quararel.Xamarin.Controls {
 									returnType: typeof(Command),
 									declaringType: typeof(PhotoPicker));
 
-		public Command<dynamic> EditPhotoCommand
+		public Command EditPhotoCommand
 		{
-			get => (dynamic)GetValue(EditPhotoCommandProperty);
+			get => (Command)GetValue(EditPhotoCommandProperty);
 			set => SetValue(EditPhotoCommandProperty, value);
 		}
 

@@ -118,7 +118,9 @@ public class ControlTests
     static byte[] Jpeg(int width, int height, byte? exifOrientation = null)
     {
         using var bitmap = new SKBitmap(width, height);
-        bitmap.Erase(SKColors.SteelBlue);
+        // A camera photo's detail (here noise): its cropped JPEG runs past 80 KB, as a real one can.
+        var random = new Random(1);
+        bitmap.Pixels = Enumerable.Range(0, width * height).Select(_ => new SKColor((uint)random.Next() | 0xFF000000)).ToArray();
         var jpeg = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
         if (exifOrientation == null)
             return jpeg;
@@ -134,6 +136,15 @@ public class ControlTests
         return (bitmap.Width, bitmap.Height);
     }
 
+    /// <summary>As an Image loads its source: a stream is asked for, read and disposed.</summary>
+    static async Task<(int, int)> Load(ImageSource source)
+    {
+        using var stream = await ((StreamImageSource)source).Stream(CancellationToken.None);
+        using var bytes = new MemoryStream();
+        await stream.CopyToAsync(bytes);
+        return Size(bytes.ToArray());
+    }
+
     [Fact]
     public Task PhotoPicker_adds_and_removes_photos() => HeadlessPlatform.RunAsync(async () =>
     {
@@ -146,6 +157,9 @@ public class ControlTests
         var single = new PhotoPicker { AutoCropSinglePhoto = true };
         await single.UseGalleryCommand.ExecuteAsync();
         Assert.Equal((600, 540), Size(single.ImageBytes));
+        // The image loads again, as when its page shows again.
+        Assert.Equal((600, 540), await Load(single.ImageSource));
+        Assert.Equal((600, 540), await Load(single.ImageSource));
         await single.UseCameraCommand.ExecuteAsync();
         Assert.Equal("Permission to camera is not granted or no camera is available", single.ErrorMessage);
 
@@ -153,8 +167,13 @@ public class ControlTests
         var picker = new PhotoPicker { UseMultiplePhotos = true, ImagesBytes = new ObservableCollection<byte[]>() };
         await picker.UseGalleryCommand.ExecuteAsync();
         Assert.Equal(new[] { (600, 540), (540, 600) }, picker.ImagesBytes.Select(Size));
+        // Each photo is its JPEG alone, ending at the end-of-image marker.
+        Assert.All(picker.ImagesBytes, photo => Assert.Equal(new byte[] { 0xFF, 0xD9 }, photo[^2..]));
         await Task.Yield();
         Assert.Equal(2, picker.ImageSources.Count);
+        // A thumbnail loads again, as when its cell is recycled on scroll.
+        Assert.Equal((540, 600), await Load(picker.ImageSources[1]));
+        Assert.Equal((540, 600), await Load(picker.ImageSources[1]));
         Assert.All(Tree(picker).OfType<FlexLayout>().Last().Children, thumbnail => Assert.NotNull(thumbnail.Style));
 
         picker.MaxImageCount = 2;
