@@ -164,15 +164,16 @@ public class AddEditTasksViewModel : BaseViewModel
 
         IsBusy = true;
         
+        int result;
         if (!IsEditing)
         {
             var newTask = CreateTask();
-            await TryToSaveTaskToDataProvider(newTask);
+            result = await TryToSaveTaskToDataProvider(newTask);
         }
         else
         {
             UpdateCurrentTask();
-            var result = await TryToSaveToDataProvider();
+            result = await TryToSaveToDataProvider();
             
             // A result of 0 means the save failed or threw; the form then stays in edit mode on
             // the same task so the user can retry.
@@ -183,8 +184,14 @@ public class AddEditTasksViewModel : BaseViewModel
             }
         }
 
-        // The text is cleared even after a failed save, so a failed edit leaves edit mode active
-        // with an empty box.
+        // After a failed save the error shows and the typed text stays in the box.
+        if (result == 0)
+        {
+            await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
+            IsBusy = false;
+            return;
+        }
+
         NewTaskText = string.Empty;
         await LoadTasks();
 
