@@ -390,8 +390,9 @@ namespace SafetyJSA.ViewModels
 
             var new_topic_id = await TryToSaveToDataProvider(bank_topic_id, new_topic);
 
-            // 0 is the failure value from TryToSaveToDataProvider. The "../" prefix leaves this
-            // page before opening edit, so back from edit does not return here.
+            // 0 is the failure value from TryToSaveToDataProvider: the page stays open with an
+            // error. The "../" prefix leaves this page before opening edit, so back from edit does
+            // not return here.
             if (new_topic_id != 0)
             {
                 // Navigate to edit page for the new topic
@@ -399,7 +400,7 @@ namespace SafetyJSA.ViewModels
             }
             else
             {
-                await Routing.GoBack();
+                await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
             }
 
             // When we return we should be not busy anymore!

@@ -303,11 +303,15 @@ namespace SafetyJSA.ViewModels
             IsBusy = true;
             SetValuesBackToTopic();
             // The provider returns a topic id, and 0 means failure. An exception is turned into 0
-            // as well, so a failed save shows no alert and only clears IsBusy.
+            // as well, so a failed save shows the error alert.
             int topicId = await TryToSaveTopicToDataProvider();
             if (topicId != 0)
             {
                 await _DialogService.DisplayAlert(LocalizationResources.AppResources.TitleSaveJSA, LocalizationResources.AppResources.MsgSaveJSA, LocalizationResources.AppResources.BtnOK);
+            }
+            else
+            {
+                await _DialogService.DisplayAlert(LocalizationResources.AppResources.TitleError, LocalizationResources.AppResources.ErrorOccurredMsg, LocalizationResources.AppResources.BtnOK);
             }
             
             IsBusy = false;

@@ -228,6 +228,23 @@ public class JsaJobTests
     });
 
     [Fact]
+    public Task A_JSA_that_fails_to_save_shows_an_error_and_stays_on_its_page() => AppHost.RunLoggedIn(async (host, store) =>
+    {
+        var t = Seed(store, "Roof repair");
+        var tab = await Open(host, t.Id);
+        tab.Name = "Roof repair, north wing";
+        Assert.StartsWith(TaskJobTests.ErrorAlert, await TaskJobTests.WithoutServer(host, () => tab.SaveCommand.ExecuteAsync(null)));
+        Assert.Equal(("Roof repair", false), (t.Name, tab.IsBusy));
+
+        await Shell.Current.GoToAsync("..");
+        var create = await CreateNew(host, AppResources.JSASourceStandard);
+        create.Name = "Trench dig";
+        Assert.StartsWith(TaskJobTests.ErrorAlert, await TaskJobTests.WithoutServer(host, () => create.SaveNewCommand.ExecuteAsync(null)));
+        Assert.Equal(("Trench dig", false), (create.Name, create.IsBusy));
+        Assert.IsType<CreateNewPage>(Shell.Current.CurrentPage);
+    });
+
+    [Fact]
     public Task Delete_asks_first_and_removes_the_JSA_from_the_server() => AppHost.RunLoggedIn(async (host, store) =>
     {
         var t = Seed(store, "Roof repair");
