@@ -163,9 +163,13 @@ namespace SafetyJSA.ViewModels
                 user.Selected = cb.IsChecked ? "1" : "0";
             }
 
-            // The save result is ignored and the success alert always shows, even when the save
-            // failed or threw.
-            await TryToSaveToDataProvider();
+            // A failed or thrown save shows the error alert and keeps the choices on the page.
+            if (!await TryToSaveToDataProvider())
+            {
+                await _DialogService.DisplayAlert(AppResources.TitleErrorSaveUser, string.Empty, AppResources.BtnOK);
+                IsBusy = false;
+                return;
+            }
 
             await _DialogService.DisplayAlert(AppResources.TitleSaveUser, AppResources.MsgSaveUser, AppResources.BtnOK);
 

@@ -58,6 +58,36 @@ public class PartsJobTests
     });
 
     [Fact]
+    public Task PPE_training_and_workers_that_fail_to_save_show_an_error_and_stay_on_the_page() => AppHost.RunLoggedIn(async (host, store) =>
+    {
+        var id = Jsa(store);
+        lock (store) store.Db.TopicPpe.Add(new Link { Id = store.Db.Next(), ParentId = id, ItemId = store.Db.Ppe.First(p => p.Desc == "Hard hat").Id });
+        var edit = await OpenJsa(host, id);
+        var tab = edit.TrainingViewModel;
+
+        var ppe = await Open<AddEditPPEViewModel>(host, () => tab.AddEditPPECommand.ExecuteAsync(null));
+        ppe.PPE.Single(p => p.Description == "Hard hat").IsSelected = false;
+        ppe.PPE.Single(p => p.Description == "Safety glasses").IsSelected = true;
+        Assert.StartsWith(ErrorAlert, await WithoutServer(host, () => ppe.UpdateCommand.ExecuteAsync(null)));
+        Assert.Equal((typeof(AddEditPPEPage), false), (Shell.Current.CurrentPage.GetType(), ppe.IsBusy));
+        Assert.Equal([("Hard hat", "")], Chosen(store, store.Db.Ppe, store.Db.TopicPpe, id));
+        ppe.BackButtonCommand.Execute(BackNavigationSource.ShellNavigation);
+
+        var training = await Open<AddEditTrainingViewModel>(host, () => tab.AddEditTrainingCommand.ExecuteAsync(null));
+        training.Trainings.Single(t => t.Description == "First aid").IsSelected = true;
+        Assert.StartsWith(ErrorAlert, await WithoutServer(host, () => training.UpdateCommand.ExecuteAsync(null)));
+        Assert.Equal((typeof(AddEditTrainingPage), false), (Shell.Current.CurrentPage.GetType(), training.IsBusy));
+        training.BackButtonCommand.Execute(BackNavigationSource.ShellNavigation);
+        await host.Until(() => Shell.Current.CurrentPage is EditPage);
+
+        var users = edit.UsersViewModel;
+        await host.Until(() => users.Users.Count == 3 && !users.IsBusy);
+        users.Users[0].IsChecked = true;
+        Assert.StartsWith($"alert '{AppResources.TitleErrorSaveUser}'", await WithoutServer(host, () => users.SaveUsersCommand.ExecuteAsync(null)));
+        lock (store) Assert.DoesNotContain(store.Db.Attendees, a => a.TopicId == id);
+    });
+
+    [Fact]
     public Task Chemicals_are_searched_added_and_deleted_after_a_confirm() => AppHost.RunLoggedIn(async (host, store) =>
     {
         var id = Jsa(store);

@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
 using Quararel.Maui.Models.Enums;
+using Quararel.Maui.Services;
+using SafetyJSA.LocalizationResources;
 using SafetyJSA.Models;
 using SafetyJSA.Services;
 using Splat;
@@ -12,6 +14,7 @@ public class AddEditPPEViewModel : BaseViewModel
 {
     #region Private Properties
     private readonly IVariables _Variables;
+    private readonly IDialogService _DialogService;
     #endregion
 
     #region Public Properties
@@ -31,6 +34,7 @@ public class AddEditPPEViewModel : BaseViewModel
         // The injected variables argument is ignored and the service is always taken from the
         // locator, so unit tests need a registered IVariables or the next line throws.
         _Variables = Locator.Current.GetService<IVariables>();
+        _DialogService = Locator.Current.GetService<IDialogService>();
 
         CheckboxColor = _Variables.IsValvoToEHS ? CheckboxColor.SolidGreen : CheckboxColor.Blue;
     }
@@ -75,22 +79,30 @@ public class AddEditPPEViewModel : BaseViewModel
     {
         IsBusy = true;
 
-        // Every selected item is saved again, even if it was already stored. Save and delete
-        // failures are swallowed, and the page goes back anyway.
+        // Every selected item is saved again, even if it was already stored. On any save or delete
+        // failure the page stays open with an error.
+        var success = true;
         foreach (var OnePPE in PPE) 
         {
             // if the item is selected save it
             if (OnePPE.IsSelected)
             {
-                await TryToSaveToDataProvider(OnePPE);
+                success = success & await TryToSaveToDataProvider(OnePPE);
                 continue;
             }
 
             // if the item was unselected and is in the table, delete it
             if (OnePPE.TopicReqPPEId != 0)
             {
-                await TryToDeleteFromDataProvider(OnePPE);
+                success = success & await TryToDeleteFromDataProvider(OnePPE);
             }
+        }
+
+        if (!success)
+        {
+            await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
+            IsBusy = false;
+            return;
         }
 
         await Routing.GoBack();

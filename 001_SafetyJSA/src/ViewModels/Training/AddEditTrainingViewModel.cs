@@ -1,9 +1,11 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
+using SafetyJSA.LocalizationResources;
 using SafetyJSA.Models;
 using SafetyJSA.Services;
 using Splat;
 using Quararel.Maui.Models.Enums;
+using Quararel.Maui.Services;
 using System.Threading.Tasks;
 
 namespace SafetyJSA.ViewModels.Training
@@ -21,6 +23,7 @@ namespace SafetyJSA.ViewModels.Training
         public IAsyncRelayCommand UpdateCommand { get; }
 
         private readonly IVariables _Variables;
+        private readonly IDialogService _DialogService;
 
         public AddEditTrainingViewModel(
             IRoutingService routing,
@@ -33,6 +36,7 @@ namespace SafetyJSA.ViewModels.Training
             // The injected variables are ignored here and the flag is read from the locator, so
             // the parameterless constructor still works.
             _Variables = Locator.Current.GetService<IVariables>();
+            _DialogService = Locator.Current.GetService<IDialogService>();
             CheckboxColor = _Variables.IsValvoToEHS ? 
                 CheckboxColor.EHS_Yellow : CheckboxColor.Gold;
         }
@@ -75,22 +79,30 @@ namespace SafetyJSA.ViewModels.Training
 
         /// <summary>
         /// Checked items are saved even if already linked; unchecked items are deleted only when
-        /// they had a link. Results are ignored, so the page always navigates back.
+        /// they had a link. On any failure the page stays open with an error.
         /// </summary>
         async Task Update()
         {           
             IsBusy = true;
 
+            var success = true;
             foreach (var training in Trainings)
             {
                 if (training.IsSelected)
                 {
-                    await TryToSaveToDataProvider(training);
+                    success = success & await TryToSaveToDataProvider(training);
                 }
                 else if(training.TopicReqTrainingId != 0)
                 {
-                    await TryToDeleteFromDataProvider(training);
+                    success = success & await TryToDeleteFromDataProvider(training);
                 }
+            }
+
+            if (!success)
+            {
+                await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
+                IsBusy = false;
+                return;
             }
                         
             await Routing.GoBack();
