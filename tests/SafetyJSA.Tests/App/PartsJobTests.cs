@@ -225,6 +225,10 @@ public class PartsJobTests
             Assert.Equal("1. Replace shingles", vm.TaskList.Single().Text);
 
             var page = (AddEditPhotoPage)Shell.Current.CurrentPage;
+            var shown = page.GetVisualTreeDescendants().OfType<Image>().Select(i => i.Source).OfType<StreamImageSource>().Single();
+            async Task<byte[]> Load() { using var s = await shown.Stream(default); using var m = new MemoryStream(); await s.CopyToAsync(m); return m.ToArray(); }
+            Assert.Equal(vm.PhotoBytes, await Load());
+            Assert.Equal(vm.PhotoBytes, await Load());                  // drawn again, as when the page shows again
             await page.StartEditingPhotoCommand.ExecuteAsync(null);    // a tap on the picture
             await host.Until(() => Shell.Current.CurrentPage is ImageEditorPage);
             Click(Shell.Current.CurrentPage, "Rotate");

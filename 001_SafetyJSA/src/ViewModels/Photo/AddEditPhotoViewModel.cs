@@ -118,6 +118,10 @@ public class AddEditPhotoViewModel : BaseViewModel
         {
             await Routing.GoBack();
         }
+        else
+        {
+            await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
+        }
 
         IsBusy = false;  
     }
@@ -132,6 +136,10 @@ public class AddEditPhotoViewModel : BaseViewModel
         if (didSave)
         {
             await Routing.GoBack();
+        }
+        else
+        {
+            await _DialogService.DisplayAlert(AppResources.TitleErrorSavingPhoto, string.Empty, AppResources.BtnOK);
         }
 
         IsBusy = false;  
@@ -171,10 +179,9 @@ public class AddEditPhotoViewModel : BaseViewModel
 
     private void LoadImageSourceFromBytes()
     {
-        // The stream is created once and shared by the factory. A second read of the image source
-        // gets the same stream, already at its end.
-        MemoryStream memoryStream = new MemoryStream(PhotoBytes);
-        PhotoImageSource = ImageSource.FromStream(() => memoryStream);
+        // Each read of the image source gets a new stream over these bytes.
+        var bytes = PhotoBytes;
+        PhotoImageSource = ImageSource.FromStream(() => new MemoryStream(bytes));
     }
 
     private async Task LoadTasks()
