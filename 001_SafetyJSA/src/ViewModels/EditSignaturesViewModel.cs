@@ -99,10 +99,7 @@ public class EditSignaturesViewModel : BaseViewModel
         if (!string.IsNullOrWhiteSpace(SelectedSignature.SignatureFile))
         {
             SelectedSignatureBytes = await TryToGetBytesFromDataProvider();
-            if (SelectedSignatureBytes != null && SelectedSignatureBytes.Length > 0)
-            {
-                IsShowSignaturePad = true;
-            }
+            IsShowSignaturePad = SelectedSignatureBytes != null && SelectedSignatureBytes.Length > 0;
             // Set again because assigning SelectedSignatureBytes above cleared it.
             IsSignatureSaved = true;
         }

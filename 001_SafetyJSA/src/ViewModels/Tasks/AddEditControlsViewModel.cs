@@ -96,8 +96,8 @@ namespace SafetyJSA.ViewModels.Tasks
 
         async Task SaveNewControl()
         {
-            // Only the empty string is blocked; a null NewControl still reaches the data provider.
-            if (NewControl != "")
+            // Null or empty text is blocked and does not reach the data provider.
+            if (!string.IsNullOrEmpty(NewControl))
             {
                 IsBusy = true;
 

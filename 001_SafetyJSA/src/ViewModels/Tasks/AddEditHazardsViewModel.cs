@@ -174,8 +174,8 @@ namespace SafetyJSA.ViewModels.Tasks
 
         async Task SaveNewHazard()
         {
-            // Only the empty string is rejected; null text is still sent to the provider.
-            if (NewHazard != "")
+            // Null or empty text is not sent to the provider.
+            if (!string.IsNullOrEmpty(NewHazard))
             {
                 IsBusy = true;
 
