@@ -170,15 +170,15 @@ namespace SafetyJSA.Services
 
         public async Task<List<TopicTask>> GetTasks(int topicId)
         {
-            // The left joins return one row per task, hazard and control combination. "del IS
-            // NULL" keeps tasks that have no hazards, and hazards that have no controls, whose
-            // joined columns are NULL.
+            // The left joins return one row per task, hazard and control combination. The "del=0"
+            // of the joined tables sits in their ON clauses, so tasks that have no hazards left, and
+            // hazards that have no controls left, still give a row whose joined columns are NULL.
             const string sqlJoin = @"SELECT topicTasks.taskId, topicTasks.taskName, topicTasks.taskNumber,
                             topicTaskHazards.hazards, topicTaskHazards.taskHazardId, topicTaskHazards.hazardId, topicTaskHazards.hazardRiskLevel, topicTaskHazards.hazardSort, topicTaskHazards.hazardNotes,
                             topicTaskControls.controls, topicTaskControls.taskHazardControlId, topicTaskControls.controlId, topicTaskControls.controlNotes, topicTaskControls.controlSort
-                        FROM topicTasks LEFT JOIN topicTaskHazards ON (topicTasks.topicId=topicTaskHazards.topicId AND topicTasks.taskId=topicTaskHazards.taskId)
-                            LEFT JOIN topicTaskControls ON (topicTaskHazards.topicId=topicTaskControls.topicId AND topicTaskHazards.taskId=topicTaskControls.taskId AND topicTaskHazards.taskHazardId=topicTaskControls.taskHazardId)
-                        WHERE topicTasks.topicId=? AND topicTasks.del = 0 AND (topicTaskHazards.del=0 OR topicTaskHazards.del IS NULL) AND (topicTaskControls.del=0 OR topicTaskControls.del IS NULL)
+                        FROM topicTasks LEFT JOIN topicTaskHazards ON (topicTasks.topicId=topicTaskHazards.topicId AND topicTasks.taskId=topicTaskHazards.taskId AND topicTaskHazards.del=0)
+                            LEFT JOIN topicTaskControls ON (topicTaskHazards.topicId=topicTaskControls.topicId AND topicTaskHazards.taskId=topicTaskControls.taskId AND topicTaskHazards.taskHazardId=topicTaskControls.taskHazardId AND topicTaskControls.del=0)
+                        WHERE topicTasks.topicId=? AND topicTasks.del = 0
                         ORDER BY topicTasks.taskNumber";
 
             var results = await _Connection.QueryAsync<TopicTaskQueryResult>(sqlJoin, topicId);
@@ -792,6 +792,10 @@ namespace SafetyJSA.Services
             if (chemical.TopicChemicalId != 0)
             {
                 await _Connection.UpdateAsync(chemical);
+
+                if (!IsSynchronizing)
+                    await SetTopicModifiedFlag(topicId, 1);
+
                 return true;
             }
 
@@ -836,6 +840,10 @@ namespace SafetyJSA.Services
             if (photo.PictureId != 0)
             {
                 await _Connection.UpdateAsync(photo);
+
+                if (!IsSynchronizing)
+                    await SetTopicModifiedFlag(topicId, 1);
+
                 return true;
             }
 
@@ -1041,7 +1049,7 @@ namespace SafetyJSA.Services
         {
             var controls = await GetControls();
 
-            var thControls = await _Connection.Table<TaskHazardControl>().Where(x => x.TopicId == topicId && x.TaskId == taskId && x.TaskHazardId == taskHazardId).ToListAsync();
+            var thControls = await _Connection.Table<TaskHazardControl>().Where(x => x.TopicId == topicId && x.TaskId == taskId && x.TaskHazardId == taskHazardId && x.Delete == 0).ToListAsync();
 
             var controlJoin = controls.GroupJoin(thControls,
                                                                           control      => control.ControlId,
@@ -1105,6 +1113,9 @@ namespace SafetyJSA.Services
             control.Delete = 1;
 
             await _Connection.InsertOrReplaceAsync(control);
+
+            if (!IsSynchronizing)
+                await SetTopicModifiedFlag(topicId, 1);
 
             return true;
         }

@@ -258,6 +258,23 @@ public class OfflineJobTests
         Assert.Equal("Open the main panel", store.Db.Tasks.Single(t => t.TopicId == topic.Id).Name);
         Assert.DoesNotContain(store.Db.TopicPpe, x => x.ParentId == topic.Id);
         Assert.Empty(await db.GetPPEForSync(topic.Id));
+
+        // A removed control alone marks the stored copy for sync; its task and hazard still show, the control unticked.
+        await db.Delete(topic.Id, Assert.Single(await db.GetTaskHazardControlsForSync(topic.Id, task.Id, link.Id)));
+        Assert.Equal(("Open the main panel", link.Id.ToString(), null), Assert.Single(await db.GetTasks(topic.Id)) is var t ? (t.Name, t.TaskHazardId, t.Controls) : default);
+        await db.Save([new Models.Control { ControlId = control }]);
+        Assert.False(Assert.Single(await db.GetTaskHazardControls(topic.Id, task.Id, hazard, link.Id)).IsSelected);
+        await Shell.Current.GoToAsync("///jsa");
+        settings = await Settings(host, AppResources.TabSync);
+        settings.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.DropDownList>().Single().SelectedItem = vm.JSAs.Single(x => x.Value == topic.Id.ToString());
+        await Press(settings, AppResources.BtnSyncJSACloud);
+        Assert.DoesNotContain(store.Db.TaskControls, x => x.ParentId == link.Id);
+
+        // So does a photo described anew, as its page saves it.
+        var shown = Assert.Single(await db.GetPhotos(topic.Id));
+        (shown.Description, shown.Modified) = ("The open panel", 1);
+        await db.Save(topic.Id, shown, Jpeg);
+        Assert.Equal(topic.Id, Assert.Single(await db.GetTopicsForSync()).TopicId);
     });
 
     /// The database the Appcelerator app left: no primary keys, rows saved twice, files kept with their folders.
