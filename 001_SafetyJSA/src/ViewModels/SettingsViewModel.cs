@@ -252,13 +252,22 @@ namespace SafetyJSA.ViewModels
 
             BusyMessage = AppResources.BusyMessageSyncingJSA;
 
-            // The id returned by the upload is the one deleted and re-downloaded, so the local
-            // copy is replaced with the server's saved version.
-            var topicId = await _SyncService.UploadJSA(int.Parse(SelectedJSA.Value));
+            try
+            {
+                // The id returned by the upload is the one deleted and re-downloaded, so the local
+                // copy is replaced with the server's saved version.
+                var topicId = await _SyncService.UploadJSA(int.Parse(SelectedJSA.Value));
 
-            await _Database.Delete(topicId);
+                await _Database.Delete(topicId);
 
-            await _SyncService.DownloadJSA(topicId);
+                await _SyncService.DownloadJSA(topicId);
+            }
+            catch (Exception)
+            {
+                await _DialogService.DisplayAlert(AppResources.TitleError, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
+                IsBusy = false;
+                return;
+            }
 
             await LoadJSAs();
 

@@ -223,6 +223,15 @@ public class OfflineJobTests
         var sync = Buttons(settings).Single(b => b.Text == AppResources.BtnSyncJSACloud);
         Assert.False(sync.IsEnabled); // nothing chosen yet
         settings.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.DropDownList>().Single().SelectedItem = vm.JSAs.Single(x => x.Text == "Panel swap");
+
+        // A sync that cannot reach the server is reported and leaves the JSA as it was, to be synced.
+        var api = Environment.GetEnvironmentVariable("JSA_API_HOST");
+        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+        await Press(settings, AppResources.BtnSyncJSACloud);
+        Environment.SetEnvironmentVariable("JSA_API_HOST", api);
+        Assert.StartsWith($"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}", LastAlert(host));
+        Assert.Equal((false, "Panel swap"), (vm.IsBusy, (await db.GetTopic(id)).Name));
+
         await Press(settings, AppResources.BtnSyncJSACloud);
         Assert.StartsWith($"alert '{AppResources.TitleSyncComplete}': {AppResources.SyncCompleteMsg}", LastAlert(host));
 
