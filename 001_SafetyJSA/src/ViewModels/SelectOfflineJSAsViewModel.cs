@@ -171,10 +171,19 @@ namespace SafetyJSA.ViewModels
 
             // Each local copy is deleted before the fresh download so the new data replaces it
             // rather than merging with stale rows. Ids are processed one at a time.
-            foreach (var id in selectedIds)
+            try
             {
-                await _Database.Delete(id);
-                await _SyncService.DownloadJSA(id);
+                foreach (var id in selectedIds)
+                {
+                    await _Database.Delete(id);
+                    await _SyncService.DownloadJSA(id);
+                }
+            }
+            catch (Exception)
+            {
+                await _DialogService.DisplayAlert(AppResources.TitleErrorDownloading, AppResources.ErrorOccurredMsg, AppResources.BtnOK);
+                IsBusy = false;
+                return;
             }
 
             // Navigation happens before the toast so the confirmation appears on the previous
@@ -214,7 +223,7 @@ namespace SafetyJSA.ViewModels
         {
             BankGroups.Clear();
 
-            var groups = await _Service.GetBankGroups();
+            var groups = await TryToGetBankGroupsFromService();
             if (groups == null || groups.Count == 0)
                 return;
 
@@ -230,9 +239,11 @@ namespace SafetyJSA.ViewModels
             BankJSAs.Clear();
             SelectedBankJSAs.Clear();
 
-            // With no group selected, "0" is sent as the group filter.
-            var jsas = await _Service.GetBanks(string.Empty, SelectedBankGroup?.Value ?? "0");
-            if (jsas == null || jsas.Count == 0)
+            // With no group selected, "0" is sent as the group filter. A load whose group is no
+            // longer the selected one leaves the list to the load of the new group.
+            var group = SelectedBankGroup;
+            var jsas = await TryToGetBanksFromService(group?.Value ?? "0");
+            if (jsas == null || jsas.Count == 0 || group != SelectedBankGroup)
                 return;
 
             jsas.ForEach(x => BankJSAs.Add(new CheckboxListItem
@@ -244,13 +255,35 @@ namespace SafetyJSA.ViewModels
         }
 
         /// <summary>
-        /// Any service failure yields null, which LoadJSAs treats as an empty list.
+        /// Any service failure yields null, which the load methods treat as an empty list.
         /// </summary>
         private async Task<List<Topic>> TryToGetJSAsFromService()
         {
             try
             {
                 return await _Service.GetTopics(string.Empty, 1);
+            } catch
+            {
+                return null;
+            }
+        }
+
+        private async Task<List<BankGroup>> TryToGetBankGroupsFromService()
+        {
+            try
+            {
+                return await _Service.GetBankGroups();
+            } catch
+            {
+                return null;
+            }
+        }
+
+        private async Task<List<Topic>> TryToGetBanksFromService(string groupId)
+        {
+            try
+            {
+                return await _Service.GetBanks(string.Empty, groupId);
             } catch
             {
                 return null;

@@ -111,8 +111,19 @@ public class OfflineJobTests
         var mine = SeedJsa(store);
         var bank = store.Db.Topics.Single(t => t.Name == "Trench excavation").Id;
         var settings = await Settings(host, AppResources.TabDownload);
+
+        // Opened while the server cannot be reached, the page lists nothing and stays usable.
+        var api = Environment.GetEnvironmentVariable("JSA_API_HOST");
+        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+        var seen = host.Log.Count;
+        await Press(settings, AppResources.BtnJSAsOffline);
+        await host.Until(() => host.Log.Skip(seen).Contains("page SelectOfflineJSAsPage") && Shell.Current.CurrentPage.BindingContext is SelectOfflineJSAsViewModel { IsBusy: false });
+        Environment.SetEnvironmentVariable("JSA_API_HOST", api);
+        var vm = (SelectOfflineJSAsViewModel)Shell.Current.CurrentPage.BindingContext;
+        Assert.Equal((0, 0, 0), (vm.JSAs.Count, vm.BankGroups.Count, vm.BankJSAs.Count));
+        await Shell.Current.Navigation.PopAsync();
+
         var page = await SelectionPage(host, settings);
-        var vm = (SelectOfflineJSAsViewModel)page.BindingContext;
         Assert.Equal(["Roof repair"], vm.JSAs.Select(x => x.Label));
         Assert.Equal(["All JSAs", "Excavation", "Electrical"], vm.BankGroups.Select(x => x.Text));
         Assert.Equal(2, vm.BankJSAs.Count);
@@ -154,6 +165,15 @@ public class OfflineJobTests
         await host.Until(() => LastAlert(host).StartsWith($"alert '{AppResources.TitleAlreadyDownloaded}': {AppResources.MsgThe} 'Roof repair' {AppResources.MsgAlreadyDownloaded}"));
         await host.Until(() => !((SelectOfflineJSAsViewModel)page.BindingContext).JSAs.Single().IsChecked);
         Assert.Single(host.Log.Skip(from), l => l.StartsWith($"alert '{AppResources.TitleAlreadyDownloaded}'"));
+
+        // Yes keeps it ticked; a download that cannot reach the server is reported and leaves the page usable.
+        Tick(page, "Roof repair");
+        await host.Until(() => download.IsEnabled);
+        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+        await Press(page, AppResources.BtnDownloadSelectedJSAs);
+        Environment.SetEnvironmentVariable("JSA_API_HOST", api);
+        Assert.StartsWith($"alert '{AppResources.TitleErrorDownloading}': {AppResources.ErrorOccurredMsg}", LastAlert(host));
+        Assert.Equal((page, false), (Shell.Current.CurrentPage, vm.IsBusy));
     });
 
     [Fact]
