@@ -111,8 +111,19 @@ public class OfflineJobTests
         var mine = SeedJsa(store);
         var bank = store.Db.Topics.Single(t => t.Name == "Trench excavation").Id;
         var settings = await Settings(host, AppResources.TabDownload);
+
+        // Opened while the server cannot be reached, the page lists nothing and stays usable.
+        var api = Environment.GetEnvironmentVariable("JSA_API_HOST");
+        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+        var seen = host.Log.Count;
+        await Press(settings, AppResources.BtnJSAsOffline);
+        await host.Until(() => host.Log.Skip(seen).Contains("page SelectOfflineJSAsPage") && Shell.Current.CurrentPage.BindingContext is SelectOfflineJSAsViewModel { IsBusy: false });
+        Environment.SetEnvironmentVariable("JSA_API_HOST", api);
+        var vm = (SelectOfflineJSAsViewModel)Shell.Current.CurrentPage.BindingContext;
+        Assert.Equal((0, 0, 0), (vm.JSAs.Count, vm.BankGroups.Count, vm.BankJSAs.Count));
+        await Shell.Current.Navigation.PopAsync();
+
         var page = await SelectionPage(host, settings);
-        var vm = (SelectOfflineJSAsViewModel)page.BindingContext;
         Assert.Equal(["Roof repair"], vm.JSAs.Select(x => x.Label));
         Assert.Equal(["All JSAs", "Excavation", "Electrical"], vm.BankGroups.Select(x => x.Text));
         Assert.Equal(2, vm.BankJSAs.Count);
@@ -154,6 +165,15 @@ public class OfflineJobTests
         await host.Until(() => LastAlert(host).StartsWith($"alert '{AppResources.TitleAlreadyDownloaded}': {AppResources.MsgThe} 'Roof repair' {AppResources.MsgAlreadyDownloaded}"));
         await host.Until(() => !((SelectOfflineJSAsViewModel)page.BindingContext).JSAs.Single().IsChecked);
         Assert.Single(host.Log.Skip(from), l => l.StartsWith($"alert '{AppResources.TitleAlreadyDownloaded}'"));
+
+        // Yes keeps it ticked; a download that cannot reach the server is reported and leaves the page usable.
+        Tick(page, "Roof repair");
+        await host.Until(() => download.IsEnabled);
+        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+        await Press(page, AppResources.BtnDownloadSelectedJSAs);
+        Environment.SetEnvironmentVariable("JSA_API_HOST", api);
+        Assert.StartsWith($"alert '{AppResources.TitleErrorDownloading}': {AppResources.ErrorOccurredMsg}", LastAlert(host));
+        Assert.Equal((page, false), (Shell.Current.CurrentPage, vm.IsBusy));
     });
 
     [Fact]
@@ -223,6 +243,15 @@ public class OfflineJobTests
         var sync = Buttons(settings).Single(b => b.Text == AppResources.BtnSyncJSACloud);
         Assert.False(sync.IsEnabled); // nothing chosen yet
         settings.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.DropDownList>().Single().SelectedItem = vm.JSAs.Single(x => x.Text == "Panel swap");
+
+        // A sync that cannot reach the server is reported and leaves the JSA as it was, to be synced.
+        var api = Environment.GetEnvironmentVariable("JSA_API_HOST");
+        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+        await Press(settings, AppResources.BtnSyncJSACloud);
+        Environment.SetEnvironmentVariable("JSA_API_HOST", api);
+        Assert.StartsWith($"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}", LastAlert(host));
+        Assert.Equal((false, "Panel swap"), (vm.IsBusy, (await db.GetTopic(id)).Name));
+
         await Press(settings, AppResources.BtnSyncJSACloud);
         Assert.StartsWith($"alert '{AppResources.TitleSyncComplete}': {AppResources.SyncCompleteMsg}", LastAlert(host));
 
@@ -258,6 +287,23 @@ public class OfflineJobTests
         Assert.Equal("Open the main panel", store.Db.Tasks.Single(t => t.TopicId == topic.Id).Name);
         Assert.DoesNotContain(store.Db.TopicPpe, x => x.ParentId == topic.Id);
         Assert.Empty(await db.GetPPEForSync(topic.Id));
+
+        // A removed control alone marks the stored copy for sync; its task and hazard still show, the control unticked.
+        await db.Delete(topic.Id, Assert.Single(await db.GetTaskHazardControlsForSync(topic.Id, task.Id, link.Id)));
+        Assert.Equal(("Open the main panel", link.Id.ToString(), null), Assert.Single(await db.GetTasks(topic.Id)) is var t ? (t.Name, t.TaskHazardId, t.Controls) : default);
+        await db.Save([new Models.Control { ControlId = control }]);
+        Assert.False(Assert.Single(await db.GetTaskHazardControls(topic.Id, task.Id, hazard, link.Id)).IsSelected);
+        await Shell.Current.GoToAsync("///jsa");
+        settings = await Settings(host, AppResources.TabSync);
+        settings.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.DropDownList>().Single().SelectedItem = vm.JSAs.Single(x => x.Value == topic.Id.ToString());
+        await Press(settings, AppResources.BtnSyncJSACloud);
+        Assert.DoesNotContain(store.Db.TaskControls, x => x.ParentId == link.Id);
+
+        // So does a photo described anew, as its page saves it.
+        var shown = Assert.Single(await db.GetPhotos(topic.Id));
+        (shown.Description, shown.Modified) = ("The open panel", 1);
+        await db.Save(topic.Id, shown, Jpeg);
+        Assert.Equal(topic.Id, Assert.Single(await db.GetTopicsForSync()).TopicId);
     });
 
     /// The database the Appcelerator app left: no primary keys, rows saved twice, files kept with their folders.
