@@ -69,10 +69,8 @@ public class AccountJobTests
                 await SessionSteps.Alert(host, () => login.ResetPasswordCommand.Execute(null)));
 
             login.Username = Store.SeedUser;
-            Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
-            Assert.StartsWith($"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}",
-                await SessionSteps.Alert(host, () => login.ResetPasswordCommand.Execute(null)));
-            Environment.SetEnvironmentVariable("JSA_API_HOST", server.App.Urls.First());
+            Assert.StartsWith(AppHost.ErrorAlert,
+                await host.WithoutServer(() => SessionSteps.Alert(host, () => login.ResetPasswordCommand.Execute(null))));
             Assert.StartsWith($"alert '{AppResources.TitleNotification}': {AppResources.MsgResetPassword}",
                 await SessionSteps.Alert(host, () => login.ResetPasswordCommand.Execute(null)));
             var password = server.Db.Users.First(u => u.Username == Store.SeedUser).Password;

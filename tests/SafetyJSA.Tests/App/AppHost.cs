@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using SafetyJSA.Host;
+using SafetyJSA.LocalizationResources;
 using SafetyJSA.Services;
 using SQLite;
 using SafetyJSA.Services.HtmlToPdf;
@@ -65,6 +66,18 @@ public static class AppHost
         var connection = typeof(SqliteDatabase).GetField("_Connection", BindingFlags.NonPublic | BindingFlags.Static)!;
         (connection.GetValue(null) as SQLiteAsyncConnection)?.CloseAsync().Wait();
         connection.SetValue(null, null);
+    }
+
+    public static readonly string ErrorAlert = $"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}";
+
+    /// Runs step with the web service on a dead port, as a lost network; returns the last alert it showed, if any.
+    public static async Task<string> WithoutServer(this HeadlessHost host, Func<Task> step)
+    {
+        var (api, seen) = (Environment.GetEnvironmentVariable("JSA_API_HOST"), host.Log.Count);
+        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
+        try { await step(); }
+        finally { Environment.SetEnvironmentVariable("JSA_API_HOST", api); }
+        return host.Log.Skip(seen).LastOrDefault(l => l.StartsWith("alert "));
     }
 
     /// Lets the UI loop run until done() holds (Run's timeout ends a wait that never ends).

@@ -233,13 +233,13 @@ public class JsaJobTests
         var t = Seed(store, "Roof repair");
         var tab = await Open(host, t.Id);
         tab.Name = "Roof repair, north wing";
-        Assert.StartsWith(TaskJobTests.ErrorAlert, await TaskJobTests.WithoutServer(host, () => tab.SaveCommand.ExecuteAsync(null)));
+        Assert.StartsWith(AppHost.ErrorAlert, await host.WithoutServer(() => tab.SaveCommand.ExecuteAsync(null)));
         Assert.Equal(("Roof repair", false), (t.Name, tab.IsBusy));
 
         await Shell.Current.GoToAsync("..");
         var create = await CreateNew(host, AppResources.JSASourceStandard);
         create.Name = "Trench dig";
-        Assert.StartsWith(TaskJobTests.ErrorAlert, await TaskJobTests.WithoutServer(host, () => create.SaveNewCommand.ExecuteAsync(null)));
+        Assert.StartsWith(AppHost.ErrorAlert, await host.WithoutServer(() => create.SaveNewCommand.ExecuteAsync(null)));
         Assert.Equal(("Trench dig", false), (create.Name, create.IsBusy));
         Assert.IsType<CreateNewPage>(Shell.Current.CurrentPage);
     });

@@ -64,9 +64,7 @@ public class LoginJobTests
             }
 
             // No connection: told so, as a held or expired account is.
-            Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
-            Assert.StartsWith($"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}", await Login());
-            Environment.SetEnvironmentVariable("JSA_API_HOST", server.App.Urls.First());
+            Assert.StartsWith(AppHost.ErrorAlert, await host.WithoutServer(Login));
             account.Status = "H";
             Assert.StartsWith($"alert '{AppResources.TitleAccountOnHold}': {AppResources.MsgAccountOnHold}", await Login());
             (account.Status, account.Expires) = ("A", DateTime.Today.AddDays(-1));

@@ -113,12 +113,12 @@ public class OfflineJobTests
         var settings = await Settings(host, AppResources.TabDownload);
 
         // Opened while the server cannot be reached, the page lists nothing and stays usable.
-        var api = Environment.GetEnvironmentVariable("JSA_API_HOST");
-        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
         var seen = host.Log.Count;
-        await Press(settings, AppResources.BtnJSAsOffline);
-        await host.Until(() => host.Log.Skip(seen).Contains("page SelectOfflineJSAsPage") && Shell.Current.CurrentPage.BindingContext is SelectOfflineJSAsViewModel { IsBusy: false });
-        Environment.SetEnvironmentVariable("JSA_API_HOST", api);
+        await host.WithoutServer(async () =>
+        {
+            await Press(settings, AppResources.BtnJSAsOffline);
+            await host.Until(() => host.Log.Skip(seen).Contains("page SelectOfflineJSAsPage") && Shell.Current.CurrentPage.BindingContext is SelectOfflineJSAsViewModel { IsBusy: false });
+        });
         var vm = (SelectOfflineJSAsViewModel)Shell.Current.CurrentPage.BindingContext;
         Assert.Equal((0, 0, 0), (vm.JSAs.Count, vm.BankGroups.Count, vm.BankJSAs.Count));
         await Shell.Current.Navigation.PopAsync();
@@ -169,10 +169,7 @@ public class OfflineJobTests
         // Yes keeps it ticked; a download that cannot reach the server is reported and leaves the page usable.
         Tick(page, "Roof repair");
         await host.Until(() => download.IsEnabled);
-        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
-        await Press(page, AppResources.BtnDownloadSelectedJSAs);
-        Environment.SetEnvironmentVariable("JSA_API_HOST", api);
-        Assert.StartsWith($"alert '{AppResources.TitleErrorDownloading}': {AppResources.ErrorOccurredMsg}", LastAlert(host));
+        Assert.StartsWith($"alert '{AppResources.TitleErrorDownloading}': {AppResources.ErrorOccurredMsg}", await host.WithoutServer(() => Press(page, AppResources.BtnDownloadSelectedJSAs)));
         Assert.Equal((page, false), (Shell.Current.CurrentPage, vm.IsBusy));
     });
 
@@ -245,11 +242,7 @@ public class OfflineJobTests
         settings.GetVisualTreeDescendants().OfType<Quararel.Maui.Controls.DropDownList>().Single().SelectedItem = vm.JSAs.Single(x => x.Text == "Panel swap");
 
         // A sync that cannot reach the server is reported and leaves the JSA as it was, to be synced.
-        var api = Environment.GetEnvironmentVariable("JSA_API_HOST");
-        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
-        await Press(settings, AppResources.BtnSyncJSACloud);
-        Environment.SetEnvironmentVariable("JSA_API_HOST", api);
-        Assert.StartsWith($"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}", LastAlert(host));
+        Assert.StartsWith(AppHost.ErrorAlert, await host.WithoutServer(() => Press(settings, AppResources.BtnSyncJSACloud)));
         Assert.Equal((false, "Panel swap"), (vm.IsBusy, (await db.GetTopic(id)).Name));
 
         await Press(settings, AppResources.BtnSyncJSACloud);

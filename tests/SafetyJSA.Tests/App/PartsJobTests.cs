@@ -68,14 +68,14 @@ public class PartsJobTests
         var ppe = await Open<AddEditPPEViewModel>(host, () => tab.AddEditPPECommand.ExecuteAsync(null));
         ppe.PPE.Single(p => p.Description == "Hard hat").IsSelected = false;
         ppe.PPE.Single(p => p.Description == "Safety glasses").IsSelected = true;
-        Assert.StartsWith(ErrorAlert, await WithoutServer(host, () => ppe.UpdateCommand.ExecuteAsync(null)));
+        Assert.StartsWith(AppHost.ErrorAlert, await host.WithoutServer(() => ppe.UpdateCommand.ExecuteAsync(null)));
         Assert.Equal((typeof(AddEditPPEPage), false), (Shell.Current.CurrentPage.GetType(), ppe.IsBusy));
         Assert.Equal([("Hard hat", "")], Chosen(store, store.Db.Ppe, store.Db.TopicPpe, id));
         ppe.BackButtonCommand.Execute(BackNavigationSource.ShellNavigation);
 
         var training = await Open<AddEditTrainingViewModel>(host, () => tab.AddEditTrainingCommand.ExecuteAsync(null));
         training.Trainings.Single(t => t.Description == "First aid").IsSelected = true;
-        Assert.StartsWith(ErrorAlert, await WithoutServer(host, () => training.UpdateCommand.ExecuteAsync(null)));
+        Assert.StartsWith(AppHost.ErrorAlert, await host.WithoutServer(() => training.UpdateCommand.ExecuteAsync(null)));
         Assert.Equal((typeof(AddEditTrainingPage), false), (Shell.Current.CurrentPage.GetType(), training.IsBusy));
         training.BackButtonCommand.Execute(BackNavigationSource.ShellNavigation);
         await host.Until(() => Shell.Current.CurrentPage is EditPage);
@@ -83,7 +83,7 @@ public class PartsJobTests
         var users = edit.UsersViewModel;
         await host.Until(() => users.Users.Count == 3 && !users.IsBusy);
         users.Users[0].IsChecked = true;
-        Assert.StartsWith($"alert '{AppResources.TitleErrorSaveUser}'", await WithoutServer(host, () => users.SaveUsersCommand.ExecuteAsync(null)));
+        Assert.StartsWith($"alert '{AppResources.TitleErrorSaveUser}'", await host.WithoutServer(() => users.SaveUsersCommand.ExecuteAsync(null)));
         lock (store) Assert.DoesNotContain(store.Db.Attendees, a => a.TopicId == id);
     });
 

@@ -130,13 +130,12 @@ public class ReportJobTests
             Assert.Equal(AppResources.BtnEmailJSADocument, Tab<EmailContent>(page, "tabEmail").FindByName<Button>("BtnEmailJSADocument").Text);
 
             // With the server gone the JSA cannot load: the error shows and the page stays.
-            var apiHost = Environment.GetEnvironmentVariable("JSA_API_HOST");
-            Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
             var from = host.Log.Count;
-            await Shell.Current.GoToAsync($"edit?id={approvedId}&isnew=false");
-            await host.Until(() => host.Log.Skip(from).Any(l => l.StartsWith("alert ")));
-            Environment.SetEnvironmentVariable("JSA_API_HOST", apiHost);
-            Assert.StartsWith($"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}", host.Log.Skip(from).First(l => l.StartsWith("alert ")));
+            Assert.StartsWith(AppHost.ErrorAlert, await host.WithoutServer(async () =>
+            {
+                await Shell.Current.GoToAsync($"edit?id={approvedId}&isnew=false");
+                await host.Until(() => host.Log.Skip(from).Any(l => l.StartsWith("alert ")));
+            }));
             Assert.IsType<EditPage>(Shell.Current.CurrentPage);
         });
 
@@ -188,14 +187,14 @@ public class ReportJobTests
             Assert.True(File.Exists(Path.Combine(shared["share -> ".Length..], $"JSA-{id}.pdf")));
 
             // With no connection the Users tab cannot load its list: the PDF is still printed, without workers.
-            var apiHost = Environment.GetEnvironmentVariable("JSA_API_HOST");
-            Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
-            await Shell.Current.GoToAsync("//jsa");
-            (page, edit) = await OpenJsa(host, id);
-            await host.Until(() => edit.TrainingViewModel.Tasks.Count > 0);
-            Tap(Tab<TrainingContent>(page, "tabTraining").FindByName<Button>("GeneratePdfButton"));
-            await host.Until(() => edit.TrainingViewModel.IsLocalPdfVisible);
-            Environment.SetEnvironmentVariable("JSA_API_HOST", apiHost);
+            await host.WithoutServer(async () =>
+            {
+                await Shell.Current.GoToAsync("//jsa");
+                (page, edit) = await OpenJsa(host, id);
+                await host.Until(() => edit.TrainingViewModel.Tasks.Count > 0);
+                Tap(Tab<TrainingContent>(page, "tabTraining").FindByName<Button>("GeneratePdfButton"));
+                await host.Until(() => edit.TrainingViewModel.IsLocalPdfVisible);
+            });
             using (var pdf = PdfDocument.Open(edit.TrainingViewModel.LocalPdfFilePath))
             {
                 var text = string.Join(" ", pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));

@@ -81,18 +81,6 @@ public class TaskJobTests
 
     internal static string LastAlert(HeadlessHost host) => host.Log.Last(l => l.StartsWith("alert "));
 
-    internal static readonly string ErrorAlert = $"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}";
-
-    /// <summary>Runs step with the web service on a dead port, as a lost network; returns the last alert it showed, if any.</summary>
-    internal static async Task<string> WithoutServer(HeadlessHost host, Func<Task> step)
-    {
-        var (api, seen) = (Environment.GetEnvironmentVariable("JSA_API_HOST"), host.Log.Count);
-        Environment.SetEnvironmentVariable("JSA_API_HOST", "http://127.0.0.1:1");
-        try { await step(); }
-        finally { Environment.SetEnvironmentVariable("JSA_API_HOST", api); }
-        return host.Log.Skip(seen).LastOrDefault(l => l.StartsWith("alert "));
-    }
-
     [Fact]
     public Task Tasks_are_added_renamed_moved_and_deleted_and_the_JSA_tab_lists_them() => AppHost.RunLoggedIn(async (host, store) =>
     {
@@ -148,7 +136,7 @@ public class TaskJobTests
         var edit = await OpenJsa(host, id);
         var vm = await Open<AddEditTasksViewModel>(host, () => edit.TrainingViewModel.AddEditTasksCommand.ExecuteAsync(null));
         vm.NewTaskText = "Set up the ladder";
-        Assert.StartsWith(ErrorAlert, await WithoutServer(host, () => vm.SaveCommand.ExecuteAsync(null)));
+        Assert.StartsWith(AppHost.ErrorAlert, await host.WithoutServer(() => vm.SaveCommand.ExecuteAsync(null)));
         Assert.Equal(("Set up the ladder", false), (vm.NewTaskText, vm.IsBusy));
         lock (store) Assert.DoesNotContain(store.Db.Tasks, t => t.TopicId == id);
     });
