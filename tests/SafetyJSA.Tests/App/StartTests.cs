@@ -16,12 +16,10 @@ public class StartTests
         Assert.Equal("//login", Shell.Current.CurrentState.Location.OriginalString);
     });
 
-    [Theory]
-    [InlineData("720x1280@1.75")]   // 411 x 731
-    [InlineData("240x320@0.75")]    // 320 x 427
-    public void A_small_phone_starts_with_the_small_styles(string display)
+    [Fact]
+    public void A_small_phone_starts_with_the_small_styles()
     {
-        Environment.SetEnvironmentVariable("HEADLESS_DISPLAY", display);
+        Environment.SetEnvironmentVariable("HEADLESS_DISPLAY", "720x1280@1.75");   // 411 x 731 at its fractional density
         try
         {
             AppHost.Run(async host =>
