@@ -14,7 +14,7 @@ namespace Quararel.Xamarin.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value;
+            return !(bool)value;
         }
     }
 }
