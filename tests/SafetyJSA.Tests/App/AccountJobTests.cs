@@ -36,12 +36,12 @@ public class AccountJobTests
             var me = server.Db.Users.First(u => u.Username == Store.SeedUser);
             me.Deleted = true;
             await LoginPageModel().SsoLoginCommand.ExecuteAsync(null);
-            Assert.StartsWith($"alert '{AppResources.TitleAlert}': {AppResources.MsgInvalidLogin}", host.Log.Last(l => l.StartsWith("alert ")));
+            Assert.StartsWith($"alert '{AppResources.TitleAlert}': {AppResources.MsgInvalidLogin}", AppHost.LastAlert(host));
             Assert.Equal("//login", SessionSteps.Location);
             me.Deleted = false;
 
             await LoginPageModel().SsoLoginCommand.ExecuteAsync(null);
-            Assert.StartsWith($"alert '{AppResources.TitleLoginSuccess}'", host.Log.Last(l => l.StartsWith("alert ")));
+            Assert.StartsWith($"alert '{AppResources.TitleLoginSuccess}'", AppHost.LastAlert(host));
             await host.Until(() => SessionSteps.Location == "//jsa");
             Assert.Equal(Store.SeedUser, SessionSteps.Variables.UsersLogin);
             Assert.NotNull(SessionSteps.Variables.RefreshToken);

@@ -68,6 +68,9 @@ public static class AppHost
         connection.SetValue(null, null);
     }
 
+    /// The last dialog the app showed ("alert 'Title': message ...").
+    public static string LastAlert(HeadlessHost host) => host.Log.Last(l => l.StartsWith("alert "));
+
     public static readonly string ErrorAlert = $"alert '{AppResources.TitleError}': {AppResources.ErrorOccurredMsg}";
 
     /// Runs step with the web service on a dead port, as a lost network; returns the last alert it showed, if any.

@@ -6,6 +6,7 @@ using SafetyJSA.Services;
 using SafetyJSA.ViewModels;
 using SafetyJSA.Views;
 using ServerTopic = JsaServer.Topic;
+using static SafetyJSA.Tests.App.AppHost;
 
 namespace SafetyJSA.Tests.App;
 
@@ -37,7 +38,6 @@ public class JsaJobTests
         SafetyJSA.App.SetupDataProvider();
     }
 
-    static string LastAlert(HeadlessHost host) => host.Log.Last(l => l.StartsWith("alert "));
 
     static async Task<EditTrainingViewModel> Open(HeadlessHost host, int id)
     {

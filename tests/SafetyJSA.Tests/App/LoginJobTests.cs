@@ -26,7 +26,7 @@ public class LoginJobTests
             async Task<string> Login()
             {
                 await login.LoginCommand.ExecuteAsync(null);
-                return host.Log.Last(l => l.StartsWith("alert "));
+                return AppHost.LastAlert(host);
             }
 
             Assert.StartsWith($"alert '{AppResources.TitleUsername}'", await Login());
@@ -60,7 +60,7 @@ public class LoginJobTests
             async Task<string> Login()
             {
                 await login.LoginCommand.ExecuteAsync(null);
-                return host.Log.Last(l => l.StartsWith("alert "));
+                return AppHost.LastAlert(host);
             }
 
             // No connection: told so, as a held or expired account is.

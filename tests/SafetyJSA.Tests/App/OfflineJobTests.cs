@@ -9,6 +9,7 @@ using SafetyJSA.Views;
 using Splat;
 using ServerPhoto = JsaServer.Photo;
 using ServerTopic = JsaServer.Topic;
+using static SafetyJSA.Tests.App.AppHost;
 
 namespace SafetyJSA.Tests.App;
 
@@ -36,7 +37,6 @@ public class OfflineJobTests
         return ((IAsyncRelayCommand)button.Command).ExecuteAsync(button.CommandParameter);
     }
 
-    static string LastAlert(HeadlessHost host) => host.Log.Last(l => l.StartsWith("alert "));
 
     static readonly byte[] Jpeg = [0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9], Png = [0x89, 0x50, 0x4E, 0x47, 4, 5];
 

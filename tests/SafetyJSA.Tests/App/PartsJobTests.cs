@@ -12,6 +12,7 @@ using SafetyJSA.ViewModels.PPE;
 using SafetyJSA.ViewModels.Training;
 using SafetyJSA.Views;
 using static SafetyJSA.Tests.App.TaskJobTests;
+using static SafetyJSA.Tests.App.AppHost;
 
 namespace SafetyJSA.Tests.App;
 

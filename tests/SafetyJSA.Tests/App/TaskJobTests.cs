@@ -6,6 +6,7 @@ using SafetyJSA.Services;
 using SafetyJSA.ViewModels;
 using SafetyJSA.ViewModels.Tasks;
 using SafetyJSA.Views;
+using static SafetyJSA.Tests.App.AppHost;
 
 namespace SafetyJSA.Tests.App;
 
@@ -79,7 +80,6 @@ public class TaskJobTests
         list.SelectedItem = list.ItemsSource.Cast<Quararel.Maui.Models.DropDownListItem>().Single(i => i.Text == text);
     }
 
-    internal static string LastAlert(HeadlessHost host) => host.Log.Last(l => l.StartsWith("alert "));
 
     [Fact]
     public Task Tasks_are_added_renamed_moved_and_deleted_and_the_JSA_tab_lists_them() => AppHost.RunLoggedIn(async (host, store) =>
